@@ -1,0 +1,284 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Windows;
+using TorraZo.App.Diagnostic;
+using TorraZo.App.Host;
+using TorraZo.App.Platform.Windows;
+using TorraZo.App.Settings;
+using TorraZo.App.Tray;
+using TorraZo.App.Updater;
+using TorraZo.Core.Api;
+using TorraZo.Core.Logging;
+using TorraZo.Core.Runtime;
+using TorraZo.Core.Runtime.Events;
+
+namespace TorraZo.App.UiTesting;
+
+/// <summary>
+/// Opens a window with canned data when the command line names a UI test scenario, so the interface
+/// can be exercised without network, files or a device.
+/// </summary>
+internal static class UiTestWindowFactory
+{
+    /// <summary>
+    /// Returns false with a null window both when no scenario is given and when the name is
+    /// unknown. A true result always comes with a window, matching NotNullWhen.
+    /// </summary>
+    public static bool TryCreate(IReadOnlyList<string> args, [NotNullWhen(true)] out Window? window)
+    {
+        if (!TryParseScenario(args, out var scenario))
+        {
+            window = null;
+            return false;
+        }
+
+        // Scenario names must match exactly, including case, although the flag itself ignores
+        // case. Each settings variant only overrides some arguments of BuildSettingsWindow and
+        // keeps the other defaults.
+        window = scenario switch
+        {
+            "settings" => BuildSettingsWindow(),
+            "settings-with-update-available" => BuildSettingsWindow(
+                updateSnapshot: UpdateSnapshot.UpdateAvailable(
+                    "1.0.1",
+                    "TorraZo-1.0.1.msi",
+                    new Uri("https://releases.example/v1.0.1/TorraZo-1.0.1.msi"),
+                    new string('a', 64))),
+            "settings-disconnected" => BuildSettingsWindow(runtimeState: AgentState.Disconnected),
+            "settings-paused" => BuildSettingsWindow(
+                billingSnapshot: new BillingSnapshotChangedEvent(
+                    IsSessionEnabled: true,
+                    IsRelayEnabled: false,
+                    SubscriptionStatus: "canceled",
+                    IsRelayEligible: false)),
+            "settings-free-plan" => BuildSettingsWindow(
+                runtimeState: AgentState.Connected,
+                billingSnapshot: new BillingSnapshotChangedEvent(
+                    IsSessionEnabled: false,
+                    IsRelayEnabled: false,
+                    SubscriptionStatus: "canceled",
+                    IsRelayEligible: false)),
+            "settings-auto-update-off-update-available" => BuildSettingsWindow(
+                updateSnapshot: UpdateSnapshot.UpdateAvailable(
+                    "1.0.1",
+                    "TorraZo-1.0.1.msi",
+                    new Uri("https://releases.example/v1.0.1/TorraZo-1.0.1.msi"),
+                    new string('a', 64))),
+            "settings-store-channel" => BuildSettingsWindow(
+                updateSnapshot: UpdateSnapshot.UpdateAvailable(
+                    "1.0.1",
+                    "TorraZo-1.0.1.msi",
+                    new Uri("https://releases.example/v1.0.1/TorraZo-1.0.1.msi"),
+                    new string('a', 64)),
+                isAutoUpdateEnabled: true,
+                isSelfUpdateEnabled: false),
+            "settings-relay-election" => BuildSettingsWindow(
+                billingSnapshot: new BillingSnapshotChangedEvent(
+                    IsSessionEnabled: false,
+                    IsRelayEnabled: false,
+                    SubscriptionStatus: "active",
+                    IsRelayEligible: true),
+                isRelayEnabled: true),
+            "settings-installing" => BuildSettingsWindow(
+                updateSnapshot: new UpdateSnapshot(
+                    UpdateAvailability.Installing,
+                    "Downloading update… 60%",
+                    new UpdateInfo(
+                        "1.0.1",
+                        "TorraZo-1.0.1.msi",
+                        new Uri("https://releases.example/v1.0.1/TorraZo-1.0.1.msi"),
+                        new string('a', 64)),
+                    new UpdateProgress(UpdatePhase.Downloading, 0.6))),
+            "setup-happy" => BuildSetupWindow(UiTestSetupScenario.HappyPath),
+            "setup-invalid-activation" => BuildSetupWindow(UiTestSetupScenario.InvalidActivation),
+            "setup-register-preview" => BuildSetupWindow(UiTestSetupScenario.RegisterPreview),
+            "setup-diagnostics-failing" => BuildSetupWindow(UiTestSetupScenario.DiagnosticsFailing),
+            "setup-real-adapters" => BuildSetupWindow(UiTestSetupScenario.RealAdapters),
+            "setup-adapter-manual-mac" => BuildSetupWindow(UiTestSetupScenario.AdapterManualMacEntry),
+            "setup-adapter-manual-mac-invalid" => BuildSetupWindow(UiTestSetupScenario.AdapterManualMacEntry),
+            "account-deleted" => BuildAccountDeletedWindow(),
+            "render-error" => new RenderErrorWindow(),
+            "tray-right-click-menu" => BuildTrayRightClickMenuWindow(),
+            _ => null,
+        };
+        return window is not null;
+    }
+
+    private static bool TryParseScenario(IReadOnlyList<string> args, out string? scenario)
+    {
+        // Stops one short of the end, so a trailing flag with no value is ignored rather than read
+        // past the list. The first occurrence wins.
+        for (var index = 0; index < args.Count - 1; index++)
+        {
+            if (!string.Equals(args[index], "--ui-test-scenario", StringComparison.OrdinalIgnoreCase))
+            {
+                continue;
+            }
+
+            scenario = args[index + 1];
+            return true;
+        }
+
+        scenario = null;
+        return false;
+    }
+
+    /// <summary>
+    /// The defaults give a relay-ready agent, no pending update, auto-update off, self-update
+    /// download on, relay not elected and no billing snapshot.
+    /// </summary>
+    private static Window BuildSettingsWindow(
+        AgentState runtimeState = AgentState.RelayReady,
+        UpdateSnapshot? updateSnapshot = null,
+        bool isAutoUpdateEnabled = false,
+        bool isSelfUpdateEnabled = true,
+        bool isRelayEnabled = false,
+        BillingSnapshotChangedEvent? billingSnapshot = null)
+    {
+        var runtime = new StubAgentRuntimeClient(
+            state: runtimeState,
+            billingSnapshot: billingSnapshot);
+        // The service's IsEnabled follows isSelfUpdateEnabled, the same flag that is passed as
+        // IsSelfUpdateDownloadEnabled.
+        var autoUpdate = new StubAutoUpdateService(
+            initial: updateSnapshot ?? UpdateSnapshot.Idle,
+            isEnabled: isSelfUpdateEnabled);
+        // Runs UI work inline on the calling thread, so updates finish before the call returns.
+        var uiDispatcher = new InlineDispatcher();
+        var logger = new NullLogger();
+        // Every callback completes at once. Auto-launch echoes the requested value as if applied,
+        // and export reports Uploaded. The fixed name, version, MAC and email keep the displayed
+        // text stable between runs.
+        var request = new SettingsWindowRequest(
+            RuntimeState: runtime,
+            AutoUpdate: autoUpdate,
+            UiDispatcher: uiDispatcher,
+            Logger: logger,
+            GetComputerName: () => "Test PC",
+            VersionText: "Version 0.43.0",
+            IsAutoLaunchEnabled: true,
+            IsAutoUpdateEnabled: isAutoUpdateEnabled,
+            IsSelfUpdateDownloadEnabled: isSelfUpdateEnabled,
+            IsRelayEnabled: isRelayEnabled,
+            CheckForUpdates: () => Task.CompletedTask,
+            OpenDownloadsPage: () => { },
+            OpenBillingPortal: () => { },
+            OpenAccountPage: () => { },
+            SetAutoLaunchEnabled: enabled => Task.FromResult(enabled),
+            SetAutoUpdateEnabled: _ => { },
+            OnRelayToggledAsync: elected =>
+            {
+                // Electing yields event 1 and withdrawing yields null. The epoch is fixed at 2 and
+                // the server always acknowledges, so the toggle never shows a failure.
+                var event_ = elected ? (int?)1 : null;
+                var outcome = new TorraZo.App.Settings.RelayElectionOutcome(
+                    new RelayElectionResponse(elected, event_, Epoch: 2),
+                    ServerAcknowledged: true);
+                return Task.FromResult(outcome);
+            },
+            OnAccountDeletedAsync: () => Task.CompletedTask,
+            ExportDiagnosticsAsync: _ => Task.FromResult(TorraZo.App.Diagnostic.DiagnosticsExportStatus.Uploaded),
+            OnSignOutAsync: () => Task.CompletedTask,
+            AccountActionError: null,
+            BlockAccountAction: null,
+            GetWakeDeviceId: null,
+            GetMacAddress: static () => "84:7B:57:11:22:33",
+            GetAccountEmail: () => "test.user@mail.example");
+
+        return new SettingsWindow(request);
+    }
+
+    private static Window BuildSetupWindow(UiTestSetupScenario scenario)
+        => scenario.CreateWindow();
+
+    private static Window BuildAccountDeletedWindow() => new AccountDeletedWindow();
+
+    private static Window BuildTrayRightClickMenuWindow() => new TrayRightClickMenuTestWindow();
+
+    /// <summary>
+    /// Runtime frozen at construction. No event is ever raised, and start, stop and dispose
+    /// complete at once, so the window never sees a state change.
+    /// </summary>
+    private sealed class StubAgentRuntimeClient : IAgentRuntimeClient
+    {
+        private AgentState _state;
+        private BillingSnapshotChangedEvent? _billingSnapshot;
+
+        public StubAgentRuntimeClient(
+            AgentState state = AgentState.RelayReady,
+            BillingSnapshotChangedEvent? billingSnapshot = null)
+        {
+            _state = state;
+            _billingSnapshot = billingSnapshot;
+        }
+
+        public AgentState CurrentState => _state;
+
+        public BillingSnapshotChangedEvent? CurrentBillingSnapshot => _billingSnapshot;
+
+        public event EventHandler<StateChangedEvent>? StateChanged;
+        public event EventHandler<BillingSnapshotChangedEvent>? BillingSnapshotChanged;
+        public event EventHandler<ConnectedEvent>? Connected;
+        public event EventHandler<DisconnectedEvent>? Disconnected;
+        public event EventHandler<AuthRevokedEvent>? AuthRevoked;
+        public event EventHandler<AdapterMissingEvent>? AdapterMissing;
+        public event EventHandler<NicHealthNoticeEvent>? NicHealthNotice;
+        public event EventHandler<ShutdownRequestedEvent>? ShutdownRequested;
+        public event EventHandler<SubscriptionExpiredEvent>? SubscriptionExpired;
+        public event EventHandler<BillingPushReceivedEvent>? BillingPushReceived;
+
+        public Task StartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+        public Task StopAsync() => Task.CompletedTask;
+
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    /// <summary>
+    /// Update state stays at the initial snapshot. StatusChanged is never raised, and check and
+    /// install do nothing, so their buttons can be pressed without effect.
+    /// </summary>
+    private sealed class StubAutoUpdateService : IAutoUpdateService
+    {
+        public StubAutoUpdateService(UpdateSnapshot? initial = null, bool isEnabled = true)
+        {
+            IsEnabled = isEnabled;
+            Current = initial ?? UpdateSnapshot.Idle;
+        }
+
+        public bool IsEnabled { get; }
+
+        public UpdateSnapshot Current { get; }
+
+        public event EventHandler<UpdateSnapshot>? StatusChanged;
+
+        public Task StartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+        public Task CheckOnceAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+        public Task InstallAvailableUpdateAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    /// <summary>
+    /// Synchronous dispatcher. With the Action overload an exception reaches the caller directly,
+    /// while the Func overload returns the action's own task.
+    /// </summary>
+    private sealed class InlineDispatcher : IUiDispatcher
+    {
+        public Task InvokeAsync(Action action)
+        {
+            action();
+            return Task.CompletedTask;
+        }
+
+        public Task InvokeAsync(Func<Task> action) => action();
+    }
+
+    private sealed class NullLogger : ILogger
+    {
+        public void Log(LogLevel level, string message, object? payload = null)
+        {
+        }
+    }
+}

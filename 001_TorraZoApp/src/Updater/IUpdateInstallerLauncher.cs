@@ -1,0 +1,6 @@
+namespace TorraZo.App.Updater;
+
+internal interface IUpdateInstallerLauncher
+{
+    void Launch(string installerPath);
+}
