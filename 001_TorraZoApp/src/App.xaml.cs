@@ -680,7 +680,7 @@ public partial class App : Application
                 var enumerator = new NicEnumeratorWindows();
                 // Takes the first Ethernet or WiFi adapter in enumeration order.
                 var chosen = enumerator.Enumerate()
-                    .FirstOrDefault(a => a.Kind is AdapterKind.Ethernet or AdapterKind.Wifi);
+                    .FirstOrDefault(a => a.Kind is AdapterKind.Ethernet or AdapterKind.WiFi);
                 if (chosen is null)
                 {
                     Console.Error.WriteLine(

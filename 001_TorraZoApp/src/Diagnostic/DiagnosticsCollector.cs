@@ -170,8 +170,8 @@ internal sealed partial class DiagnosticsCollector : IDiagnosticsCollector
         // "{endpoint}:503:timeout".
         return last?.Kind switch
         {
-            BackendOutcomeKind.Http => $"{last.Endpoint}:{last.StatusCode}:{last.Detail}",
-            BackendOutcomeKind.WebSocket => $"ws_connect:{last.Detail}",
+            BackendOutcomeKind.ApiCall => $"{last.Endpoint}:{last.StatusCode}:{last.Detail}",
+            BackendOutcomeKind.WebSocketConnect => $"ws_connect:{last.Detail}",
             _ => null,
         };
     }

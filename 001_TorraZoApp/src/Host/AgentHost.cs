@@ -184,7 +184,7 @@ internal sealed class AgentHost : IAsyncDisposable
     {
         _adapterRecoveryRequired = false;
         // Forces the Armed look without reading CurrentState.
-        SafeDispatch(() => ApplyCurrentPresentation(AgentState.Armed));
+        SafeDispatch(() => ApplyCurrentPresentation(AgentState.Connected));
     }
 
     private void OnAdapterMissing(object? sender, AdapterMissingEvent e)
@@ -229,7 +229,7 @@ internal sealed class AgentHost : IAsyncDisposable
     {
         // Only SubscriptionSuspended has its own tooltip. Every other kind uses the
         // subscription-attention text.
-        var tooltipKey = e.Kind == BillingPushKind.SubscriptionSuspended
+        var tooltipKey = e.Kind == BillingPushKind.Suspended
             ? "Tray_Tooltip_BillingSuspended"
             : "Tray_Tooltip_SubscriptionAttention";
         SafeDispatch(() =>
@@ -385,7 +385,7 @@ internal sealed class AgentHost : IAsyncDisposable
     {
         switch (state)
         {
-            case AgentState.SetupNeeded:
+            case AgentState.NotConfigured:
                 // The tooltip is a delegate, so each reapply builds it from the current strings
                 // and, for Armed, the current device name.
                 SetTrayPresentation(TrayVisualState.Red, () => Tooltip("Tray_Tooltip_SetupNeeded"), BeginFreshSetupAsync);
@@ -396,7 +396,7 @@ internal sealed class AgentHost : IAsyncDisposable
             case AgentState.Connecting:
                 SetTrayPresentation(TrayVisualState.AmberPulse, () => Tooltip("Tray_Tooltip_Connecting"), OpenSettingsAsync);
                 break;
-            case AgentState.Armed:
+            case AgentState.Connected:
                 SetTrayPresentation(TrayVisualState.Green, BuildConnectedTooltip, OpenSettingsAsync);
                 break;
             case AgentState.Reconnecting:
@@ -483,7 +483,7 @@ internal sealed class AgentHost : IAsyncDisposable
         var result = await _diagnosticsExporter.ExportAsync(progress, CancellationToken.None);
         await _dispatcher.InvokeAsync(() =>
         {
-            if (result.Status == DiagnosticsExportStatus.Sent)
+            if (result.Status == DiagnosticsExportStatus.Uploaded)
             {
                 _tray.ShowBalloon(
                     Strings.Get("Balloon_DiagnosticsSent_Title"),
@@ -557,7 +557,7 @@ internal sealed class AgentHost : IAsyncDisposable
         }
         catch (Exception exception)
         {
-            _logger.Log(LogLevel.Warning, "abandon_restore_faulted", new { error = exception.Message });
+            _logger.Log(LogLevel.Warn, "abandon_restore_faulted", new { error = exception.Message });
         }
         finally
         {

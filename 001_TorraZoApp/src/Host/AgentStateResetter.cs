@@ -30,7 +30,7 @@ internal sealed class AgentStateResetter : IAgentStateResetter
         // values.
         var previousConfig = _configStore.Load();
         // The full caller stack is logged so each reset can be traced back to what triggered it.
-        _logger.Log(LogLevel.Warning, "agent_state_reset_for_fresh_setup", new
+        _logger.Log(LogLevel.Warn, "agent_state_reset_for_fresh_setup", new
         {
             had_device_id = previousConfig.DeviceId,
             was_setup_complete = previousConfig.SetupComplete,
@@ -59,7 +59,7 @@ internal sealed class AgentStateResetter : IAgentStateResetter
     {
         if (_credentialStore.Read(key).Status == CredentialReadStatus.Undecryptable)
         {
-            _logger.Log(LogLevel.Warning, "credential_reset_preserved_undecryptable", new { key });
+            _logger.Log(LogLevel.Warn, "credential_reset_preserved_undecryptable", new { key });
             return;
         }
 

@@ -88,7 +88,7 @@ internal sealed class RelayElectionCoordinator : IRelayElectionCoordinator
 
     private void LogAttemptFailure(RelayElectionResponse response, string phase, int attempt, Exception ex)
     {
-        _logger.Log(LogLevel.Warning, "relay_election_reconnect_attempt_failed", new { elected = response.Elected, phase, attempt, error = ex.GetType().Name });
+        _logger.Log(LogLevel.Warn, "relay_election_reconnect_attempt_failed", new { elected = response.Elected, phase, attempt, error = ex.GetType().Name });
     }
 }
 

@@ -393,7 +393,7 @@ internal sealed class SettingsWindowViewModel : INotifyPropertyChanged, IDisposa
         catch (Exception exception)
         {
             // Only the exception type name is logged.
-            _logger.Log(LogLevel.Warning, "settings_relay_election_failed",
+            _logger.Log(LogLevel.Warn, "settings_relay_election_failed",
                 new { error = exception.GetType().Name });
             SetRelayElectionState(RelayElectionVisualState.Failed);
         }
@@ -540,7 +540,7 @@ internal sealed class SettingsWindowViewModel : INotifyPropertyChanged, IDisposa
             // An exception here propagates to the caller after the finally clears the in-progress
             // flag. The status text is left at the last phase shown.
             var status = await Actions.SendDiagnosticsAsync(progress);
-            var terminalText = status == DiagnosticsExportStatus.Sent
+            var terminalText = status == DiagnosticsExportStatus.Uploaded
                 ? Strings.Get(StringsKeys.Settings_Diagnostics_Sent)
                 : Strings.Get(StringsKeys.Settings_Diagnostics_SavedLocally);
             SafeDispatch(() => DiagnosticsStatusText = terminalText);
@@ -696,12 +696,12 @@ internal sealed class SettingsWindowViewModel : INotifyPropertyChanged, IDisposa
     private static string ProjectConnectionStatusText(AgentState state)
         => state switch
         {
-            AgentState.SetupNeeded => Strings.Get(StringsKeys.Settings_Status_SetupNeeded),
+            AgentState.NotConfigured => Strings.Get(StringsKeys.Settings_Status_SetupNeeded),
             AgentState.Offline => Strings.Get(StringsKeys.Settings_Status_Offline),
             AgentState.Connecting => Strings.Get(StringsKeys.Settings_Status_Connecting),
             AgentState.Connected => Strings.Get(StringsKeys.Settings_Status_Connected),
             AgentState.Reconnecting => Strings.Get(StringsKeys.Settings_Status_Reconnecting),
-            AgentState.SignInRequired => Strings.Get(StringsKeys.Settings_Status_SignInRequired),
+            AgentState.Revoked => Strings.Get(StringsKeys.Settings_Status_SignInRequired),
             _ => Strings.Get(StringsKeys.Settings_Status_Unknown),
         };
 

@@ -143,7 +143,7 @@ else { 'DISABLED' }
         return new DiagnosticCheckResult(
             DiagnosticCheckId.WakeOnLanEnabled,
             "Wake-on-LAN enabled on NIC",
-            enabled ? DiagnosticCheckStatus.Pass : DiagnosticCheckStatus.Fail,
+            enabled ? DiagnosticCheckStatus.Healthy : DiagnosticCheckStatus.Error,
             enabled ? "Wake on Magic Packet is enabled." : "Wake on Magic Packet is turned off for this adapter.",
             SupportsAutoFix: true,
             ManualFixHint: enabled ? null : "Open Device Manager if you'd rather change this manually.",
@@ -169,7 +169,7 @@ if ($armed | Where-Object { $_ -eq '{{EscapeSingleQuotes(adapterDescription!)}}'
         return new DiagnosticCheckResult(
             DiagnosticCheckId.PowerManagementWakeEnabled,
             "Power management allows wake",
-            enabled ? DiagnosticCheckStatus.Pass : DiagnosticCheckStatus.Fail,
+            enabled ? DiagnosticCheckStatus.Healthy : DiagnosticCheckStatus.Error,
             enabled ? "Windows can wake this adapter." : "Windows is not allowed to wake this adapter.",
             SupportsAutoFix: true,
             ManualFixHint: enabled ? null : "Use Device Manager to allow this device to wake the computer.",
@@ -214,7 +214,7 @@ if ($armed | Where-Object { $_ -eq '{{EscapeSingleQuotes(adapterDescription!)}}'
         return new DiagnosticCheckResult(
             DiagnosticCheckId.FastStartupDisabled,
             "Fast startup disabled",
-            disabled ? DiagnosticCheckStatus.Pass : DiagnosticCheckStatus.Fail,
+            disabled ? DiagnosticCheckStatus.Healthy : DiagnosticCheckStatus.Error,
             disabled
                 ? "Fast startup is already off."
                 : "Fast startup may prevent wake from a full shutdown. Wake from sleep still works.",

@@ -43,7 +43,7 @@ internal static class UiTestWindowFactory
                     "TorraZo-1.0.1.msi",
                     new Uri("https://releases.example/v1.0.1/TorraZo-1.0.1.msi"),
                     new string('a', 64))),
-            "settings-disconnected" => BuildSettingsWindow(runtimeState: AgentState.Disconnected),
+            "settings-disconnected" => BuildSettingsWindow(runtimeState: AgentState.Offline),
             "settings-paused" => BuildSettingsWindow(
                 billingSnapshot: new BillingSnapshotChangedEvent(
                     IsSessionEnabled: true,
@@ -127,7 +127,7 @@ internal static class UiTestWindowFactory
     /// download on, relay not elected and no billing snapshot.
     /// </summary>
     private static Window BuildSettingsWindow(
-        AgentState runtimeState = AgentState.RelayReady,
+        AgentState runtimeState = AgentState.Connected,
         UpdateSnapshot? updateSnapshot = null,
         bool isAutoUpdateEnabled = false,
         bool isSelfUpdateEnabled = true,
@@ -204,7 +204,7 @@ internal static class UiTestWindowFactory
         private BillingSnapshotChangedEvent? _billingSnapshot;
 
         public StubAgentRuntimeClient(
-            AgentState state = AgentState.RelayReady,
+            AgentState state = AgentState.Connected,
             BillingSnapshotChangedEvent? billingSnapshot = null)
         {
             _state = state;

@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
-using TorraZo.Core.Security;
 
 namespace TorraZo.Core.Api;
 

@@ -31,7 +31,7 @@ public sealed class CiHeadlessActivator
             activateResponse.SessionToken,
             computerName,
             macAddress,
-            osVersion: null,
+            broadcastIp: null,
             cancellationToken);
 
         _credentialStore.Set("session_token", activateResponse.SessionToken);

@@ -12,4 +12,5 @@ public enum AdapterKind
     Virtual,
     Vpn,
     Loopback,
+    Bluetooth,
 }

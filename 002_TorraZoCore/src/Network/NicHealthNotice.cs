@@ -1,22 +1,4 @@
-using TorraZo.Core.Relay;
-
 namespace TorraZo.Core.Network;
-
-/// <summary>Why the LAN-advertising NIC-health poll produced a notice.</summary>
-public enum NicHealthNoticeKind
-{
-    /// <summary>Healthy tick — nothing to report. Not a failure (no failure detail per K).</summary>
-    NoNotice,
-
-    /// <summary>The advertised NIC is gone and a same-role failover candidate was found.</summary>
-    Failover,
-
-    /// <summary>Pinned failover is suppressed — report pin-suppressed failover rather than binding.</summary>
-    PinSuppressedFailover,
-
-    /// <summary>The advertised NIC is gone and there is no viable failover candidate.</summary>
-    NoCandidate,
-}
 
 /// <summary>
 /// Outcome of one NIC-health polling tick for a <b>LAN-advertising</b> daemon (story 004

@@ -1,24 +1,5 @@
 namespace TorraZo.Core.Network;
 
-/// <summary>Outcome classification of one NIC-health poll (story 004 Sec. 7 R1, decision K).</summary>
-public enum NicHealthVerdictKind
-{
-    /// <summary>The advertised NIC is still Up — graceful no-op; the advertisement stays valid.</summary>
-    Healthy,
-
-    /// <summary>The advertised NIC is gone and a failover candidate was found — patch the new (MAC, broadcast).</summary>
-    Failover,
-
-    /// <summary>Pinned failover is suppressed — report pin-suppressed failover instead of binding.</summary>
-    PinSuppressedFailover,
-
-    /// <summary>The advertised NIC is gone and there is no viable failover candidate — demote + re-register; wake NA.</summary>
-    NoCandidate,
-
-    /// <summary>The advertised stable id does not resolve to any current adapter (log-skip).</summary>
-    StableIdNotFound,
-}
-
 /// <summary>
 /// Pure NIC-health poll result for a LAN-advertising daemon (story 004 Sec. 7 / decision K), produced by the
 /// Core decision <c>NicHealthCoordinator</c> (C1 #1209) over the confirmed advertisement's

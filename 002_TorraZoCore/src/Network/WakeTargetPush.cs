@@ -1,5 +1,3 @@
-using TorraZo.Core.Relay;
-
 namespace TorraZo.Core.Network;
 
 /// <summary>

@@ -14,4 +14,10 @@ public enum AgentState
     Connected,
     Reconnecting,
     Revoked,
+
+    /// <summary>The selected wake adapter is missing from the machine.</summary>
+    AdapterMissing,
+
+    /// <summary>The session ended without a revoke (subscription required, or stopped); no reconnect runs.</summary>
+    Offline,
 }

@@ -180,20 +180,20 @@ public sealed class NicEnumeratorWindows : INetworkAdapterEnumerator
 
         if (ContainsIgnoreCase(name, "wireless") || ContainsIgnoreCase(name, "wi-fi"))
         {
-            return TorraZo.Core.Network.AdapterKind.Wifi;
+            return TorraZo.Core.Network.AdapterKind.WiFi;
         }
 
         if (ContainsIgnoreCase(name, "Bluetooth") ||
             ContainsIgnoreCase(name, "Personal Area Network"))
         {
-            return TorraZo.Core.Network.AdapterKind.Other;
+            return TorraZo.Core.Network.AdapterKind.Unknown;
         }
 
         return snapshot.AdapterTypeId switch
         {
             0 => TorraZo.Core.Network.AdapterKind.Ethernet,
-            9 => TorraZo.Core.Network.AdapterKind.Wifi,
-            _ => TorraZo.Core.Network.AdapterKind.Other
+            9 => TorraZo.Core.Network.AdapterKind.WiFi,
+            _ => TorraZo.Core.Network.AdapterKind.Unknown
         };
     }
 
@@ -228,7 +228,7 @@ public sealed class NicEnumeratorWindows : INetworkAdapterEnumerator
             ContainsIgnoreCase(snapshot.Description, "wi-fi") ||
             ContainsIgnoreCase(snapshot.Description, "wireless"))
         {
-            return TorraZo.Core.Network.AdapterKind.Wifi;
+            return TorraZo.Core.Network.AdapterKind.WiFi;
         }
 
         if (IsEthernetInterfaceType(snapshot.InterfaceType) ||
@@ -239,7 +239,7 @@ public sealed class NicEnumeratorWindows : INetworkAdapterEnumerator
             return TorraZo.Core.Network.AdapterKind.Ethernet;
         }
 
-        return TorraZo.Core.Network.AdapterKind.Other;
+        return TorraZo.Core.Network.AdapterKind.Unknown;
     }
 
     /// <summary>
@@ -267,14 +267,14 @@ public sealed class NicEnumeratorWindows : INetworkAdapterEnumerator
     {
         return interfaceType switch
         {
-            NetworkInterfaceType.Wireless80211 => TorraZo.Core.Network.AdapterKind.Wifi,
+            NetworkInterfaceType.Wireless80211 => TorraZo.Core.Network.AdapterKind.WiFi,
             NetworkInterfaceType.Ethernet => TorraZo.Core.Network.AdapterKind.Ethernet,
             NetworkInterfaceType.GigabitEthernet => TorraZo.Core.Network.AdapterKind.Ethernet,
             NetworkInterfaceType.FastEthernetFx => TorraZo.Core.Network.AdapterKind.Ethernet,
             NetworkInterfaceType.FastEthernetT => TorraZo.Core.Network.AdapterKind.Ethernet,
             NetworkInterfaceType.Loopback => TorraZo.Core.Network.AdapterKind.Loopback,
             NetworkInterfaceType.Tunnel => TorraZo.Core.Network.AdapterKind.Virtual,
-            _ => TorraZo.Core.Network.AdapterKind.Other
+            _ => TorraZo.Core.Network.AdapterKind.Unknown
         };
     }
 
@@ -358,7 +358,7 @@ public sealed class NicEnumeratorWindows : INetworkAdapterEnumerator
             COMException)
         {
             _logger?.Log(
-                LogLevel.Warning,
+                LogLevel.Warn,
                 "nic_enumerator_wmi_query_failed",
                 new
                 {

@@ -110,7 +110,7 @@ internal sealed class AdapterViewModel : ObservableObject
                 if (wasValid && isInvalid)
                 {
                     // Only the length is logged, never the typed address.
-                    _logger.Log(LogLevel.INFO, "manual_mac_invalid", new { length = normalized.Length });
+                    _logger.Log(LogLevel.Info, "manual_mac_invalid", new { length = normalized.Length });
                 }
 
                 ShowManualMacError = isInvalid;
@@ -169,7 +169,7 @@ internal sealed class AdapterViewModel : ObservableObject
         // connected.
         NetworkAdapter[] connectedAdapters = _allAdapters
             .Where(adapter => adapter.IsConnected && adapter.IsWakeCapable)
-            .Where(adapter => adapter.Kind is not (AdapterKind.Virtual or AdapterKind.VpnAnyc or AdapterKind.Bluetooth))
+            .Where(adapter => adapter.Kind is not (AdapterKind.Virtual or AdapterKind.Vpn or AdapterKind.Bluetooth))
             .ToArray();
 
         NetworkAdapter[] trustedAdapters = connectedAdapters
@@ -254,7 +254,7 @@ internal sealed class AdapterViewModel : ObservableObject
         if (TryParseManualMac(out string normalizedMac))
         {
             // Only the separator style is logged, not the address.
-            _logger.Log(LogLevel.INFO, "manual_mac_entry_used", new
+            _logger.Log(LogLevel.Info, "manual_mac_entry_used", new
             {
                 format = ClassifyMacFormat(_manualMacAddress),
             });

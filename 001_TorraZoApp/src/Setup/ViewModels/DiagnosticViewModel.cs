@@ -133,7 +133,7 @@ internal sealed class DiagnosticViewModel : ObservableObject, IDisposable
                 };
 
                 IsLoading = false;
-                _logger.Log(LogLevel.INFO, "setup_preflight_skipped", new { reason = "adapter_unresolved" });
+                _logger.Log(LogLevel.Info, "setup_preflight_skipped", new { reason = "adapter_unresolved" });
             }
 
             return;
@@ -175,7 +175,7 @@ internal sealed class DiagnosticViewModel : ObservableObject, IDisposable
         // Warning counts as failed here, the same as Error.
         int nonHealthy = results.Count(result => result.Status != DiagnosticCheckStatus.Healthy);
 
-        _logger.Log(LogLevel.INFO, "setup_preflight", new
+        _logger.Log(LogLevel.Info, "setup_preflight", new
         {
             all_passed = allHealthy,
             failed_count = nonHealthy,
@@ -232,7 +232,7 @@ internal sealed class DiagnosticViewModel : ObservableObject, IDisposable
         });
 
         // Unlike ContinueButtonText, an empty list is not reported as all healthy here.
-        _logger.Log(LogLevel.INFO, "setup_completed", new
+        _logger.Log(LogLevel.Info, "setup_completed", new
         {
             all_checks_healthy = Checks.Count > 0 && Checks.All(check => check.Status == DiagnosticCheckStatus.Healthy),
             check_count = Checks.Count,
