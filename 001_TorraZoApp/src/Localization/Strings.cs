@@ -9,7 +9,8 @@ namespace TorraZo.App.Localization;
 /// </summary>
 public static class Strings
 {
-    private static readonly ResourceManager Resources = new(typeof(Strings).FullName!, typeof(Strings).Assembly);
+    /// <summary>The tables themselves; <c>--diagnose-i18n</c> reads each culture's own.</summary>
+    internal static readonly ResourceManager Resources = new(typeof(Strings).FullName!, typeof(Strings).Assembly);
 
     public const string Settings_Billing_Attention_Message = nameof(Settings_Billing_Attention_Message);
     public const string Settings_Billing_Attention_Title = nameof(Settings_Billing_Attention_Title);
