@@ -16,17 +16,17 @@ internal static class NicHealthNoticePresenter
 
         return notice.Kind switch
         {
-            NicHealthNoticeKind.WakeMacUpdated => new TrayBalloon(
+            NicHealthNoticeKind.MacAutoUpdated => new TrayBalloon(
                 Strings.Get("Balloon_WakeMacUpdated_Title", culture),
                 Format("Balloon_WakeMacUpdated_Body", culture, adapter),
                 TrayBalloonKind.Info),
 
-            NicHealthNoticeKind.WakeFailover => new TrayBalloon(
+            NicHealthNoticeKind.Failover => new TrayBalloon(
                 Strings.Get("Balloon_WakeFailover_Title", culture),
                 Format("Balloon_WakeFailover_Body", culture, adapter),
                 TrayBalloonKind.Warning),
 
-            NicHealthNoticeKind.WakeDegraded => new TrayBalloon(
+            NicHealthNoticeKind.DegradedNoCandidate => new TrayBalloon(
                 Strings.Get("Balloon_WakeDegraded_Title", culture),
                 Strings.Get("Balloon_WakeDegraded_Body", culture),
                 TrayBalloonKind.Warning),
