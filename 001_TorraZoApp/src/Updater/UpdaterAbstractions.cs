@@ -29,52 +29,14 @@ internal interface IAutoUpdateService : IAsyncDisposable
     Task InstallAvailableUpdateAsync(CancellationToken cancellationToken);
 }
 
-internal interface IGitHubReleaseClient
-{
-    Task<GitHubRelease> GetLatestAsync(CancellationToken cancellationToken);
-}
-
-internal interface IMsiExecRunner
-{
-    int Run(string installerPath, CancellationToken cancellationToken);
-}
-
-internal interface IUpdateAssetDownloader
-{
-    Task DownloadAsync(Uri downloadUri, string destinationPath, IProgress<DownloadProgress> progress, CancellationToken cancellationToken);
-}
-
 /// <summary>
 /// Write, Read and Clear act on a single breadcrumb rather than a history.
 /// </summary>
 internal interface IUpdateBreadcrumbStore
 {
     void Write(UpdateBreadcrumb breadcrumb);
-    UpdateBreadcrumb Read();
+    UpdateBreadcrumb? Read();
     void Clear();
-}
-
-internal interface IUpdateInstallerLauncher
-{
-    void Launch(string installerPath);
-}
-
-/// <summary>
-/// One run separates RetryableContention from Failed, while the separate SilentInstallStatus
-/// reports ContentionExhausted instead.
-/// </summary>
-internal enum MsiExecOutcome
-{
-    Succeeded,
-    RetryableContention,
-    Failed,
-}
-
-internal enum SilentInstallStatus
-{
-    Succeeded,
-    ContentionExhausted,
-    Failed,
 }
 
 internal enum UpdateAvailability
