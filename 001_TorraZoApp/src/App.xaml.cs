@@ -262,7 +262,7 @@ public partial class App : Application
 
         var apiClient = new ApiClient(httpClient,
             logger: rawLogger,
-            outcomeRecorder: backendOutcomes);
+            outcomes: backendOutcomes);
         logger.Log(LogLevel.Info, "agent_started", new
         {
             version = agentVersionString,
@@ -374,7 +374,6 @@ public partial class App : Application
             new ConfigStoreWakeTargetGateway(configStore),
             clock,
             logger,
-            null,
             new NetworkChangeNotifier());
 
         // WOV-19 (v3.4.0): persistent replay cache for control:wake nonces.
@@ -407,13 +406,13 @@ public partial class App : Application
             backendOutcomes,
             new DiagnosticsCollectorOptions(
                 AgentLogPath: AppPaths.AgentLogPath,
-                TempDirectory: Path.Combine(Path.GetTempPath(), "TorraZo"),
+                OutputDirectory: Path.Combine(Path.GetTempPath(), "TorraZo"),
                 AgentVersion: agentVersionString,
-                OsVersion: RuntimeInformation.OSDescription),
+                OsDescription: RuntimeInformation.OSDescription),
             clock,
             // Resolve tokens at finalize time so a successful setup completes
             // the payload even if credentials were written after tray launch.
-            credentialTokensProvider: () =>
+            secretsProvider: () =>
             {
                 // Missing or empty tokens are left out, so the list holds zero, one or two
                 // entries.
@@ -436,7 +435,7 @@ public partial class App : Application
                     SelectedAdapterMac: liveConfig.SelectedAdapterMac,
                     DesiredAdapterVersion: liveConfig.DesiredAdapterVersion,
                     SetupComplete: liveConfig.SetupComplete,
-                    AgentState: runtime.CurrentState.ToString(),
+                    ConnectionState: runtime.CurrentState.ToString(),
                     BackendUrl: resolvedBackendUrl);
             });
         var diagnosticsUploader = new DiagnosticsUploader(apiClient);
@@ -458,7 +457,7 @@ public partial class App : Application
             computerNameProvider,
             clock,
             logger,
-            backendUrl: resolvedBackendUrl);
+            resolvedBackendUrl: resolvedBackendUrl);
         var agentRuntimeClient = new AgentRuntimeClient(runtime);
         var relayElectionCoordinator = new TorraZo.App.Settings.RelayElectionCoordinator(
             apiClient,
@@ -468,26 +467,26 @@ public partial class App : Application
             logger);
 
         _host = new AgentHost(
-            agentRuntimeClient: agentRuntimeClient,
-            trayIcon: new TrayIcon(logger),
-            setupFlowLauncher: new SetupFlowLauncher(setupFactory, progressStore, clock),
+            runtime: agentRuntimeClient,
+            tray: new TrayIcon(logger),
+            setupLauncher: new SetupFlowLauncher(setupFactory, progressStore, clock),
             settingsWindowService: new SettingsWindowService(),
             accountDeletedDialogService: new AccountDeletedDialogService(),
-            resetter: new AgentStateResetter(credentialStore, configStore, progressStore, logger),
+            stateResetter: new AgentStateResetter(credentialStore, configStore, progressStore, logger),
             configStore: configStore,
-            shellActions: new ShellExternalActions(),
+            externalActions: new ShellExternalActions(),
             diagnosticsExporter: diagnosticsExporter,
-            autostart: BuildAutostartRegistration(PackageIdentity.IsPackaged),
-            autoUpdateService: BuildAutoUpdateService(
+            autostartRegistration: BuildAutostartRegistration(PackageIdentity.IsPackaged),
+            updateService: BuildAutoUpdateService(
                 updateHttpClient,
                 clock,
                 logger,
                 configStore.Load,
                 () => runtime.IsShutdownInFlight),
-            uiDispatcher: new WpfUiDispatcher(),
+            dispatcher: new WpfUiDispatcher(),
             appLifetime: new WpfAppLifetime(),
             logger: logger,
-            agentVersion: GetVersionText(),
+            versionText: GetVersionText(),
             relayElectionCoordinator: relayElectionCoordinator);
 
         // An armed agent has no window at all, so shutdown must be explicit or the app would have
