@@ -17,7 +17,7 @@ internal sealed class AgentRuntimeClient : IAgentRuntimeClient, IAsyncDisposable
 
     public AgentState CurrentState => _runtime.CurrentState;
 
-    public BillingSnapshotChangedEvent CurrentBillingSnapshot => _runtime.CurrentBillingSnapshot;
+    public BillingSnapshotChangedEvent? CurrentBillingSnapshot => _runtime.CurrentBillingSnapshot;
 
     /// <summary>
     /// Handlers attach directly to the wrapped runtime's events. They are raised wherever the

@@ -23,7 +23,7 @@ internal interface IAgentRuntimeClient : IAsyncDisposable
 {
     AgentState CurrentState { get; }
 
-    BillingSnapshotChangedEvent CurrentBillingSnapshot { get; }
+    BillingSnapshotChangedEvent? CurrentBillingSnapshot { get; }
 
     event EventHandler<StateChangedEvent> StateChanged;
     event EventHandler<BillingSnapshotChangedEvent> BillingSnapshotChanged;

@@ -17,3 +17,11 @@ public sealed record SubscriptionExpiredEvent(string SubscriptionStatus);
 /// </summary>
 public sealed record StateChangedEvent(AgentState From, AgentState To);
 public sealed record NicHealthNoticeEvent(NicHealthNotice Notice);
+/// <summary>
+/// The service ended this device's session; AccountDeleted is true only for the account-deleted reason.
+/// </summary>
+public sealed record AuthRevokedEvent(RevokeReason Reason)
+{
+    public bool AccountDeleted => Reason == RevokeReason.AccountDeleted;
+}
+public sealed record AdapterMissingEvent;

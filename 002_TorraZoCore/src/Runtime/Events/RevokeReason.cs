@@ -1,6 +1,6 @@
 namespace TorraZo.Core.Runtime.Events;
 
-/// <summary>Presenter-neutral reason tag carried by <see cref="Revoked"/> to keep sign-out copy in the presenter.</summary>
+/// <summary>Presenter-neutral reason tag carried by <see cref="AuthRevokedEvent"/> to keep sign-out copy in the presenter.</summary>
 public enum RevokeReason
 {
     /// <summary>
