@@ -201,8 +201,7 @@ public sealed class AgentRuntimeTests : IDisposable
         var runtime = await StartConnected();
         await Until(() => Events<BillingSnapshotChangedEvent>().Any());
         Assert.Equal(new BillingSnapshotChangedEvent(false, false, "active", false), runtime.CurrentBillingSnapshot);
-        var request = _http.Requests[0].Request;
-        Assert.Equal("/billing/status", request.RequestUri!.AbsolutePath);
+        var request = _http.Requests.First(r => r.Request.RequestUri!.AbsolutePath == "/billing/status").Request;
         Assert.Equal("Bearer sess-1", request.Headers.Authorization!.ToString());
         Assert.Equal("1.2.3", request.Headers.GetValues("X-Agent-Version").Single());
 
@@ -232,6 +231,7 @@ public sealed class AgentRuntimeTests : IDisposable
     private AgentRuntime Start()
     {
         var adapters = new Adapters(_adapterMacs);
+        var apiClient = new ApiClient(new HttpClient(_http) { BaseAddress = new Uri("http://127.0.0.1:5000") });
         var ws = new WebSocketClient(
             urlProvider: () => WebSocketUrlBuilder.Build(_config.Load().BackendUrl),
             transportFactory: _server.Create,
@@ -242,7 +242,7 @@ public sealed class AgentRuntimeTests : IDisposable
                 ["X-Device-Id"] = _config.Load().DeviceId!,
             });
         var runtime = new AgentRuntime(
-            apiClient: new ApiClient(new HttpClient(_http) { BaseAddress = new Uri("http://127.0.0.1:5000") }),
+            apiClient: apiClient,
             wsClient: ws,
             credentialStore: _creds,
             networkAdapterEnumerator: adapters,
@@ -253,8 +253,13 @@ public sealed class AgentRuntimeTests : IDisposable
             runtimeOptions: null,
             telemetryProvider: new Telemetry(),
             backendOutcomes: _outcomes,
-            // The NIC-health issue's monitor; only started and stopped here.
-            nicHealthMonitor: new NicHealthMonitor(adapters, null!, new ConfigStoreWakeTargetGateway(_config), _clock, _log, null, null!),
+            nicHealthMonitor: new NicHealthMonitor(
+                adapters,
+                new WakeTargetPushClient(apiClient, () => _creds.Get("session_token")),
+                new ConfigStoreWakeTargetGateway(_config),
+                _clock,
+                _log,
+                new NoNetworkChanges()),
             wolEmitter: new UdpWolEmitter(_udp, _log),
             replayCache: new PersistentReplayCache(Path.Combine(_dir, "replay.json"), new RealFileSystem(), _clock, TimeSpan.FromHours(1), 100));
         runtime.StateChanged += (_, e) => _events.Enqueue(e);
@@ -348,6 +353,19 @@ public sealed class AgentRuntimeTests : IDisposable
     {
         public IReadOnlyList<NetworkAdapter> Enumerate() =>
             macs.Select(mac => new NetworkAdapter("Ethernet", mac, IsUp: true, IsWakeCapable: true, AdapterKind.Ethernet)).ToList();
+    }
+
+    private sealed class NoNetworkChanges : INetworkChangeNotifier
+    {
+        public event EventHandler? NetworkChanged { add { } remove { } }
+
+        public void Start()
+        {
+        }
+
+        public void Dispose()
+        {
+        }
     }
 
     private sealed class Telemetry : IAgentTelemetryProvider
