@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http;
 using TorraZo.Core.Time;
 
 namespace TorraZo.Core.Networking;
