@@ -18,7 +18,7 @@ internal sealed class SetupApiClient : ISetupApiClient
 
     public Task<RegisterDeviceResponse> RegisterDevice(string sessionToken, string deviceName, string macAddress, CancellationToken cancellationToken = default)
     {
-        // No OS version is ever sent.
-        return _apiClient.RegisterDevice(sessionToken, deviceName, macAddress, osVersion: null, cancellationToken);
+        // No broadcast IP is ever sent.
+        return _apiClient.RegisterDevice(sessionToken, deviceName, macAddress, broadcastIp: null, cancellationToken);
     }
 }

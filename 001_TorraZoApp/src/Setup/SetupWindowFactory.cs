@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using TorraZo.App.Setup.Services;
 using TorraZo.Core.Configuration;
 using TorraZo.Core.Credentials;
 using TorraZo.Core.Logging;

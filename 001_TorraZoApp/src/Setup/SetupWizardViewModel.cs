@@ -14,15 +14,6 @@ using TorraZo.Core.Time;
 
 namespace TorraZo.App.Setup;
 
-public enum SetupScreenId
-{
-    LanguagePicker,
-    Activate,
-    Adapter,
-    Register,
-    Diagnostic,
-}
-
 /// <summary>
 /// Drives the wizard. It picks the screen sequence, hands the shared SessionState to each step's
 /// view model, and resumes from a saved progress snapshot.
@@ -303,15 +294,15 @@ internal sealed class SetupWizardViewModel : ViewModels.ObservableObject, IDispo
             _progressStore,
             _computerNameProvider,
             dashboardUrl,
-            onReauthenticate: () =>
+            sessionExpiredAction: () =>
             {
                 // Drops the session token before going back to Activate.
                 SessionState.SessionToken = null;
                 ShowActivate();
                 return Task.CompletedTask;
             },
-            onTestCommandComplete: () => ShowDiagnosticAsync(),
-            onAdapterCorrection: () =>
+            continueAction: () => ShowDiagnosticAsync(),
+            goBackAction: () =>
             {
                 ClearAdapterConfirmationBanner();
                 ShowAdapter(allowAutoSkip: false);
@@ -362,7 +353,7 @@ internal sealed class SetupWizardViewModel : ViewModels.ObservableObject, IDispo
             _progressStore,
             _logger,
             setupGuideUrl,
-            onCompleted: async () =>
+            completeAction: async () =>
             {
                 // The callback is awaited before Completed is raised, because Completed closes the
                 // window, and that disposes this view model.

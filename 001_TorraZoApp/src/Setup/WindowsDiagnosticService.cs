@@ -145,11 +145,11 @@ else { 'DISABLED' }
             "Wake-on-LAN enabled on NIC",
             enabled ? DiagnosticCheckStatus.Healthy : DiagnosticCheckStatus.Error,
             enabled ? "Wake on Magic Packet is enabled." : "Wake on Magic Packet is turned off for this adapter.",
-            SupportsAutoFix: true,
+            CanFix: true,
             ManualFixHint: enabled ? null : "Open Device Manager if you'd rather change this manually.",
-            titleKey: "Diagnostic_WakeOnLan_Title",
-            detailKey: enabled ? "Diagnostic_WakeOnLan_Enabled_Detail" : "Diagnostic_WakeOnLan_Disabled_Detail",
-            manualFixHintKey: enabled ? null : "Diagnostic_ManualFix_DeviceManager");
+            TitleKey: "Diagnostic_WakeOnLan_Title",
+            DetailKey: enabled ? "Diagnostic_WakeOnLan_Enabled_Detail" : "Diagnostic_WakeOnLan_Disabled_Detail",
+            ManualFixHintKey: enabled ? null : "Diagnostic_ManualFix_DeviceManager");
     }
 
     private async Task<DiagnosticCheckResult> EvaluatePowerManagementWakeAsync(string? adapterDescription, CancellationToken cancellationToken)
@@ -171,11 +171,11 @@ if ($armed | Where-Object { $_ -eq '{{EscapeSingleQuotes(adapterDescription!)}}'
             "Power management allows wake",
             enabled ? DiagnosticCheckStatus.Healthy : DiagnosticCheckStatus.Error,
             enabled ? "Windows can wake this adapter." : "Windows is not allowed to wake this adapter.",
-            SupportsAutoFix: true,
+            CanFix: true,
             ManualFixHint: enabled ? null : "Use Device Manager to allow this device to wake the computer.",
-            titleKey: "Diagnostic_PowerManagement_Title",
-            detailKey: enabled ? "Diagnostic_PowerManagement_Enabled_Detail" : "Diagnostic_PowerManagement_Disabled_Detail",
-            manualFixHintKey: enabled ? null : "Diagnostic_ManualFix_PowerManagement");
+            TitleKey: "Diagnostic_PowerManagement_Title",
+            DetailKey: enabled ? "Diagnostic_PowerManagement_Enabled_Detail" : "Diagnostic_PowerManagement_Disabled_Detail",
+            ManualFixHintKey: enabled ? null : "Diagnostic_ManualFix_PowerManagement");
     }
 
     private DiagnosticCheckResult EvaluateFastStartupDisabled()
@@ -218,11 +218,11 @@ if ($armed | Where-Object { $_ -eq '{{EscapeSingleQuotes(adapterDescription!)}}'
             disabled
                 ? "Fast startup is already off."
                 : "Fast startup may prevent wake from a full shutdown. Wake from sleep still works.",
-            SupportsAutoFix: !disabled,
+            CanFix: !disabled,
             ManualFixHint: disabled ? null : "Open Power Options, choose what the power buttons do, then turn off Fast startup.",
-            titleKey: "Diagnostic_FastStartup_Title",
-            detailKey: disabled ? "Diagnostic_FastStartup_Disabled_Detail" : "Diagnostic_FastStartup_Enabled_Detail",
-            manualFixHintKey: disabled ? null : "Diagnostic_ManualFix_FastStartup");
+            TitleKey: "Diagnostic_FastStartup_Title",
+            DetailKey: disabled ? "Diagnostic_FastStartup_Disabled_Detail" : "Diagnostic_FastStartup_Enabled_Detail",
+            ManualFixHintKey: disabled ? null : "Diagnostic_ManualFix_FastStartup");
     }
 
     private static string ResolveAliasIdentifier(string? alias, string description)

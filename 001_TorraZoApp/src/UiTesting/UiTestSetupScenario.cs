@@ -74,22 +74,22 @@ internal sealed record UiTestSetupScenario(
             new NetworkAdapter(
                 Name: "Ethernet 1",
                 MacAddress: "AA:BB:CC:DD:EE:01",
-                SupportsWakeOnMagicPacket: true,
-                IsConnected: true,
+                IsUp: true,
+                IsWakeCapable: true,
                 Kind: AdapterKind.Ethernet),
             new NetworkAdapter(
                 Name: "Ethernet 2",
                 MacAddress: "AA:BB:CC:DD:EE:02",
-                SupportsWakeOnMagicPacket: true,
-                IsConnected: true,
+                IsUp: true,
+                IsWakeCapable: true,
                 Kind: AdapterKind.Ethernet)
         ],
         OnActivateAsync: (email, _, _) => Task.FromResult(new ActivateResponse("session-token", email)),
         OnRegisterDeviceAsync: (_, name, mac, _) => Task.FromResult(CreateRegisterResponse(name, mac)),
         InitialChecks:
         [
-            new DiagnosticCheckResult(DiagnosticCheckId.WakeOnLanEnabled, "Wake-on-LAN", DiagnosticCheckStatus.Healthy, "Wake-on-LAN is ready."),
-            new DiagnosticCheckResult(DiagnosticCheckId.PowerManagementWakeEnabled, "Power management", DiagnosticCheckStatus.Healthy, "This PC can wake from sleep.")
+            new DiagnosticCheckResult(DiagnosticCheckId.WakeOnLanEnabled, "Wake-on-LAN", DiagnosticCheckStatus.Healthy, "Wake-on-LAN is ready.", false),
+            new DiagnosticCheckResult(DiagnosticCheckId.PowerManagementWakeEnabled, "Power management", DiagnosticCheckStatus.Healthy, "This PC can wake from sleep.", false)
         ],
         FixResults: new Dictionary<DiagnosticCheckId, IReadOnlyList<DiagnosticCheckResult>>());
 
@@ -120,8 +120,8 @@ internal sealed record UiTestSetupScenario(
             new NetworkAdapter(
                 Name: "Ethernet 2",
                 MacAddress: "AA:BB:CC:DD:EE:02",
-                SupportsWakeOnMagicPacket: true,
-                IsConnected: true,
+                IsUp: true,
+                IsWakeCapable: true,
                 Kind: AdapterKind.Ethernet)
         ],
         OnActivateAsync: (email, _, _) => Task.FromResult(new ActivateResponse("session-token", email)),
@@ -133,13 +133,13 @@ internal sealed record UiTestSetupScenario(
                 "Wake-on-LAN",
                 DiagnosticCheckStatus.Error,
                 "Wake-on-LAN is off for this adapter.",
-                CanAutoFix: true),
+                CanFix: true),
             new DiagnosticCheckResult(
                 DiagnosticCheckId.FastStartupDisabled,
                 "Fast Startup",
                 DiagnosticCheckStatus.Warning,
                 "Fast Startup can block reliable wake behavior.",
-                Remediation: "Turn off Fast Startup in Windows power settings.")
+                CanFix: false, ManualFixHint: "Turn off Fast Startup in Windows power settings.")
         ],
         FixResults: new Dictionary<DiagnosticCheckId, IReadOnlyList<DiagnosticCheckResult>>
         {
@@ -149,14 +149,14 @@ internal sealed record UiTestSetupScenario(
                     DiagnosticCheckId.WakeOnLanEnabled,
                     "Wake-on-LAN",
                     DiagnosticCheckStatus.Healthy,
-                    "Wake-on-LAN is ready.")
+                    "Wake-on-LAN is ready.", false)
             ]
         },
         ResumeSnapshot: new SetupProgressSnapshot(
             SetupScreenId.Register,
-            SuggestedEmail: "hello@mail.example",
-            Mac: "AA:BB:CC:DD:EE:02",
-            LastUpdatedUtc: DateTimeOffset.UtcNow)
+            Email: "hello@mail.example",
+            AdapterMac: "AA:BB:CC:DD:EE:02",
+            Timestamp: DateTimeOffset.UtcNow)
         {
             AdapterName = "Ethernet 2"
         },
@@ -178,8 +178,8 @@ internal sealed record UiTestSetupScenario(
             new NetworkAdapter(
                 Name: "Ethernet 2",
                 MacAddress: "AA:BB:CC:DD:EE:02",
-                SupportsWakeOnMagicPacket: true,
-                IsConnected: true,
+                IsUp: true,
+                IsWakeCapable: true,
                 Kind: AdapterKind.Ethernet)
         ],
         OnActivateAsync: (email, _, _) => Task.FromResult(new ActivateResponse("session-token", email)),
@@ -190,14 +190,14 @@ internal sealed record UiTestSetupScenario(
                 DiagnosticCheckId.WakeOnLanEnabled,
                 "Wake-on-LAN",
                 DiagnosticCheckStatus.Healthy,
-                "Wake-on-LAN is ready.")
+                "Wake-on-LAN is ready.", false)
         ],
         FixResults: new Dictionary<DiagnosticCheckId, IReadOnlyList<DiagnosticCheckResult>>(),
         ResumeSnapshot: new SetupProgressSnapshot(
             SetupScreenId.Adapter,
-            SuggestedEmail: "hello@mail.example",
-            Mac: "AA:BB:CC:DD:EE:02",
-            LastUpdatedUtc: DateTimeOffset.UtcNow)
+            Email: "hello@mail.example",
+            AdapterMac: "AA:BB:CC:DD:EE:02",
+            Timestamp: DateTimeOffset.UtcNow)
         {
             AdapterName = "Ethernet 2"
         },
@@ -221,14 +221,14 @@ internal sealed record UiTestSetupScenario(
                 DiagnosticCheckId.WakeOnLanEnabled,
                 "Wake-on-LAN",
                 DiagnosticCheckStatus.Healthy,
-                "Wake-on-LAN is ready.")
+                "Wake-on-LAN is ready.", false)
         ],
         FixResults: new Dictionary<DiagnosticCheckId, IReadOnlyList<DiagnosticCheckResult>>(),
         ResumeSnapshot: new SetupProgressSnapshot(
             SetupScreenId.Activate,
-            SuggestedEmail: "hello@mail.example",
-            Mac: string.Empty,
-            LastUpdatedUtc: DateTimeOffset.UtcNow),
+            Email: "hello@mail.example",
+            AdapterMac: string.Empty,
+            Timestamp: DateTimeOffset.UtcNow),
         SeedCredentials: new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["session_token"] = "session-token"
@@ -249,12 +249,12 @@ internal sealed record UiTestSetupScenario(
                 DiagnosticCheckId.WakeOnLanEnabled,
                 "Wake-on-LAN",
                 DiagnosticCheckStatus.Healthy,
-                "Wake-on-LAN is ready."),
+                "Wake-on-LAN is ready.", false),
             new DiagnosticCheckResult(
                 DiagnosticCheckId.PowerManagementWakeEnabled,
                 "Power management",
                 DiagnosticCheckStatus.Healthy,
-                "This PC can wake from sleep.")
+                "This PC can wake from sleep.", false)
         ],
         FixResults: new Dictionary<DiagnosticCheckId, IReadOnlyList<DiagnosticCheckResult>>(),
         UseRealAdapters: true);
@@ -266,10 +266,10 @@ internal sealed record UiTestSetupScenario(
     private static RegisterDeviceResponse CreateRegisterResponse(string name, string macAddress)
         => new(
             DeviceId: "device-123",
-            EndpointId: "endpoint-123",
-            ComputerName: name,
+            AlexaEndpointId: "endpoint-123",
+            Name: name,
             MacAddress: macAddress,
-            BroadcastAddress: "255.255.255.255",
+            BroadcastIp: "255.255.255.255",
             DeviceToken: "device-token",
-            RegisteredAtUtc: DateTimeOffset.Parse("2026-04-23T01:00:00Z"));
+            CreatedAt: DateTimeOffset.Parse("2026-04-23T01:00:00Z"));
 }

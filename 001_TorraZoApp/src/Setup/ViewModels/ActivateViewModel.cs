@@ -130,11 +130,11 @@ internal sealed partial class ActivateViewModel : ObservableObject
             _sessionState.Email = Email.Trim();
             _sessionState.AccountName = response.Name;
             _sessionState.SessionToken = response.SessionToken;
-            // Records the Activate screen with no checkpoint, stamped in UTC.
+            // Records the Activate screen with no adapter, stamped in UTC.
             _progressStore.Save(new SetupProgressSnapshot(
                 SetupScreenId.Activate,
                 _sessionState.Email,
-                CheckpointId: null,
+                AdapterMac: null,
                 DateTimeOffset.UtcNow)
             {
                 AccountName = _sessionState.AccountName

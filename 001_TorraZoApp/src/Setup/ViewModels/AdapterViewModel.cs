@@ -318,10 +318,10 @@ internal sealed class AdapterViewModel : ObservableObject
 
         // Saved as an Adapter-screen snapshot so a resumed setup returns here with the chosen MAC.
         _progressStore.Save(new SetupProgressSnapshot(
-            Screen: SetupScreenId.Adapter,
+            LastScreenCompleted: SetupScreenId.Adapter,
             Email: _sessionState.Email,
-            SelectedAdapterMac: normalizedMac,
-            SavedAtUtc: DateTimeOffset.UtcNow)
+            AdapterMac: normalizedMac,
+            Timestamp: DateTimeOffset.UtcNow)
         {
             AccountName = _sessionState.AccountName,
         });
@@ -335,10 +335,10 @@ internal sealed class AdapterViewModel : ObservableObject
         _sessionState.ShowAdapterConfirmationBanner = showConfirmationBanner;
 
         _progressStore.Save(new SetupProgressSnapshot(
-            Screen: SetupScreenId.Adapter,
+            LastScreenCompleted: SetupScreenId.Adapter,
             Email: _sessionState.Email,
-            SelectedAdapterMac: adapter.MacAddress,
-            SavedAtUtc: DateTimeOffset.UtcNow)
+            AdapterMac: adapter.MacAddress,
+            Timestamp: DateTimeOffset.UtcNow)
         {
             AdapterName = adapter.Name,
             AdapterAlias = adapter.Alias,

@@ -123,13 +123,13 @@ internal sealed class DiagnosticViewModel : ObservableObject, IDisposable
                 Checks = new[]
                 {
                     new DiagnosticCheckViewModel(new DiagnosticCheckResult(
-                        id: DiagnosticCheckId.WakeOnLanEnabled,
-                        title: AdapterNotSelectedTitle,
-                        status: DiagnosticCheckStatus.Warning,
-                        detail: AdapterNotSelectedDetail,
-                        canFix: false,
-                        titleKey: "Diagnostic_AdapterNotSelected_Title",
-                        detailKey: "Diagnostic_AdapterNotSelected_Detail"), _localization),
+                        Id: DiagnosticCheckId.WakeOnLanEnabled,
+                        Title: AdapterNotSelectedTitle,
+                        Status: DiagnosticCheckStatus.Warning,
+                        Detail: AdapterNotSelectedDetail,
+                        CanFix: false,
+                        TitleKey: "Diagnostic_AdapterNotSelected_Title",
+                        DetailKey: "Diagnostic_AdapterNotSelected_Detail"), _localization),
                 };
 
                 IsLoading = false;

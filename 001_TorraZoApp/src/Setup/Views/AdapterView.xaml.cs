@@ -25,7 +25,7 @@ public partial class AdapterView : UserControl
     private void RefreshButton_Click(object sender, RoutedEventArgs e)
     {
         if (DataContext is AdapterViewModel vm)
-            vm.Initialize(force: false);
+            vm.Initialize(allowAutoSkip: false);
     }
 
     private void ContinueButton_Click(object sender, RoutedEventArgs e)
