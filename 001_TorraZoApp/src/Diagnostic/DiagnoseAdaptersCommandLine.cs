@@ -7,11 +7,15 @@ internal static class DiagnoseAdaptersCommandLine
     /// The switch may appear at any position, and case is ignored. The argument after it is the
     /// output path unless it is another switch; with no path the report goes to the console.
     /// </summary>
-    public static bool TryParse(IReadOnlyList<string> args, out string? path)
+    public static bool TryParse(IReadOnlyList<string> args, out string? path) =>
+        TryParseSwitch(args, "--diagnose-adapters", out path);
+
+    /// <summary><paramref name="flag"/> and its optional path, read as <see cref="TryParse"/> reads its own.</summary>
+    internal static bool TryParseSwitch(IReadOnlyList<string> args, string flag, out string? path)
     {
         for (var i = 0; i < args.Count; i++)
         {
-            if (!string.Equals(args[i], "--diagnose-adapters", StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(args[i], flag, StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }

@@ -7,22 +7,6 @@ internal static class DiagnoseI18nCommandLine
     /// The switch may appear at any position, and case is ignored. The argument after it is the
     /// output path unless it is another switch; with no path the report goes to the console.
     /// </summary>
-    public static bool TryParse(IReadOnlyList<string> args, out string? path)
-    {
-        for (var i = 0; i < args.Count; i++)
-        {
-            if (!string.Equals(args[i], "--diagnose-i18n", StringComparison.OrdinalIgnoreCase))
-            {
-                continue;
-            }
-
-            path = i + 1 < args.Count && !args[i + 1].StartsWith("--", StringComparison.Ordinal)
-                ? args[i + 1]
-                : null;
-            return true;
-        }
-
-        path = null;
-        return false;
-    }
+    public static bool TryParse(IReadOnlyList<string> args, out string? path) =>
+        DiagnoseAdaptersCommandLine.TryParseSwitch(args, "--diagnose-i18n", out path);
 }
