@@ -151,7 +151,7 @@ public sealed class NicEnumeratorWindows : INetworkAdapterEnumerator
 
     /// <summary>
     /// Order matters: name checks run before AdapterTypeId, so a virtual adapter reporting type 0
-    /// is still classed Virtual. A null AdapterTypeId yields Other.
+    /// is still classed Virtual. A null AdapterTypeId yields Unknown.
     /// </summary>
     internal static TorraZo.Core.Network.AdapterKind Classify(WmiNetworkAdapterSnapshot snapshot)
     {
@@ -186,7 +186,7 @@ public sealed class NicEnumeratorWindows : INetworkAdapterEnumerator
         if (ContainsIgnoreCase(name, "Bluetooth") ||
             ContainsIgnoreCase(name, "Personal Area Network"))
         {
-            return TorraZo.Core.Network.AdapterKind.Unknown;
+            return TorraZo.Core.Network.AdapterKind.Bluetooth;
         }
 
         return snapshot.AdapterTypeId switch
@@ -261,7 +261,7 @@ public sealed class NicEnumeratorWindows : INetworkAdapterEnumerator
     }
 
     /// <summary>
-    /// Maps the type alone. Unlike the snapshot overload, Ppp and Slip fall to Other here.
+    /// Maps the type alone. Unlike the snapshot overload, Ppp and Slip fall to Unknown here.
     /// </summary>
     internal static TorraZo.Core.Network.AdapterKind Classify(NetworkInterfaceType interfaceType)
     {
