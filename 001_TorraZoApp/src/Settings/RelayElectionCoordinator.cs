@@ -65,7 +65,7 @@ internal sealed class RelayElectionCoordinator : IRelayElectionCoordinator
 
             try
             {
-                await _runtime.StartAsync();
+                await _runtime.StartAsync(CancellationToken.None);
                 reconnectHealthy = true;
             }
             catch (Exception ex)

@@ -7,7 +7,7 @@ using TorraZo.App.Setup.Views;
 using TorraZo.Core.Api;
 using TorraZo.Core.Configuration;
 using TorraZo.Core.Logging;
-using TorraZo.Core.Update;
+using TorraZo.Core.Updater;
 using WinForms = System.Windows.Forms;
 
 namespace TorraZo.App.Settings;

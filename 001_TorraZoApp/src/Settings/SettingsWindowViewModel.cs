@@ -80,8 +80,8 @@ internal sealed class SettingsWindowViewModel : INotifyPropertyChanged, IDisposa
         _accountName = NormalizeStripPiece(getAccountName?.Invoke());
         LanguagePill = new LanguagePillViewModel(
             persistLanguage ?? (_ => { }),
-            seedTag: initialLanguageTag ?? _localization.CurrentTag,
-            setSessionCulture: _localization.SetCulture);
+            initialTag: initialLanguageTag ?? _localization.CurrentTag,
+            applyLiveSwitch: _localization.SetCulture);
         // The event keeps this instance reachable from the localization manager until Dispose
         // removes the handler.
         _localization.CultureChanged += OnCultureChanged;
