@@ -32,6 +32,8 @@ public sealed class SettingsWindowTests : IDisposable
 
     public SettingsWindowTests()
     {
+        // Held for this test's own flow, so a language switch made by another test does not reach it.
+        CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("en");
         Directory.CreateDirectory(_dir);
         _config = new ConfigStore(Path.Combine(_dir, "config.json"), new TestClock());
         _config.Save(AgentConfig.Default with { DeviceId = "dev-1", DeviceName = "Desk", SetupComplete = true });
@@ -213,10 +215,11 @@ public sealed class SettingsWindowTests : IDisposable
     }
 
     [Theory]
-    [InlineData(DiagnosticsExportStatus.Uploaded, Strings.Settings_Diagnostics_Sent)]
-    [InlineData(DiagnosticsExportStatus.SavedLocally, Strings.Settings_Diagnostics_SavedLocally)]
-    public async Task Send_diagnostics_shows_the_outcome(DiagnosticsExportStatus status, string key)
+    [InlineData(true, Strings.Settings_Diagnostics_Sent)]
+    [InlineData(false, Strings.Settings_Diagnostics_SavedLocally)]
+    public async Task Send_diagnostics_shows_the_outcome(bool uploaded, string key)
     {
+        var status = uploaded ? DiagnosticsExportStatus.Uploaded : DiagnosticsExportStatus.SavedLocally;
         _shell.Export = new DiagnosticsExportResult(status, Path.Combine(_dir, "bundle.zip"));
         var vm = await OpenAsync();
 
@@ -225,7 +228,7 @@ public sealed class SettingsWindowTests : IDisposable
         Assert.Equal(Strings.Get(key), vm.DiagnosticsStatusText);
         Assert.False(vm.DiagnosticsInProgress);
         // A bundle that stayed on disk has its folder opened.
-        Assert.Equal(status == DiagnosticsExportStatus.SavedLocally, _shell.Opened.Contains(_dir));
+        Assert.Equal(!uploaded, _shell.Opened.Contains(_dir));
     }
 
     private sealed class InlineDispatcher : IUiDispatcher
