@@ -46,17 +46,17 @@ internal static class UiTestWindowFactory
             "settings-disconnected" => BuildSettingsWindow(runtimeState: AgentState.Offline),
             "settings-paused" => BuildSettingsWindow(
                 billingSnapshot: new BillingSnapshotChangedEvent(
-                    IsSessionEnabled: true,
-                    IsRelayEnabled: false,
+                    DevicePaused: true,
+                    BillingNeedsAttention: false,
                     SubscriptionStatus: "canceled",
-                    IsRelayEligible: false)),
+                    CanUseRelay: false)),
             "settings-free-plan" => BuildSettingsWindow(
                 runtimeState: AgentState.Connected,
                 billingSnapshot: new BillingSnapshotChangedEvent(
-                    IsSessionEnabled: false,
-                    IsRelayEnabled: false,
+                    DevicePaused: false,
+                    BillingNeedsAttention: false,
                     SubscriptionStatus: "canceled",
-                    IsRelayEligible: false)),
+                    CanUseRelay: false)),
             "settings-auto-update-off-update-available" => BuildSettingsWindow(
                 updateSnapshot: UpdateSnapshot.UpdateAvailable(
                     "1.0.1",
@@ -73,15 +73,15 @@ internal static class UiTestWindowFactory
                 isSelfUpdateEnabled: false),
             "settings-relay-election" => BuildSettingsWindow(
                 billingSnapshot: new BillingSnapshotChangedEvent(
-                    IsSessionEnabled: false,
-                    IsRelayEnabled: false,
+                    DevicePaused: false,
+                    BillingNeedsAttention: false,
                     SubscriptionStatus: "active",
-                    IsRelayEligible: true),
+                    CanUseRelay: true),
                 isRelayEnabled: true),
             "settings-installing" => BuildSettingsWindow(
                 updateSnapshot: new UpdateSnapshot(
                     UpdateAvailability.Installing,
-                    "Downloading update… 60%",
+                    "Update_Downloading",
                     new UpdateInfo(
                         "1.0.1",
                         "TorraZo-1.0.1.msi",
@@ -167,12 +167,12 @@ internal static class UiTestWindowFactory
             SetAutoUpdateEnabled: _ => { },
             OnRelayToggledAsync: elected =>
             {
-                // Electing yields event 1 and withdrawing yields null. The epoch is fixed at 2 and
-                // the server always acknowledges, so the toggle never shows a failure.
-                var event_ = elected ? (int?)1 : null;
+                // Electing uses 1 of a limit of 2 and withdrawing reports no use. The reconnect
+                // always succeeds, so the toggle never shows a failure.
+                var used = elected ? (int?)1 : null;
                 var outcome = new TorraZo.App.Settings.RelayElectionOutcome(
-                    new RelayElectionResponse(elected, event_, Epoch: 2),
-                    ServerAcknowledged: true);
+                    new RelayElectionResponse(elected, used, Limit: 2),
+                    ReconnectHealthy: true);
                 return Task.FromResult(outcome);
             },
             OnAccountDeletedAsync: () => Task.CompletedTask,
