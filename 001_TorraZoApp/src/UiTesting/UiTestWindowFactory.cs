@@ -103,24 +103,8 @@ internal static class UiTestWindowFactory
         return window is not null;
     }
 
-    private static bool TryParseScenario(IReadOnlyList<string> args, out string? scenario)
-    {
-        // Stops one short of the end, so a trailing flag with no value is ignored rather than read
-        // past the list. The first occurrence wins.
-        for (var index = 0; index < args.Count - 1; index++)
-        {
-            if (!string.Equals(args[index], "--ui-test-scenario", StringComparison.OrdinalIgnoreCase))
-            {
-                continue;
-            }
-
-            scenario = args[index + 1];
-            return true;
-        }
-
-        scenario = null;
-        return false;
-    }
+    internal static bool TryParseScenario(IReadOnlyList<string> args, [NotNullWhen(true)] out string? scenario) =>
+        UiTestScreenshot.TryParseValue(args, "--ui-test-scenario", out scenario);
 
     /// <summary>
     /// The defaults give a relay-ready agent, no pending update, auto-update off, self-update
