@@ -122,34 +122,34 @@ internal static class UiTestWindowFactory
             state: runtimeState,
             billingSnapshot: billingSnapshot);
         // The service's IsEnabled follows isSelfUpdateEnabled, the same flag that is passed as
-        // IsSelfUpdateDownloadEnabled.
+        // IsSelfUpdateEnabled.
         var autoUpdate = new StubAutoUpdateService(
             initial: updateSnapshot ?? UpdateSnapshot.Idle,
             isEnabled: isSelfUpdateEnabled);
         // Runs UI work inline on the calling thread, so updates finish before the call returns.
         var uiDispatcher = new InlineDispatcher();
         var logger = new NullLogger();
-        // Every callback completes at once. Auto-launch echoes the requested value as if applied,
+        // Every callback completes at once. Autostart echoes the requested value as if applied,
         // and export reports Uploaded. The fixed name, version, MAC and email keep the displayed
         // text stable between runs.
         var request = new SettingsWindowRequest(
-            RuntimeState: runtime,
-            AutoUpdate: autoUpdate,
-            UiDispatcher: uiDispatcher,
+            Runtime: runtime,
+            UpdateService: autoUpdate,
+            Dispatcher: uiDispatcher,
             Logger: logger,
-            GetComputerName: () => "Test PC",
+            GetDeviceName: () => "Test PC",
             VersionText: "Version 0.43.0",
-            IsAutoLaunchEnabled: true,
+            IsAutostartEnabled: true,
             IsAutoUpdateEnabled: isAutoUpdateEnabled,
-            IsSelfUpdateDownloadEnabled: isSelfUpdateEnabled,
+            IsSelfUpdateEnabled: isSelfUpdateEnabled,
             IsRelayEnabled: isRelayEnabled,
-            CheckForUpdates: () => Task.CompletedTask,
-            OpenDownloadsPage: () => { },
-            OpenBillingPortal: () => { },
-            OpenAccountPage: () => { },
-            SetAutoLaunchEnabled: enabled => Task.FromResult(enabled),
+            InstallUpdateAsync: () => Task.CompletedTask,
+            ViewLogs: () => { },
+            ManageSubscription: () => { },
+            ViewConfigs: () => { },
+            SetAutostartEnabledAsync: enabled => Task.FromResult(enabled),
             SetAutoUpdateEnabled: _ => { },
-            OnRelayToggledAsync: elected =>
+            SetRelayElectionAsync: elected =>
             {
                 // Electing uses 1 of a limit of 2 and withdrawing reports no use. The reconnect
                 // always succeeds, so the toggle never shows a failure.
@@ -159,13 +159,10 @@ internal static class UiTestWindowFactory
                     ReconnectHealthy: true);
                 return Task.FromResult(outcome);
             },
-            OnAccountDeletedAsync: () => Task.CompletedTask,
-            ExportDiagnosticsAsync: _ => Task.FromResult(TorraZo.App.Diagnostic.DiagnosticsExportStatus.Uploaded),
-            OnSignOutAsync: () => Task.CompletedTask,
-            AccountActionError: null,
-            BlockAccountAction: null,
-            GetWakeDeviceId: null,
-            GetMacAddress: static () => "84:7B:57:11:22:33",
+            RerunSetupAsync: () => Task.CompletedTask,
+            SendDiagnosticsAsync: _ => Task.FromResult(TorraZo.App.Diagnostic.DiagnosticsExportStatus.Uploaded),
+            QuitAsync: () => Task.CompletedTask,
+            GetAdapterMac: static () => "84:7B:57:11:22:33",
             GetAccountEmail: () => "test.user@mail.example");
 
         return new SettingsWindow(request);

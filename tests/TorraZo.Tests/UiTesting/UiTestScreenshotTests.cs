@@ -5,6 +5,16 @@ namespace TorraZo.Tests.UiTesting;
 public sealed class UiTestScreenshotTests
 {
     [Theory]
+    [InlineData("settings-paused", "--minimized", "--UI-TEST-SCENARIO", "settings-paused", "--ui-test-scenario", "render-error")]
+    [InlineData(null, "--screenshot-out", "a.png", "--ui-test-scenario")]
+    [InlineData(null)]
+    public void Scenario_is_the_value_after_its_first_flag(string? expected, params string[] args)
+    {
+        Assert.Equal(expected is not null, UiTestWindowFactory.TryParseScenario(args, out var scenario));
+        Assert.Equal(expected, scenario);
+    }
+
+    [Theory]
     [InlineData("shots/16-settings.png", "--ui-test-scenario", "settings", "--SCREENSHOT-OUT", "shots/16-settings.png")]
     [InlineData(null, "--ui-test-scenario", "settings", "--screenshot-out")]
     [InlineData(null, "--ui-test-scenario", "settings")]
