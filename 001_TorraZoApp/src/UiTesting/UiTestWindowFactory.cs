@@ -46,17 +46,17 @@ internal static class UiTestWindowFactory
             "settings-disconnected" => BuildSettingsWindow(runtimeState: AgentState.Offline),
             "settings-paused" => BuildSettingsWindow(
                 billingSnapshot: new BillingSnapshotChangedEvent(
-                    IsSessionEnabled: true,
-                    IsRelayEnabled: false,
+                    DevicePaused: true,
+                    BillingNeedsAttention: false,
                     SubscriptionStatus: "canceled",
-                    IsRelayEligible: false)),
+                    CanUseRelay: false)),
             "settings-free-plan" => BuildSettingsWindow(
                 runtimeState: AgentState.Connected,
                 billingSnapshot: new BillingSnapshotChangedEvent(
-                    IsSessionEnabled: false,
-                    IsRelayEnabled: false,
+                    DevicePaused: false,
+                    BillingNeedsAttention: false,
                     SubscriptionStatus: "canceled",
-                    IsRelayEligible: false)),
+                    CanUseRelay: false)),
             "settings-auto-update-off-update-available" => BuildSettingsWindow(
                 updateSnapshot: UpdateSnapshot.UpdateAvailable(
                     "1.0.1",
@@ -73,15 +73,15 @@ internal static class UiTestWindowFactory
                 isSelfUpdateEnabled: false),
             "settings-relay-election" => BuildSettingsWindow(
                 billingSnapshot: new BillingSnapshotChangedEvent(
-                    IsSessionEnabled: false,
-                    IsRelayEnabled: false,
+                    DevicePaused: false,
+                    BillingNeedsAttention: false,
                     SubscriptionStatus: "active",
-                    IsRelayEligible: true),
+                    CanUseRelay: true),
                 isRelayEnabled: true),
             "settings-installing" => BuildSettingsWindow(
                 updateSnapshot: new UpdateSnapshot(
                     UpdateAvailability.Installing,
-                    "Downloading update… 60%",
+                    "Update_Downloading",
                     new UpdateInfo(
                         "1.0.1",
                         "TorraZo-1.0.1.msi",
@@ -103,24 +103,8 @@ internal static class UiTestWindowFactory
         return window is not null;
     }
 
-    private static bool TryParseScenario(IReadOnlyList<string> args, out string? scenario)
-    {
-        // Stops one short of the end, so a trailing flag with no value is ignored rather than read
-        // past the list. The first occurrence wins.
-        for (var index = 0; index < args.Count - 1; index++)
-        {
-            if (!string.Equals(args[index], "--ui-test-scenario", StringComparison.OrdinalIgnoreCase))
-            {
-                continue;
-            }
-
-            scenario = args[index + 1];
-            return true;
-        }
-
-        scenario = null;
-        return false;
-    }
+    internal static bool TryParseScenario(IReadOnlyList<string> args, [NotNullWhen(true)] out string? scenario) =>
+        UiTestScreenshot.TryParseValue(args, "--ui-test-scenario", out scenario);
 
     /// <summary>
     /// The defaults give a relay-ready agent, no pending update, auto-update off, self-update
@@ -138,50 +122,47 @@ internal static class UiTestWindowFactory
             state: runtimeState,
             billingSnapshot: billingSnapshot);
         // The service's IsEnabled follows isSelfUpdateEnabled, the same flag that is passed as
-        // IsSelfUpdateDownloadEnabled.
+        // IsSelfUpdateEnabled.
         var autoUpdate = new StubAutoUpdateService(
             initial: updateSnapshot ?? UpdateSnapshot.Idle,
             isEnabled: isSelfUpdateEnabled);
         // Runs UI work inline on the calling thread, so updates finish before the call returns.
         var uiDispatcher = new InlineDispatcher();
         var logger = new NullLogger();
-        // Every callback completes at once. Auto-launch echoes the requested value as if applied,
+        // Every callback completes at once. Autostart echoes the requested value as if applied,
         // and export reports Uploaded. The fixed name, version, MAC and email keep the displayed
         // text stable between runs.
         var request = new SettingsWindowRequest(
-            RuntimeState: runtime,
-            AutoUpdate: autoUpdate,
-            UiDispatcher: uiDispatcher,
+            Runtime: runtime,
+            UpdateService: autoUpdate,
+            Dispatcher: uiDispatcher,
             Logger: logger,
-            GetComputerName: () => "Test PC",
+            GetDeviceName: () => "Test PC",
             VersionText: "Version 0.43.0",
-            IsAutoLaunchEnabled: true,
+            IsAutostartEnabled: true,
             IsAutoUpdateEnabled: isAutoUpdateEnabled,
-            IsSelfUpdateDownloadEnabled: isSelfUpdateEnabled,
+            IsSelfUpdateEnabled: isSelfUpdateEnabled,
             IsRelayEnabled: isRelayEnabled,
-            CheckForUpdates: () => Task.CompletedTask,
-            OpenDownloadsPage: () => { },
-            OpenBillingPortal: () => { },
-            OpenAccountPage: () => { },
-            SetAutoLaunchEnabled: enabled => Task.FromResult(enabled),
+            InstallUpdateAsync: () => Task.CompletedTask,
+            ViewLogs: () => { },
+            ManageSubscription: () => { },
+            ViewConfigs: () => { },
+            SetAutostartEnabledAsync: enabled => Task.FromResult(enabled),
             SetAutoUpdateEnabled: _ => { },
-            OnRelayToggledAsync: elected =>
+            SetRelayElectionAsync: elected =>
             {
-                // Electing yields event 1 and withdrawing yields null. The epoch is fixed at 2 and
-                // the server always acknowledges, so the toggle never shows a failure.
-                var event_ = elected ? (int?)1 : null;
+                // Electing uses 1 of a limit of 2 and withdrawing reports no use. The reconnect
+                // always succeeds, so the toggle never shows a failure.
+                var used = elected ? (int?)1 : null;
                 var outcome = new TorraZo.App.Settings.RelayElectionOutcome(
-                    new RelayElectionResponse(elected, event_, Epoch: 2),
-                    ServerAcknowledged: true);
+                    new RelayElectionResponse(elected, used, Limit: 2),
+                    ReconnectHealthy: true);
                 return Task.FromResult(outcome);
             },
-            OnAccountDeletedAsync: () => Task.CompletedTask,
-            ExportDiagnosticsAsync: _ => Task.FromResult(TorraZo.App.Diagnostic.DiagnosticsExportStatus.Uploaded),
-            OnSignOutAsync: () => Task.CompletedTask,
-            AccountActionError: null,
-            BlockAccountAction: null,
-            GetWakeDeviceId: null,
-            GetMacAddress: static () => "84:7B:57:11:22:33",
+            RerunSetupAsync: () => Task.CompletedTask,
+            SendDiagnosticsAsync: _ => Task.FromResult(TorraZo.App.Diagnostic.DiagnosticsExportStatus.Uploaded),
+            QuitAsync: () => Task.CompletedTask,
+            GetAdapterMac: static () => "84:7B:57:11:22:33",
             GetAccountEmail: () => "test.user@mail.example");
 
         return new SettingsWindow(request);
