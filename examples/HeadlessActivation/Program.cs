@@ -1,6 +1,5 @@
 // Example: activates this machine as a device through HeadlessActivationClient, printing the user code to approve.
 // Usage: dotnet run --project examples/HeadlessActivation -- [backend-url] [device-name] [mac-address]
-using System.Text.Json;
 using TorraZo.Core.Activation;
 using TorraZo.Core.Api;
 using TorraZo.Core.Configuration;
@@ -12,7 +11,7 @@ var backendUrl = args.ElementAtOrDefault(0) ?? "http://127.0.0.1:5080";
 var identity = new DeviceIdentity(args.ElementAtOrDefault(1) ?? Environment.MachineName, args.ElementAtOrDefault(2) ?? "02:00:00:00:00:01", "255.255.255.255");
 var configPath = Path.Combine(Directory.CreateTempSubdirectory("torrazo-example-").FullName, "agent-config.json");
 
-var logger = new ConsoleLogger();
+var logger = new RedactingLogger(Console.Out);
 using var http = new HttpClient { BaseAddress = new Uri(backendUrl) };
 var client = new HeadlessActivationClient(
     new ApiClient(http, logger), new InMemoryCredentialStore(), new ConfigStore(configPath, new SystemClock(), logger: logger),
@@ -41,11 +40,4 @@ sealed class InMemoryCredentialStore : ICredentialStore
     public void Set(string key, string value) => _values[key] = value;
 
     public void Remove(string key) => _values.Remove(key);
-}
-
-/// <summary>Writes each log event as one line.</summary>
-sealed class ConsoleLogger : ILogger
-{
-    public void Log(LogLevel level, string message, object? payload = null) =>
-        Console.WriteLine($"[{level}] {message} {(payload is null ? "" : JsonSerializer.Serialize(payload))}");
 }
