@@ -14,7 +14,7 @@ namespace TorraZo.Core.Network;
 /// <c>MdnsAnnouncementService.RepublishAsync</c>), NOT re-pushed network knowledge. So when the advertised NIC is
 /// gone and failover picks a new candidate, the package's ONLY truthful REST action is a non-carrier
 /// re-registration patched on <b>every tick until the carrier returns</b> (i.e. while <see cref="Kind"/> is
-/// <see cref="NicHealthNoticeKind.Failover"/> or <see cref="NicHealthNoticeKind.NoCandidate"/>) — each advertising
+/// <see cref="NicHealthNoticeKind.Failover"/> or <see cref="NicHealthNoticeKind.DegradedNoCandidate"/>) — each advertising
 /// address discarded through its injected <c>IRelayRestClient</c> — matching the sibling hint/token poller shape
 /// (#1187). Wake TARGETING, by contrast, goes to EVERY Elected daemon lease-independently per
 /// <see cref="RelayWakeSender"/>; a SLEEPING daemon's adapter is Down so the shared carrier rule excludes it from
@@ -25,7 +25,7 @@ namespace TorraZo.Core.Network;
 /// <para>
 /// <b>Honesty discipline (K).</b> The liveness signal is <see cref="NetworkAdapter.Status"/> (Up = worked) and
 /// the identity is a hint — never ping/ARP ("responded" is NOT carrier proof). "Pin-suppressed" is reported
-/// INSTEAD of "now bound to&lt;mac&gt;" when failover <see cref="NicHealthNoticeKind.PinSuppressedFailover"/>.
+/// INSTEAD of "now bound to&lt;mac&gt;" when failover is pin-suppressed (<see cref="NicHealthNoticeKind.LinkDown"/>).
 /// Platform-neutral; <see cref="Kind"/> / <see cref="AdapterName"/> / <see cref="AdapterKind"/> feed the
 /// host-layer <c>DaemonEvent.RelayNicHealth</c>.
 /// </para>

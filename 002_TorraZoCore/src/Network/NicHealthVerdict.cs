@@ -29,9 +29,9 @@ namespace TorraZo.Core.Network;
 /// </para>
 /// </summary>
 /// <param name="Kind">The carrier-loss / failover classification.</param>
-/// <param name="NewMac">The ORIGINAL-style MAC of the failover candidate (<c>null</c> unless <see cref="NicHealthVerdictKind.Failover"/>).</param>
-/// <param name="StableId">The NEW candidate's carrier-stable id (<c>null</c> unless <see cref="NicHealthVerdictKind.Failover"/>) — re-advertise THIS id on the next registration.</param>
-/// <param name="Candidate">The failover adapter (<c>null</c> unless <see cref="NicHealthVerdictKind.Failover"/>) — its broadcast/prefix drive the re-registration body (the Failover verdict may be a post-key pairing completion passing <c>null</c>; the host falls back to the LAST-advertised LAN fields, story-004 [F17][F28]).</param>
+/// <param name="NewMac">The ORIGINAL-style MAC of the failover candidate (<c>null</c> unless <see cref="NicHealthVerdictKind.Failover"/> or <see cref="NicHealthVerdictKind.MacRotated"/>).</param>
+/// <param name="StableId">The NEW candidate's carrier-stable id (<c>null</c> unless <see cref="NicHealthVerdictKind.Failover"/> or <see cref="NicHealthVerdictKind.MacRotated"/>) — re-advertise THIS id on the next registration.</param>
+/// <param name="Candidate">The failover adapter (<c>null</c> unless <see cref="NicHealthVerdictKind.Failover"/> or <see cref="NicHealthVerdictKind.MacRotated"/>) — its broadcast/prefix drive the re-registration body (the Failover verdict may be a post-key pairing completion passing <c>null</c>; the host falls back to the LAST-advertised LAN fields, story-004 [F17][F28]).</param>
 /// <param name="CandidateIsWakeCapable">Whether the candidate arrived Up (<see cref="Candidate"/>.<see cref="NetworkAdapter.IsUp"/>) and is wake-capable — <c>false</c> yields a wake-NA failover patch (decision K / U).</param>
 /// <param name="PinSuppressedFailover">Pinned failover is suppressed — report it instead of "now bound to&lt;mac&gt;".</param>
 /// <param name="Detail">Optional salience-only note for the host log — NEVER a liveness proof or failure detail (decision K).</param>
