@@ -124,6 +124,15 @@ app.MapPost("/device/{id}/relay-election", (HttpRequest request, string id, Json
     }
 }));
 
+app.MapPost("/device/{id}/mac-confirm", (HttpRequest request, string id, JsonElement body) => WithDevice(request, id, d =>
+{
+    lock (gate)
+    {
+        d.Mac = Str(body, "mac_address") ?? d.Mac;
+    }
+    return Results.NoContent();
+}));
+
 app.MapPost("/device/{id}/wake-target", (HttpRequest request, string id, JsonElement body) => WithDevice(request, id, d =>
 {
     lock (gate)
@@ -133,10 +142,20 @@ app.MapPost("/device/{id}/wake-target", (HttpRequest request, string id, JsonEle
             return Results.StatusCode(409);
         }
 
-        (d.Mac, d.StateVersion) = (Str(body, "mac_address") ?? d.Mac, d.StateVersion + 1);
+        (d.Mac, d.StateVersion, d.AdapterVersion, d.AdapterUpdatedAt) =
+            (Str(body, "mac_address") ?? d.Mac, d.StateVersion + 1, d.AdapterVersion + 1, DateTimeOffset.UtcNow);
         return Results.Ok(new { device_id = d.Id, mac_address = d.Mac, state_version = d.StateVersion });
     }
 }));
+
+app.MapGet("/device/{id}/desired-state", (HttpRequest request, string id, int? known_desired_adapter_version) => WithDevice(request, id, d =>
+    known_desired_adapter_version > d.AdapterVersion
+        ? Results.StatusCode(409)
+        : Results.Ok(new
+        {
+            device_id = d.Id, state_version = d.StateVersion, device_name = d.Name,
+            desired_adapter = new { mac_address = d.Mac, version = d.AdapterVersion, updated_at = d.AdapterUpdatedAt }
+        })));
 
 app.MapPost("/diagnostics/bundle", async (HttpRequest request) =>
 {
@@ -258,6 +277,8 @@ sealed class Device(string id, string name, string mac, string broadcast, string
     public string Token { get; } = token;
     public DateTimeOffset CreatedAt { get; } = createdAt;
     public int StateVersion { get; set; } = 1;
+    public int AdapterVersion { get; set; } = 1;
+    public DateTimeOffset AdapterUpdatedAt { get; set; } = createdAt;
 }
 
 sealed class Grant(string deviceCode, string userCode, DateTimeOffset expiresAt)
