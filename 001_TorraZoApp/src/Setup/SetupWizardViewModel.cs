@@ -275,7 +275,8 @@ internal sealed class SetupWizardViewModel : ViewModels.ObservableObject, IDispo
             SessionState,
             _progressStore,
             ShowRegister,
-            _logger);
+            _logger,
+            BackendUrlResolver.SetupGuideUrlFor(_resolvedBackendUrl));
         CurrentViewModel = viewModel;
         // Initialize runs after CurrentViewModel is assigned. A step that navigates onward while
         // initializing is therefore not overwritten by this assignment.

@@ -34,14 +34,18 @@ internal sealed class AdapterViewModel : ObservableObject
         SetupSessionState sessionState,
         ISetupProgressStore progressStore,
         Action continueAction,
-        ILogger logger)
+        ILogger logger,
+        string setupGuideUrl)
     {
         _adapterEnumerator = adapterEnumerator;
         _sessionState = sessionState;
         _progressStore = progressStore;
         _continueAction = continueAction;
         _logger = logger;
+        SetupGuideUrl = setupGuideUrl;
     }
+
+    public string SetupGuideUrl { get; }
 
     public IReadOnlyList<NetworkAdapter> VisibleAdapters
     {
