@@ -38,7 +38,7 @@ internal static class AutoUpdateGate
             : AutoInstallDecision.Proceed;
     }
 
-    private static Version? ParsePin(string raw)
+    internal static Version? ParsePin(string raw)
     {
         string trimmed = raw.Trim();
         // Only one leading 'v' is stripped, so "vv1.0" fails to parse and pins.
