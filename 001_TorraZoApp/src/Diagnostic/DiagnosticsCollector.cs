@@ -166,7 +166,7 @@ internal sealed partial class DiagnosticsCollector : IDiagnosticsCollector
         // here rather than reusing the one written to the bundle.
         var last = _outcomes.Snapshot().LastOrDefault(o => !o.Success);
         // A null last, meaning no failed outcome, gives null, and Cap turns that into an omitted
-        // header; an Http failure with status 503 and detail "timeout" becomes
+        // header; an ApiCall failure with status 503 and detail "timeout" becomes
         // "{endpoint}:503:timeout".
         return last?.Kind switch
         {

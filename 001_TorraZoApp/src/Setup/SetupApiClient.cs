@@ -18,7 +18,7 @@ internal sealed class SetupApiClient : ISetupApiClient
 
     public Task<RegisterDeviceResponse> RegisterDevice(string sessionToken, string deviceName, string macAddress, CancellationToken cancellationToken = default)
     {
-        // No broadcast IP is ever sent.
+        // No broadcast IP is chosen here, so ApiClient sends its default.
         return _apiClient.RegisterDevice(sessionToken, deviceName, macAddress, broadcastIp: null, cancellationToken);
     }
 }

@@ -138,7 +138,7 @@ else { 'DISABLED' }
 """,
             cancellationToken);
 
-        // Any run that prints nothing, including a failure, reports Fail.
+        // Any run that prints nothing, including a failure, reports Error.
         bool enabled = result.StdOut.Contains("ENABLED", StringComparison.OrdinalIgnoreCase);
         return new DiagnosticCheckResult(
             DiagnosticCheckId.WakeOnLanEnabled,
@@ -156,7 +156,7 @@ else { 'DISABLED' }
     {
         // wake_armed lists, by name, the devices allowed to wake the PC, and the list is compared
         // with the adapter description. A nonzero powercfg exit code ends the script with no
-        // output, which reports Fail.
+        // output, which reports Error.
         CommandResult result = await _commandRunner.RunPowerShellAsync(
             $$"""
 $armed = powercfg -devicequery wake_armed
@@ -207,7 +207,7 @@ if ($armed | Where-Object { $_ -eq '{{EscapeSingleQuotes(adapterDescription!)}}'
     }
 
     /// <summary>
-    /// SupportsAutoFix is true only while the check fails. The "fix" only opens Power Options.
+    /// CanFix is true only while the check fails. The "fix" only opens Power Options.
     /// </summary>
     internal static DiagnosticCheckResult BuildFastStartupResult(bool disabled)
     {

@@ -107,9 +107,9 @@ internal sealed record UiTestSetupScenario(
         FixResults: new Dictionary<DiagnosticCheckId, IReadOnlyList<DiagnosticCheckResult>>());
 
     /// <summary>
-    /// Resumes at the Register screen with both tokens seeded. Only the check marked CanAutoFix has
+    /// Resumes at the Register screen with both tokens seeded. Only the check marked CanFix has
     /// a FixResults entry, so only that check turns Healthy after a fix. The Fast Startup warning
-    /// offers only remediation text. The snapshot's Mac and AdapterName match the one listed
+    /// offers only a manual fix hint. The snapshot's AdapterMac and AdapterName match the one listed
     /// adapter.
     /// </summary>
     public static UiTestSetupScenario DiagnosticsFailing { get; } = new(

@@ -107,7 +107,7 @@ internal static class UiTestWindowFactory
         UiTestScreenshot.TryParseValue(args, "--ui-test-scenario", out scenario);
 
     /// <summary>
-    /// The defaults give a relay-ready agent, no pending update, auto-update off, self-update
+    /// The defaults give a connected agent, no pending update, auto-update off, self-update
     /// download on, relay not elected and no billing snapshot.
     /// </summary>
     private static Window BuildSettingsWindow(
