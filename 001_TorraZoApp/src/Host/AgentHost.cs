@@ -227,7 +227,7 @@ internal sealed class AgentHost : IAsyncDisposable
 
     private void OnBillingPushReceived(object? sender, BillingPushReceivedEvent e)
     {
-        // Only SubscriptionSuspended has its own tooltip. Every other kind uses the
+        // Only Suspended has its own tooltip. Every other kind uses the
         // subscription-attention text.
         var tooltipKey = e.Kind == BillingPushKind.Suspended
             ? "Tray_Tooltip_BillingSuspended"
@@ -492,8 +492,8 @@ internal sealed class AgentHost : IAsyncDisposable
             }
             else
             {
-                // For any status other than Sent, opens the folder of the saved file when there is
-                // one. The warning balloon shows either way.
+                // For any status other than Uploaded, opens the folder of the saved file when there
+                // is one. The warning balloon shows either way.
                 if (!string.IsNullOrEmpty(result.SavedPath))
                 {
                     var folder = Path.GetDirectoryName(result.SavedPath);

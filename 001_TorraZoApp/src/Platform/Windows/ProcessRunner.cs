@@ -4,7 +4,7 @@ using System.Diagnostics;
 namespace TorraZo.App.Platform.Windows;
 
 /// <summary>
-/// Runs a program with no window, captures both output streams, and kills it (with its children) when the
+/// Runs a program with no window, captures its standard output, and kills it (with its children) when the
 /// timeout passes or the token is cancelled.
 /// </summary>
 internal sealed class ProcessRunner : IProcessRunner
@@ -16,16 +16,14 @@ internal sealed class ProcessRunner : IProcessRunner
             StartInfo = new ProcessStartInfo(fileName, arguments)
             {
                 RedirectStandardOutput = true,
-                RedirectStandardError = true,
                 UseShellExecute = false,
                 CreateNoWindow = true
             }
         };
         process.Start();
 
-        // Both streams are read while the process runs, so a full pipe buffer cannot stall it.
+        // Output is read while the process runs, so a full pipe buffer cannot stall it.
         var stdoutTask = process.StandardOutput.ReadToEndAsync(CancellationToken.None);
-        var stderrTask = process.StandardError.ReadToEndAsync(CancellationToken.None);
 
         using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         timeoutSource.CancelAfter(timeout);
@@ -37,13 +35,10 @@ internal sealed class ProcessRunner : IProcessRunner
         {
             Kill(process);
             cancellationToken.ThrowIfCancellationRequested();
-            return new ProcessResult(-1, string.Empty, string.Empty, TimedOut: true);
+            return new ProcessResult(-1, string.Empty, TimedOut: true);
         }
 
-        return new ProcessResult(
-            process.ExitCode,
-            stdoutTask.GetAwaiter().GetResult(),
-            stderrTask.GetAwaiter().GetResult());
+        return new ProcessResult(process.ExitCode, stdoutTask.GetAwaiter().GetResult());
     }
 
     /// <summary>
