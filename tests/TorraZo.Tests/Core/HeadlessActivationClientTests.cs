@@ -56,11 +56,11 @@ public sealed class HeadlessActivationClientTests : IDisposable
         var before = AgentConfig.Default with { DeviceId = "old", DeviceName = "Old" };
         new ConfigStore(_path, _clock).Save(before);
         _polls.Enqueue((HttpStatusCode.OK, Success));
-        var creds = new FailingOnKeyStore(RelayCredentialKeys.ActivatedMac);
+        var creds = new InMemoryCredentialStore { FailingKey = RelayCredentialKeys.ActivatedMac };
 
         await Assert.ThrowsAsync<IOException>(() => Activate(creds));
 
-        Assert.Empty(creds.Inner.Values);
+        Assert.Empty(creds.Values);
         Assert.Equal(before, new ConfigStore(_path, _clock).Load());
         Assert.Equal(new[] { "prompt UC-1 http://v/" }, _display.Lines);
     }
@@ -86,13 +86,5 @@ public sealed class HeadlessActivationClientTests : IDisposable
         public List<string> Lines { get; } = new();
         public void ShowActivationPrompt(string userCode, string verificationUri) => Lines.Add($"prompt {userCode} {verificationUri}");
         public void ShowActivated(string deviceId) => Lines.Add($"activated {deviceId}");
-    }
-
-    private sealed class FailingOnKeyStore(string failingKey) : ICredentialStore
-    {
-        public InMemoryCredentialStore Inner { get; } = new();
-        public string? Get(string key) => Inner.Get(key);
-        public void Set(string key, string value) { if (key == failingKey) throw new IOException("store failed"); Inner.Set(key, value); }
-        public void Remove(string key) => Inner.Remove(key);
     }
 }

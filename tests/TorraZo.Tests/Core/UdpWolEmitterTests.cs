@@ -1,4 +1,3 @@
-using System.Net;
 using TorraZo.Core.Network;
 using TorraZo.Tests.Fakes;
 
@@ -37,21 +36,11 @@ public sealed class UdpWolEmitterTests
     [Fact]
     public async Task Fails_only_when_every_destination_fails()
     {
-        var sink = new FailingSink();
+        var sink = new RecordingUdpSink { Fails = true };
 
         var ex = await Assert.ThrowsAsync<WolEmitFailedException>(() => new UdpWolEmitter(sink, _log).EmitMagicPacketAsync("AA:BB:CC:DD:EE:FF", "10.0.0.255"));
 
-        Assert.Equal(2, sink.Calls);
+        Assert.Equal(2, sink.Sent.Count);
         Assert.IsType<InvalidOperationException>(ex.InnerException);
-    }
-
-    private sealed class FailingSink : IUdpBroadcastSink
-    {
-        public int Calls;
-        public Task SendAsync(byte[] payload, IPEndPoint endpoint, CancellationToken cancellationToken)
-        {
-            Calls++;
-            throw new InvalidOperationException("network down");
-        }
     }
 }

@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Net;
 using TorraZo.App.Diagnostic;
-using TorraZo.App.Setup;
 using TorraZo.Core.Api;
 using TorraZo.Core.Diagnostics;
 using TorraZo.Core.Network;
@@ -84,9 +83,9 @@ public sealed class DiagnosticsExportTests : IDisposable
     {
         var api = new ApiClient(new HttpClient(_http) { BaseAddress = new Uri("http://127.0.0.1/") });
         var collector = new DiagnosticsCollector(
-            new Adapters(new NetworkAdapter("Intel Ethernet", "AA-BB-CC-DD-EE-01", IsUp: true, IsWakeCapable: true, AdapterKind.Ethernet, NetworkName: "Ethernet")),
-            new NoChecks(),
-            new NoOutcomes(),
+            new FakeAdapters(new NetworkAdapter("Intel Ethernet", "AA-BB-CC-DD-EE-01", IsUp: true, IsWakeCapable: true, AdapterKind.Ethernet, NetworkName: "Ethernet")),
+            new FakeDiagnostics(),
+            new BackendOutcomeRingBuffer(),
             new DiagnosticsCollectorOptions(Path.Combine(_root, "agent.log"), _output, "1.2.3", "Windows 11"),
             new TestClock(),
             secretsProvider: () => new[] { _credentials.Get("session_token"), _credentials.Get("device_token") }.OfType<string>().ToList(),
@@ -97,24 +96,5 @@ public sealed class DiagnosticsExportTests : IDisposable
     private sealed class Phases(List<DiagnosticsPhase> phases) : IProgress<DiagnosticsPhase>
     {
         public void Report(DiagnosticsPhase value) => phases.Add(value);
-    }
-
-    private sealed class Adapters(params NetworkAdapter[] adapters) : INetworkAdapterEnumerator
-    {
-        public IReadOnlyList<NetworkAdapter> Enumerate() => adapters.ToList();
-    }
-
-    private sealed class NoChecks : IDiagnosticService
-    {
-        public Task<IReadOnlyList<DiagnosticCheckResult>> EvaluateAsync(string adapterDescription, string adapterAlias, CancellationToken cancellationToken = default)
-            => Task.FromResult<IReadOnlyList<DiagnosticCheckResult>>([]);
-
-        public Task<DiagnosticCheckResult> TryFixAsync(DiagnosticCheckId checkId, string adapterDescription, string adapterAlias, CancellationToken cancellationToken = default)
-            => throw new NotSupportedException();
-    }
-
-    private sealed class NoOutcomes : IBackendOutcomeSource
-    {
-        public IReadOnlyList<BackendOutcome> Snapshot() => [];
     }
 }

@@ -1,10 +1,8 @@
 using System.Globalization;
 using TorraZo.App.Host;
 using TorraZo.App.Localization;
-using TorraZo.App.Settings;
 using TorraZo.App.Setup;
 using TorraZo.App.Tray;
-using TorraZo.App.Updater;
 using TorraZo.Core.Configuration;
 using TorraZo.Core.Network;
 using TorraZo.Core.Runtime;
@@ -16,9 +14,8 @@ namespace TorraZo.Tests.Host;
 public sealed class AgentHostTests : IAsyncLifetime
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("torrazo-host-").FullName;
-    private readonly Shell _shell = new();
-    private readonly Tray _tray = new();
-    private readonly Runtime _runtime;
+    private readonly FakeShell _shell = new();
+    private readonly FakeRuntimeClient _runtime;
     private readonly InMemoryCredentialStore _credentials = new();
     private readonly ConfigStore _config;
     private readonly AgentHost _host;
@@ -27,11 +24,11 @@ public sealed class AgentHostTests : IAsyncLifetime
     {
         var clock = new TestClock();
         var logger = new RecordingLogger();
-        _runtime = new Runtime(_shell.Calls);
+        _runtime = new FakeRuntimeClient(_shell.Calls);
         _config = new ConfigStore(Path.Combine(_dir, "agent-config.json"), clock);
         var resetter = new AgentStateResetter(
             _credentials, _config, new JsonSetupProgressStore(Path.Combine(_dir, "setup.json"), clock), logger);
-        _host = new AgentHost(_runtime, _tray, _shell, _shell, _shell, resetter, _config, _shell, null!, _shell, _shell,
+        _host = new AgentHost(_runtime, _shell, _shell, _shell, _shell, resetter, _config, _shell, _shell, _shell, _shell,
             new InlineDispatcher(), _shell, logger, "1.0.0");
     }
 
@@ -54,10 +51,10 @@ public sealed class AgentHostTests : IAsyncLifetime
         await _host.StartAsync(CancellationToken.None);
 
         _runtime.Raise(state);
-        await _tray.Click!();
+        await _shell.Click!();
 
-        Assert.True(_tray.Visible);
-        Assert.Equal((Enum.Parse<TrayVisualState>(look), Tip(tooltipKey)), (_tray.Look, _tray.Tooltip));
+        Assert.True(_shell.Visible);
+        Assert.Equal((Enum.Parse<TrayVisualState>(look), Tip(tooltipKey)), (_shell.Look, _shell.Tooltip));
         Assert.Contains(clickCall, _shell.Calls);
     }
 
@@ -67,12 +64,12 @@ public sealed class AgentHostTests : IAsyncLifetime
         _config.Save(Armed() with { DeviceName = "Office PC" });
         await _host.StartAsync(CancellationToken.None);
 
-        _runtime.Connected?.Invoke(_runtime, new ConnectedEvent());
+        _runtime.Raise(new ConnectedEvent());
 
-        Assert.Equal(TrayVisualState.Green, _tray.Look);
+        Assert.Equal(TrayVisualState.Green, _shell.Look);
         Assert.Equal(
             Strings.Get("Tray_Tooltip_Prefix") + string.Format(CultureInfo.CurrentCulture, Strings.Get("Tray_Tooltip_ConnectedNamed"), "Office PC"),
-            _tray.Tooltip);
+            _shell.Tooltip);
     }
 
     [Fact]
@@ -80,22 +77,22 @@ public sealed class AgentHostTests : IAsyncLifetime
     {
         await _host.StartAsync(CancellationToken.None);
 
-        _runtime.AuthRevoked?.Invoke(_runtime, new AuthRevokedEvent(RevokeReason.SessionExpired));
-        Assert.Equal((TrayVisualState.Red, Tip("Tray_Tooltip_SignInAgain")), (_tray.Look, _tray.Tooltip));
-        _runtime.AuthRevoked?.Invoke(_runtime, new AuthRevokedEvent(RevokeReason.DeviceRemoved));
-        Assert.Equal((TrayVisualState.Amber, Tip("Tray_Tooltip_DeviceRemoved")), (_tray.Look, _tray.Tooltip));
-        await _tray.Click!();
+        _runtime.Raise(new AuthRevokedEvent(RevokeReason.SessionExpired));
+        Assert.Equal((TrayVisualState.Red, Tip("Tray_Tooltip_SignInAgain")), (_shell.Look, _shell.Tooltip));
+        _runtime.Raise(new AuthRevokedEvent(RevokeReason.DeviceRemoved));
+        Assert.Equal((TrayVisualState.Amber, Tip("Tray_Tooltip_DeviceRemoved")), (_shell.Look, _shell.Tooltip));
+        await _shell.Click!();
         Assert.Contains("setup:Activate", _shell.Calls);
 
-        _runtime.BillingPushReceived?.Invoke(_runtime, new BillingPushReceivedEvent(BillingPushKind.Suspended, "paused"));
-        Assert.Equal((TrayVisualState.Amber, Tip("Tray_Tooltip_BillingSuspended")), (_tray.Look, _tray.Tooltip));
-        _runtime.SubscriptionExpired?.Invoke(_runtime, new SubscriptionExpiredEvent("canceled"));
-        Assert.Equal((TrayVisualState.Amber, Tip("Tray_Tooltip_SubscriptionAttention")), (_tray.Look, _tray.Tooltip));
-        await _tray.Click!();
+        _runtime.Raise(new BillingPushReceivedEvent(BillingPushKind.Suspended, "paused"));
+        Assert.Equal((TrayVisualState.Amber, Tip("Tray_Tooltip_BillingSuspended")), (_shell.Look, _shell.Tooltip));
+        _runtime.Raise(new SubscriptionExpiredEvent("canceled"));
+        Assert.Equal((TrayVisualState.Amber, Tip("Tray_Tooltip_SubscriptionAttention")), (_shell.Look, _shell.Tooltip));
+        await _shell.Click!();
         Assert.Contains("url:" + AppLinks.Dashboard, _shell.Calls);
 
-        _runtime.NicHealthNotice?.Invoke(_runtime, new NicHealthNoticeEvent(new NicHealthNotice(NicHealthNoticeKind.DegradedNoCandidate)));
-        Assert.Equal(Strings.Get("Balloon_WakeDegraded_Title"), Assert.Single(_tray.Balloons));
+        _runtime.Raise(new NicHealthNoticeEvent(new NicHealthNotice(NicHealthNoticeKind.DegradedNoCandidate)));
+        Assert.Equal(Strings.Get("Balloon_WakeDegraded_Title"), Assert.Single(_shell.Balloons).Title);
     }
 
     [Fact]
@@ -103,11 +100,11 @@ public sealed class AgentHostTests : IAsyncLifetime
     {
         await _host.StartAsync(CancellationToken.None);
 
-        _runtime.AdapterMissing?.Invoke(_runtime, new AdapterMissingEvent());
+        _runtime.Raise(new AdapterMissingEvent());
         _runtime.Raise(AgentState.AdapterMissing);
-        Assert.Equal((TrayVisualState.Amber, Tip("Tray_Tooltip_AdapterCheck")), (_tray.Look, _tray.Tooltip));
+        Assert.Equal((TrayVisualState.Amber, Tip("Tray_Tooltip_AdapterCheck")), (_shell.Look, _shell.Tooltip));
 
-        await _tray.Click!();
+        await _shell.Click!();
         await _shell.Launches.Single().Completed();
 
         Assert.Equal(["runtime.start", "runtime.stop", "setup:AdapterRecovery", "runtime.start"], _shell.Calls);
@@ -119,12 +116,12 @@ public sealed class AgentHostTests : IAsyncLifetime
         Arm();
         await _host.StartAsync(CancellationToken.None);
 
-        _runtime.AuthRevoked?.Invoke(_runtime, new AuthRevokedEvent(RevokeReason.AccountDeleted));
-        _runtime.AuthRevoked?.Invoke(_runtime, new AuthRevokedEvent(RevokeReason.AccountDeleted));
+        _runtime.Raise(new AuthRevokedEvent(RevokeReason.AccountDeleted));
+        _runtime.Raise(new AuthRevokedEvent(RevokeReason.AccountDeleted));
 
         Assert.Empty(_credentials.Values);
         Assert.False(_config.Load().SetupComplete);
-        Assert.False(_tray.Visible);
+        Assert.False(_shell.Visible);
         Assert.Equal(["runtime.start", "dialog"], _shell.Calls);
 
         _shell.DialogClosed.SetResult();
@@ -137,7 +134,7 @@ public sealed class AgentHostTests : IAsyncLifetime
     {
         await _host.StartAsync(CancellationToken.None);
 
-        await _tray.Menu!.QuitAsync();
+        await _shell.Menu!.QuitAsync();
 
         Assert.Equal(["runtime.start", "runtime.stop", "exit"], _shell.Calls);
     }
@@ -149,8 +146,8 @@ public sealed class AgentHostTests : IAsyncLifetime
         await _host.StartAsync(CancellationToken.None);
         _runtime.Raise(AgentState.NotConfigured);
 
-        await _tray.Click!();
-        await _tray.Click!();
+        await _shell.Click!();
+        await _shell.Click!();
         Assert.Empty(_credentials.Values);
         Assert.False(_config.Load().SetupComplete);
 
@@ -171,120 +168,5 @@ public sealed class AgentHostTests : IAsyncLifetime
         _credentials.Set("session_token", "s");
         _credentials.Set("device_token", "d");
         _config.Save(Armed());
-    }
-
-    private sealed class InlineDispatcher : IUiDispatcher
-    {
-        public Task InvokeAsync(Action action)
-        {
-            action();
-            return Task.CompletedTask;
-        }
-
-        public Task InvokeAsync(Func<Task> action) => action();
-    }
-
-    private sealed class Tray : ITrayIcon
-    {
-        public bool Visible { get; private set; }
-        public TrayVisualState? Look { get; private set; }
-        public string? Tooltip { get; private set; }
-        public Func<Task>? Click { get; private set; }
-        public TrayMenuActions? Menu { get; private set; }
-        public List<string> Balloons { get; } = new();
-
-        public void Show() => Visible = true;
-        public void Hide() => Visible = false;
-        public void SetClickAction(Func<Task> onClick) => Click = onClick;
-        public void SetMenuActions(TrayMenuActions actions) => Menu = actions;
-        public void SetVisualState(TrayVisualState state, string tooltip) => (Look, Tooltip) = (state, tooltip);
-        public void ShowBalloon(string title, string message, TrayBalloonKind kind) => Balloons.Add(title);
-        public void Dispose() => Visible = false;
-    }
-
-    private sealed class Runtime(List<string> calls) : IAgentRuntimeClient
-    {
-        public AgentState CurrentState { get; private set; } = AgentState.Connecting;
-        public BillingSnapshotChangedEvent? CurrentBillingSnapshot => null;
-
-        public event EventHandler<StateChangedEvent>? StateChanged;
-        event EventHandler<BillingSnapshotChangedEvent> IAgentRuntimeClient.BillingSnapshotChanged { add { } remove { } }
-        public EventHandler<ConnectedEvent>? Connected;
-        event EventHandler<DisconnectedEvent> IAgentRuntimeClient.Disconnected { add { } remove { } }
-        public EventHandler<AuthRevokedEvent>? AuthRevoked;
-        public EventHandler<AdapterMissingEvent>? AdapterMissing;
-        public EventHandler<NicHealthNoticeEvent>? NicHealthNotice;
-        event EventHandler<ShutdownRequestedEvent> IAgentRuntimeClient.ShutdownRequested { add { } remove { } }
-        public EventHandler<SubscriptionExpiredEvent>? SubscriptionExpired;
-        public EventHandler<BillingPushReceivedEvent>? BillingPushReceived;
-
-        event EventHandler<ConnectedEvent> IAgentRuntimeClient.Connected { add => Connected += value; remove => Connected -= value; }
-        event EventHandler<AuthRevokedEvent> IAgentRuntimeClient.AuthRevoked { add => AuthRevoked += value; remove => AuthRevoked -= value; }
-        event EventHandler<AdapterMissingEvent> IAgentRuntimeClient.AdapterMissing { add => AdapterMissing += value; remove => AdapterMissing -= value; }
-        event EventHandler<NicHealthNoticeEvent> IAgentRuntimeClient.NicHealthNotice { add => NicHealthNotice += value; remove => NicHealthNotice -= value; }
-        event EventHandler<SubscriptionExpiredEvent> IAgentRuntimeClient.SubscriptionExpired { add => SubscriptionExpired += value; remove => SubscriptionExpired -= value; }
-        event EventHandler<BillingPushReceivedEvent> IAgentRuntimeClient.BillingPushReceived { add => BillingPushReceived += value; remove => BillingPushReceived -= value; }
-
-        public void Raise(AgentState to)
-        {
-            var from = CurrentState;
-            CurrentState = to;
-            StateChanged?.Invoke(this, new StateChangedEvent(from, to));
-        }
-
-        public Task StartAsync(CancellationToken cancellationToken)
-        {
-            calls.Add("runtime.start");
-            return Task.CompletedTask;
-        }
-
-        public Task StopAsync()
-        {
-            calls.Add("runtime.stop");
-            return Task.CompletedTask;
-        }
-
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
-    }
-
-    /// <summary>Every other seam AgentHost talks to, recording what it was asked to do.</summary>
-    private sealed class Shell : ISetupFlowLauncher, ISettingsWindowService, IAccountDeletedDialogService, IExternalActions,
-        IAutostartRegistration, IAutoUpdateService, IAppLifetime
-    {
-        public List<string> Calls { get; } = new();
-        public List<(Func<Task> Completed, Func<Task>? Abandoned)> Launches { get; } = new();
-        public TaskCompletionSource DialogClosed { get; } = new();
-
-        public Task LaunchAsync(SetupLaunchMode mode, Func<Task> onCompleted, Func<Task>? onAbandoned = null)
-        {
-            Calls.Add("setup:" + mode);
-            Launches.Add((onCompleted, onAbandoned));
-            return Task.CompletedTask;
-        }
-
-        public void Show(SettingsWindowRequest request) => Calls.Add("settings");
-
-        public Task ShowAsync()
-        {
-            Calls.Add("dialog");
-            return DialogClosed.Task;
-        }
-
-        public void OpenUrl(string url) => Calls.Add("url:" + url);
-        public void OpenFile(string path) => Calls.Add("file:" + path);
-        public void Exit() => Calls.Add("exit");
-
-        public bool WarnWhenDisabledOnStartup => false;
-        public Task<StartupTaskRegistrationState> GetStateAsync() => Task.FromResult(StartupTaskRegistrationState.Enabled);
-        public Task RegisterAsync(string executablePath) => Task.CompletedTask;
-        public Task RemoveAsync() => Task.CompletedTask;
-
-        event EventHandler<UpdateSnapshot> IAutoUpdateService.StatusChanged { add { } remove { } }
-        public bool IsEnabled => false;
-        public UpdateSnapshot Current => UpdateSnapshot.Idle;
-        public Task StartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
-        public Task CheckOnceAsync(CancellationToken cancellationToken) => Task.CompletedTask;
-        public Task InstallAvailableUpdateAsync(CancellationToken cancellationToken) => Task.CompletedTask;
-        ValueTask IAsyncDisposable.DisposeAsync() => ValueTask.CompletedTask;
     }
 }

@@ -1,10 +1,8 @@
 using System.Globalization;
 using TorraZo.App.Localization;
+using TorraZo.Tests.Fakes;
 
 namespace TorraZo.Tests.Localization;
-
-[CollectionDefinition(nameof(UiCultureCollection), DisableParallelization = true)]
-public sealed class UiCultureCollection;
 
 /// <summary>These tests switch the process UI culture, so they run alone and put it back.</summary>
 [Collection(nameof(UiCultureCollection))]

@@ -3,7 +3,6 @@ using System.Threading.Channels;
 using TorraZo.Core.Api;
 using TorraZo.Core.Configuration;
 using TorraZo.Core.Network;
-using TorraZo.Core.Time;
 using TorraZo.Tests.Fakes;
 
 namespace TorraZo.Tests.Network;
@@ -16,7 +15,7 @@ public sealed class NicHealthMonitorTests : IAsyncLifetime
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "nic-health-" + Guid.NewGuid().ToString("N"));
     private readonly ConfigStore _store;
     private readonly FakeAdapters _adapters = new();
-    private readonly FakeNotifier _notifier = new();
+    private readonly FakeNetworkChangeNotifier _notifier = new();
     private readonly FakeHttpHandler _http = new((_, _) => FakeHttpHandler.Json(HttpStatusCode.OK,
         """{"device_id":"dev-1","mac_address":"x","state_version":4}"""));
     private readonly Channel<NicHealthNotice> _notices = Channel.CreateUnbounded<NicHealthNotice>();
@@ -35,9 +34,9 @@ public sealed class NicHealthMonitorTests : IAsyncLifetime
             DesiredAdapterVersion = 3,
         });
         var api = new ApiClient(new HttpClient(_http) { BaseAddress = new Uri("https://api.test/") });
-        // SystemClock's one-minute poll never ticks within a test: checks come from Start and the notifier only.
+        // The one-minute poll parks: checks come from Start and the notifier only.
         _monitor = new NicHealthMonitor(_adapters, new WakeTargetPushClient(api, () => "tok"),
-            new ConfigStoreWakeTargetGateway(_store), new SystemClock(), new RecordingLogger(), _notifier);
+            new ConfigStoreWakeTargetGateway(_store), new TestClock { ParkFrom = TimeSpan.FromMinutes(1) }, new RecordingLogger(), _notifier);
         _monitor.NoticeRaised += (_, n) => _notices.Writer.TryWrite(n);
     }
 
@@ -175,30 +174,5 @@ public sealed class NicHealthMonitorTests : IAsyncLifetime
         var result = await client.PushAsync(new WakeTargetPush("dev-1", EthMac, EthId, WakeTargetReason.MacRotation));
 
         Assert.Equal(WakeTargetPushStatus.PendingRetry, result.Status);
-    }
-
-    private sealed class FakeAdapters : INetworkAdapterEnumerator
-    {
-        public IReadOnlyList<NetworkAdapter> Current { get; set; } = [];
-
-        public SemaphoreSlim Enumerated { get; } = new(0);
-
-        public IReadOnlyList<NetworkAdapter> Enumerate()
-        {
-            var snapshot = Current.ToArray();
-            Enumerated.Release();
-            return snapshot;
-        }
-    }
-
-    private sealed class FakeNotifier : INetworkChangeNotifier
-    {
-        public event EventHandler? NetworkChanged;
-
-        public void Start() { }
-
-        public void Dispose() { }
-
-        public void Raise() => NetworkChanged?.Invoke(this, EventArgs.Empty);
     }
 }

@@ -11,7 +11,6 @@ using TorraZo.Core.Networking;
 using TorraZo.Core.Power;
 using TorraZo.Core.Runtime;
 using TorraZo.Core.Runtime.Events;
-using TorraZo.Core.Time;
 using TorraZo.Tests.Fakes;
 
 namespace TorraZo.Tests.Runtime;
@@ -25,14 +24,14 @@ public sealed class AgentRuntimeTests : IDisposable
     private readonly InMemoryCredentialStore _creds = new();
     private readonly RecordingUdpSink _udp = new();
     private readonly RecordingLogger _log = new();
-    private readonly ParkingClock _clock = new();
+    private readonly TestClock _clock = new() { ParkFrom = TimeSpan.FromMinutes(1) };
     private readonly Server _server = new();
     private readonly FakeHttpHandler _http = new((_, _) => FakeHttpHandler.Json(HttpStatusCode.OK, ActiveBilling));
     private readonly BackendOutcomeRingBuffer _outcomes = new();
     private readonly ShutdownRecorder _shutdown = new();
     private readonly ConcurrentQueue<object> _events = new();
     private readonly ConfigStore _config;
-    private string[] _adapterMacs = [Mac];
+    private readonly FakeAdapters _adapters = new(new NetworkAdapter("Ethernet", Mac, IsUp: true, IsWakeCapable: true, AdapterKind.Ethernet));
 
     public AgentRuntimeTests()
     {
@@ -170,7 +169,7 @@ public sealed class AgentRuntimeTests : IDisposable
     [Fact]
     public async Task A_missing_selected_adapter_raises_AdapterMissing_and_connects_nothing()
     {
-        _adapterMacs = ["11:22:33:44:55:66"];
+        _adapters.Current = [_adapters.Current[0] with { MacAddress = "11:22:33:44:55:66" }];
         var runtime = Start();
 
         Assert.Equal(AgentState.AdapterMissing, runtime.CurrentState);
@@ -230,7 +229,6 @@ public sealed class AgentRuntimeTests : IDisposable
 
     private AgentRuntime Start()
     {
-        var adapters = new Adapters(_adapterMacs);
         var apiClient = new ApiClient(new HttpClient(_http) { BaseAddress = new Uri("http://127.0.0.1:5000") });
         var ws = new WebSocketClient(
             urlProvider: () => WebSocketUrlBuilder.Build(_config.Load().BackendUrl),
@@ -245,7 +243,7 @@ public sealed class AgentRuntimeTests : IDisposable
             apiClient: apiClient,
             wsClient: ws,
             credentialStore: _creds,
-            networkAdapterEnumerator: adapters,
+            networkAdapterEnumerator: _adapters,
             shutdownExecutor: _shutdown,
             configStore: _config,
             clock: _clock,
@@ -254,12 +252,12 @@ public sealed class AgentRuntimeTests : IDisposable
             telemetryProvider: new Telemetry(),
             backendOutcomes: _outcomes,
             nicHealthMonitor: new NicHealthMonitor(
-                adapters,
+                _adapters,
                 new WakeTargetPushClient(apiClient, () => _creds.Get("session_token")),
                 new ConfigStoreWakeTargetGateway(_config),
                 _clock,
                 _log,
-                new NoNetworkChanges()),
+                new FakeNetworkChangeNotifier()),
             wolEmitter: new UdpWolEmitter(_udp, _log),
             replayCache: new PersistentReplayCache(Path.Combine(_dir, "replay.json"), new RealFileSystem(), _clock, TimeSpan.FromHours(1), 100));
         runtime.StateChanged += (_, e) => _events.Enqueue(e);
@@ -283,27 +281,6 @@ public sealed class AgentRuntimeTests : IDisposable
         }
 
         Assert.True(condition());
-    }
-
-    /// <summary>Short (backoff) delays pass at once; long (poll) delays wait until cancelled.</summary>
-    private sealed class ParkingClock : IClock
-    {
-        public ConcurrentQueue<TimeSpan> Delays { get; } = new();
-
-        public DateTimeOffset UtcNow => new(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
-
-        public async Task Delay(TimeSpan duration, CancellationToken cancellationToken = default)
-        {
-            Delays.Enqueue(duration);
-            if (duration < TimeSpan.FromMinutes(1))
-            {
-                await Task.Yield();
-            }
-            else
-            {
-                await Task.Delay(Timeout.Infinite, cancellationToken);
-            }
-        }
     }
 
     private sealed class Server
@@ -347,25 +324,6 @@ public sealed class AgentRuntimeTests : IDisposable
             await _inbound.Reader.ReadAsync(cancellationToken) ?? throw new WebSocketException("dropped");
 
         public void Dispose() => Disposed = true;
-    }
-
-    private sealed class Adapters(string[] macs) : INetworkAdapterEnumerator
-    {
-        public IReadOnlyList<NetworkAdapter> Enumerate() =>
-            macs.Select(mac => new NetworkAdapter("Ethernet", mac, IsUp: true, IsWakeCapable: true, AdapterKind.Ethernet)).ToList();
-    }
-
-    private sealed class NoNetworkChanges : INetworkChangeNotifier
-    {
-        public event EventHandler? NetworkChanged { add { } remove { } }
-
-        public void Start()
-        {
-        }
-
-        public void Dispose()
-        {
-        }
     }
 
     private sealed class Telemetry : IAgentTelemetryProvider

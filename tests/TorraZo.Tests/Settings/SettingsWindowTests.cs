@@ -4,6 +4,7 @@ using TorraZo.App.Diagnostic;
 using TorraZo.App.Host;
 using TorraZo.App.Localization;
 using TorraZo.App.Settings;
+using TorraZo.App.Setup;
 using TorraZo.App.Tray;
 using TorraZo.App.Updater;
 using TorraZo.Core.Api;
@@ -18,13 +19,13 @@ namespace TorraZo.Tests.Settings;
 /// The settings window's jobs, through SettingsWindowViewModel fed by the SettingsWindowRequest that AgentHost
 /// builds on "Open settings" (the window itself loads WPF, so the test does what its constructor does).
 /// </summary>
+[Collection(nameof(UiCultureCollection))]
 public sealed class SettingsWindowTests : IDisposable
 {
     private const string Claimed = """{"elected":true,"used":1,"limit":2}""";
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "tz-settings-" + Guid.NewGuid().ToString("N"));
     private readonly ConfigStore _config;
-    private readonly FakeRuntime _runtime = new();
-    private readonly FakeUpdates _updates = new();
+    private readonly FakeRuntimeClient _runtime = new();
     private readonly FakeHttpHandler _http = new((_, _) => FakeHttpHandler.Json(HttpStatusCode.OK, Claimed));
     private readonly InMemoryCredentialStore _credentials = new();
     private readonly FakeShell _shell = new();
@@ -32,8 +33,6 @@ public sealed class SettingsWindowTests : IDisposable
 
     public SettingsWindowTests()
     {
-        // Held for this test's own flow, so a language switch made by another test does not reach it.
-        CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("en");
         Directory.CreateDirectory(_dir);
         _config = new ConfigStore(Path.Combine(_dir, "config.json"), new TestClock());
         _config.Save(AgentConfig.Default with { DeviceId = "dev-1", DeviceName = "Desk", SetupComplete = true });
@@ -50,11 +49,13 @@ public sealed class SettingsWindowTests : IDisposable
         var coordinator = new RelayElectionCoordinator(
             new ApiClient(new HttpClient(_http) { BaseAddress = new Uri("http://127.0.0.1/") }),
             _credentials, _config, _runtime, _logger);
-        var host = new AgentHost(_runtime, _shell, _shell, _shell, _shell, _shell, _config, _shell, _shell, _shell,
-            _updates, new InlineDispatcher(), _shell, _logger, "Version 1.0", coordinator);
+        var resetter = new AgentStateResetter(
+            _credentials, _config, new JsonSetupProgressStore(Path.Combine(_dir, "setup.json"), new TestClock()), _logger);
+        var host = new AgentHost(_runtime, _shell, _shell, _shell, _shell, resetter, _config, _shell, _shell, _shell,
+            _shell, new InlineDispatcher(), _shell, _logger, "Version 1.0", coordinator);
         await host.StartAsync(CancellationToken.None);
         await _shell.Menu!.OpenSettingsAsync();
-        _runtime.Starts = _runtime.Stops = 0;
+        _runtime.Calls.Clear();
         var r = _shell.Request!;
         return new SettingsWindowViewModel(r.Runtime, r.UpdateService!, r.Dispatcher, r.Logger, r.GetDeviceName,
             r.VersionText, r.IsAutostartEnabled, r.IsAutoUpdateEnabled, r.IsSelfUpdateEnabled, r.IsRelayEnabled,
@@ -67,7 +68,7 @@ public sealed class SettingsWindowTests : IDisposable
     [Fact]
     public async Task Turning_relay_on_claims_persists_restarts_and_shows_enabled()
     {
-        _runtime.Billing = new BillingSnapshotChangedEvent(false, false, "active", CanUseRelay: true);
+        _runtime.CurrentBillingSnapshot = new BillingSnapshotChangedEvent(false, false, "active", CanUseRelay: true);
         var vm = await OpenAsync();
         Assert.True(vm.ShowRelayElection);
 
@@ -77,7 +78,7 @@ public sealed class SettingsWindowTests : IDisposable
         Assert.Equal("/device/dev-1/relay-election", request.RequestUri!.AbsolutePath);
         Assert.Contains("claim", body);
         Assert.True(_config.Load().RelayEnabled);
-        Assert.Equal((1, 1), (_runtime.Stops, _runtime.Starts));
+        Assert.Equal(["runtime.stop", "runtime.start"], _runtime.Calls);
         Assert.True(vm.IsRelayEnabled);
         Assert.Equal(Text(Strings.Settings_RelayElection_Enabled, 1, 2), vm.RelayElectionMessage);
         Assert.False(vm.ShowRelayElectionError);
@@ -94,7 +95,7 @@ public sealed class SettingsWindowTests : IDisposable
         Assert.Equal(Text(Strings.Settings_RelayElection_CapDenied, 2, 2), vm.RelayElectionMessage);
         Assert.False(vm.IsRelayEnabled);
         Assert.False(_config.Load().RelayEnabled);
-        Assert.Equal(0, _runtime.Starts);
+        Assert.Empty(_runtime.Calls);
 
         // No session: refused before the service is asked.
         _credentials.Remove("session_token");
@@ -113,7 +114,7 @@ public sealed class SettingsWindowTests : IDisposable
 
         await vm.SetRelayEnabledAsync(true);
 
-        Assert.Equal(2, _runtime.Starts);
+        Assert.Equal(["runtime.stop", "runtime.start", "runtime.stop", "runtime.start"], _runtime.Calls);
         Assert.True(_config.Load().RelayEnabled);
         Assert.Equal(Strings.Get(Strings.Settings_RelayElection_ReconnectFailed), vm.RelayElectionMessage);
         Assert.True(vm.ShowRelayElectionError);
@@ -128,7 +129,7 @@ public sealed class SettingsWindowTests : IDisposable
         // The registration does not take: the toggle shows the state read back, and the user is told.
         vm.IsAutostartEnabled = true;
         Assert.False(vm.IsAutostartEnabled);
-        Assert.Equal(1, _shell.Registrations);
+        Assert.Equal(["settings", "autostart"], _shell.Calls);
         Assert.Contains(_shell.Balloons, b => b.Kind == TrayBalloonKind.Warning);
 
         _shell.AutostartTakes = true;
@@ -165,8 +166,8 @@ public sealed class SettingsWindowTests : IDisposable
     [Fact]
     public async Task Status_follows_runtime_state_and_billing()
     {
-        _runtime.State = AgentState.Connecting;
-        _runtime.Billing = new BillingSnapshotChangedEvent(false, false, "free");
+        _runtime.CurrentState = AgentState.Connecting;
+        _runtime.CurrentBillingSnapshot = new BillingSnapshotChangedEvent(false, false, "free");
         var vm = await OpenAsync();
         Assert.Equal(Strings.Get(Strings.Settings_Status_FreePlan), vm.StatusText);
         Assert.Contains(Strings.Get(Strings.Settings_MetaStrip_FreePlan), vm.MetadataStripText);
@@ -196,21 +197,21 @@ public sealed class SettingsWindowTests : IDisposable
         var vm = await OpenAsync();
         Assert.False(vm.ShowUpdateBanner);
 
-        _updates.Raise(UpdateSnapshot.UpdateAvailable("2.0.0", "a.msi", new Uri("http://127.0.0.1/a.msi"), "00"));
+        _shell.Raise(UpdateSnapshot.UpdateAvailable("2.0.0", "a.msi", new Uri("http://127.0.0.1/a.msi"), "00"));
         Assert.True(vm.ShowUpdateBanner);
         Assert.True(vm.ShowInstallButton);
         Assert.Equal("2.0.0", vm.UpdateVersionText);
         Assert.Equal(Strings.Get(Strings.Settings_Update_Available_Title), vm.UpdateTitle);
 
         await vm.Actions.InstallUpdateAsync();
-        Assert.Equal(1, _updates.Installs);
+        Assert.Equal(["settings", "install"], _shell.Calls);
 
-        _updates.Raise(_updates.Current with { Status = UpdateAvailability.Installing, Progress = new UpdateProgress(UpdatePhase.Downloading, 0.42) });
+        _shell.Raise(_shell.Current with { Status = UpdateAvailability.Installing, Progress = new UpdateProgress(UpdatePhase.Downloading, 0.42) });
         Assert.False(vm.ShowInstallButton);
         Assert.True(vm.ShowUpdateProgress);
         Assert.Equal(42, vm.UpdateProgressValue, 6);
 
-        _updates.Raise(UpdateSnapshot.Idle);
+        _shell.Raise(UpdateSnapshot.Idle);
         Assert.False(vm.ShowUpdateBanner);
     }
 
@@ -228,138 +229,6 @@ public sealed class SettingsWindowTests : IDisposable
         Assert.Equal(Strings.Get(key), vm.DiagnosticsStatusText);
         Assert.False(vm.DiagnosticsInProgress);
         // A bundle that stayed on disk has its folder opened.
-        Assert.Equal(!uploaded, _shell.Opened.Contains(_dir));
-    }
-
-    private sealed class InlineDispatcher : IUiDispatcher
-    {
-        public Task InvokeAsync(Action action)
-        {
-            action();
-            return Task.CompletedTask;
-        }
-
-        public Task InvokeAsync(Func<Task> action) => action();
-    }
-
-    private sealed class FakeRuntime : IAgentRuntimeClient
-    {
-        public AgentState State = AgentState.Connected;
-        public BillingSnapshotChangedEvent? Billing;
-        public int Starts, Stops;
-        public bool FailStart;
-
-        public AgentState CurrentState => State;
-        public BillingSnapshotChangedEvent CurrentBillingSnapshot => Billing!;
-        public event EventHandler<StateChangedEvent>? StateChanged;
-        public event EventHandler<BillingSnapshotChangedEvent>? BillingSnapshotChanged;
-        public event EventHandler<ConnectedEvent>? Connected { add { } remove { } }
-        public event EventHandler<DisconnectedEvent>? Disconnected { add { } remove { } }
-        public event EventHandler<AuthRevokedEvent>? AuthRevoked { add { } remove { } }
-        public event EventHandler<AdapterMissingEvent>? AdapterMissing { add { } remove { } }
-        public event EventHandler<NicHealthNoticeEvent>? NicHealthNotice { add { } remove { } }
-        public event EventHandler<ShutdownRequestedEvent>? ShutdownRequested { add { } remove { } }
-        public event EventHandler<SubscriptionExpiredEvent>? SubscriptionExpired { add { } remove { } }
-        public event EventHandler<BillingPushReceivedEvent>? BillingPushReceived { add { } remove { } }
-
-        public void Raise(AgentState to)
-        {
-            var from = State;
-            State = to;
-            StateChanged?.Invoke(this, new StateChangedEvent(from, to));
-        }
-
-        public void Raise(BillingSnapshotChangedEvent billing) => BillingSnapshotChanged?.Invoke(this, Billing = billing);
-
-        public Task StartAsync(CancellationToken cancellationToken)
-        {
-            Starts++;
-            return FailStart ? Task.FromException(new IOException("socket")) : Task.CompletedTask;
-        }
-
-        public Task StopAsync()
-        {
-            Stops++;
-            return Task.CompletedTask;
-        }
-
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
-    }
-
-    private sealed class FakeUpdates : IAutoUpdateService
-    {
-        public int Installs;
-        public event EventHandler<UpdateSnapshot>? StatusChanged;
-        public bool IsEnabled => true;
-        public UpdateSnapshot Current { get; private set; } = UpdateSnapshot.Idle;
-
-        public void Raise(UpdateSnapshot snapshot) => StatusChanged?.Invoke(this, Current = snapshot);
-
-        public Task StartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
-
-        public Task CheckOnceAsync(CancellationToken cancellationToken) => Task.CompletedTask;
-
-        public Task InstallAvailableUpdateAsync(CancellationToken cancellationToken)
-        {
-            Installs++;
-            return Task.CompletedTask;
-        }
-
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
-    }
-
-    /// <summary>The host's other seams: records what reaches the tray, the shell and the settings window service.</summary>
-    private sealed class FakeShell : ITrayIcon, ISetupFlowLauncher, ISettingsWindowService, IAccountDeletedDialogService,
-        IAgentStateResetter, IExternalActions, IDiagnosticsExporter, IAutostartRegistration, IAppLifetime
-    {
-        public TrayMenuActions? Menu;
-        public SettingsWindowRequest? Request;
-        public List<(string Title, TrayBalloonKind Kind)> Balloons = new();
-        public List<string> Opened = new();
-        public DiagnosticsExportResult Export = new(DiagnosticsExportStatus.Uploaded);
-        public bool AutostartTakes;
-        public int Registrations;
-        private bool _registered;
-
-        public void Show() { }
-        public void Hide() { }
-        public void Dispose() { }
-        public void SetClickAction(Func<Task> onClick) { }
-        public void SetMenuActions(TrayMenuActions actions) => Menu = actions;
-        public void SetVisualState(TrayVisualState state, string tooltip) { }
-        public void ShowBalloon(string title, string message, TrayBalloonKind kind) => Balloons.Add((title, kind));
-        public Task LaunchAsync(SetupLaunchMode mode, Func<Task> onCompleted, Func<Task>? onAbandoned = null) => Task.CompletedTask;
-        void ISettingsWindowService.Show(SettingsWindowRequest request) => Request = request;
-        Task IAccountDeletedDialogService.ShowAsync() => Task.CompletedTask;
-        public void ResetForFreshSetup() { }
-        public AgentStateSnapshot Snapshot() => throw new NotSupportedException();
-        public void Restore(AgentStateSnapshot snapshot) { }
-        public void OpenUrl(string url) => Opened.Add(url);
-        public void OpenFile(string path) => Opened.Add(path);
-        public Task<DiagnosticsExportResult> ExportAsync(IProgress<DiagnosticsPhase>? progress = null, CancellationToken cancellationToken = default)
-        {
-            progress?.Report(DiagnosticsPhase.Uploading);
-            return Task.FromResult(Export);
-        }
-
-        public bool WarnWhenDisabledOnStartup => false;
-
-        public Task<StartupTaskRegistrationState> GetStateAsync() =>
-            Task.FromResult(_registered ? StartupTaskRegistrationState.Enabled : StartupTaskRegistrationState.Disabled);
-
-        public Task RegisterAsync(string executablePath)
-        {
-            Registrations++;
-            _registered = AutostartTakes;
-            return Task.CompletedTask;
-        }
-
-        public Task RemoveAsync()
-        {
-            _registered = false;
-            return Task.CompletedTask;
-        }
-
-        public void Exit() { }
+        Assert.Equal(!uploaded, _shell.Calls.Contains("file:" + _dir));
     }
 }

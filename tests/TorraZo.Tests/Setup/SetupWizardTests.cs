@@ -10,11 +10,7 @@ using TorraZo.Tests.Fakes;
 
 namespace TorraZo.Tests.Setup;
 
-/// <summary>Runs alone: the language test switches the process UI culture, which the error texts read.</summary>
-[CollectionDefinition(nameof(SetupWizardTests), DisableParallelization = true)]
-public sealed class SetupWizardCollection;
-
-[Collection(nameof(SetupWizardTests))]
+[Collection(nameof(UiCultureCollection))]
 public sealed class SetupWizardTests : IDisposable
 {
     private const string Backend = "https://api.service-host.example";
@@ -25,7 +21,7 @@ public sealed class SetupWizardTests : IDisposable
     private readonly InMemoryCredentialStore _credentials = new();
     private readonly FakeApi _api = new();
     private readonly FakeDiagnostics _diagnostics = new();
-    private readonly List<NetworkAdapter> _adapters = [Ethernet];
+    private readonly FakeAdapters _adapters = new(Ethernet);
     private readonly List<SetupWizardViewModel> _wizards = new();
     private readonly ConfigStore _config;
     private readonly JsonSetupProgressStore _progress;
@@ -141,7 +137,7 @@ public sealed class SetupWizardTests : IDisposable
     [Fact]
     public async Task A_manual_mac_that_does_not_parse_is_refused()
     {
-        _adapters.Clear();
+        _adapters.Current = [];
         var wizard = await ResumeAfter(SetupScreenId.Activate, TimeSpan.FromMinutes(5));
         var adapter = Assert.IsType<AdapterViewModel>(wizard.CurrentViewModel);
         Assert.True(adapter.IsEmptyStateVisible);
@@ -158,7 +154,8 @@ public sealed class SetupWizardTests : IDisposable
 
         Assert.IsType<RegisterViewModel>(wizard.CurrentViewModel);
         Assert.Equal("AA:BB:CC:DD:EE:0F", wizard.SessionState.SelectedAdapterMac);
-        Assert.Equal((SetupScreenId.Adapter, "AA:BB:CC:DD:EE:0F"), (_progress.Load().LastScreenCompleted, _progress.Load().AdapterMac));
+        var saved = _progress.Load()!;
+        Assert.Equal((SetupScreenId.Adapter, "AA:BB:CC:DD:EE:0F"), (saved.LastScreenCompleted, saved.AdapterMac));
     }
 
     [Theory]
@@ -218,7 +215,7 @@ public sealed class SetupWizardTests : IDisposable
     {
         var host = new FakeHost();
         var wizard = new SetupWizardViewModel(
-            _api, _credentials, new FakeAdapters(_adapters), _diagnostics, _config, _progress, host, host, _clock,
+            _api, _credentials, _adapters, _diagnostics, _config, _progress, host, host, _clock,
             new RecordingLogger(), Backend,
             completedCallback: () => { _callbacks++; return Task.CompletedTask; },
             applyCulture: applyCulture, localization: localization);
@@ -261,38 +258,6 @@ public sealed class SetupWizardTests : IDisposable
             return RegisterError is null
                 ? Task.FromResult(new RegisterDeviceResponse("device-1", "endpoint-1", deviceName, macAddress, "192.168.1.255", "device-token-1", DateTimeOffset.UnixEpoch))
                 : Task.FromException<RegisterDeviceResponse>(RegisterError);
-        }
-    }
-
-    private sealed class FakeAdapters(List<NetworkAdapter> adapters) : INetworkAdapterEnumerator
-    {
-        public IReadOnlyList<NetworkAdapter> Enumerate() => adapters.ToArray();
-    }
-
-    /// <summary>Every check is healthy unless set otherwise; a fix makes its check healthy.</summary>
-    private sealed class FakeDiagnostics : IDiagnosticService
-    {
-        public Dictionary<DiagnosticCheckId, DiagnosticCheckStatus> Status { get; } = new();
-        public List<(string, string)> Evaluated { get; } = new();
-        public List<DiagnosticCheckId> Fixed { get; } = new();
-
-        public Task<IReadOnlyList<DiagnosticCheckResult>> EvaluateAsync(string adapterDescription, string adapterAlias, CancellationToken cancellationToken = default)
-        {
-            Evaluated.Add((adapterDescription, adapterAlias));
-            return Task.FromResult<IReadOnlyList<DiagnosticCheckResult>>(Enum.GetValues<DiagnosticCheckId>().Select(Result).ToArray());
-        }
-
-        public Task<DiagnosticCheckResult> TryFixAsync(DiagnosticCheckId checkId, string adapterDescription, string adapterAlias, CancellationToken cancellationToken = default)
-        {
-            Fixed.Add(checkId);
-            Status[checkId] = DiagnosticCheckStatus.Healthy;
-            return Task.FromResult(Result(checkId));
-        }
-
-        private DiagnosticCheckResult Result(DiagnosticCheckId id)
-        {
-            var status = Status.GetValueOrDefault(id, DiagnosticCheckStatus.Healthy);
-            return new DiagnosticCheckResult(id, id.ToString(), status, status.ToString(), status != DiagnosticCheckStatus.Healthy);
         }
     }
 

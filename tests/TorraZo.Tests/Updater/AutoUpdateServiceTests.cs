@@ -105,14 +105,14 @@ public sealed class AutoUpdateServiceTests : IDisposable
     public async Task Periodic_check_installs_silently_only_where_the_gate_allows(
         bool autoUpdate, string? pin, bool shuttingDown, int exitCode, string breadcrumbs, string expected)
     {
-        var clock = new CycleClock();
+        var clock = new TestClock { ParkFrom = TimeSpan.FromDays(1) };
         var runner = new RecordingMsiExecRunner(exitCode);
         var store = new RecordingBreadcrumbStore();
         var config = AgentConfig.Default with { AutoUpdateEnabled = autoUpdate, MaxAutoUpdateVersion = pin };
         await using (var service = Build(clock, () => config, new SilentUpdateInstaller(runner, new TestClock()), store, () => shuttingDown))
         {
             await service.StartAsync(CancellationToken.None);
-            await clock.FirstCycleDone.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            await clock.Parked.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
             Assert.Equal(expected, service.Current.Status.ToString());
         }
@@ -189,24 +189,5 @@ public sealed class AutoUpdateServiceTests : IDisposable
         public UpdateBreadcrumb? Read() => Written.LastOrDefault();
 
         public void Clear() => Written.Clear();
-    }
-
-    /// <summary>Short waits pass at once; the wait for the next periodic check ends the first cycle and holds.</summary>
-    private sealed class CycleClock : IClock
-    {
-        public TaskCompletionSource FirstCycleDone { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-
-        public DateTimeOffset UtcNow => new(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
-
-        public Task Delay(TimeSpan duration, CancellationToken cancellationToken = default)
-        {
-            if (duration < TimeSpan.FromDays(1))
-            {
-                return Task.CompletedTask;
-            }
-
-            FirstCycleDone.TrySetResult();
-            return Task.Delay(Timeout.Infinite, cancellationToken);
-        }
     }
 }
