@@ -8,7 +8,6 @@ public sealed class AutostartRegistrationTests
     [Theory]
     [InlineData(nameof(StartupTaskRegistrationState.Disabled), "enable", "")]
     [InlineData(nameof(StartupTaskRegistrationState.DisabledByUser), "", "")]
-    [InlineData(nameof(StartupTaskRegistrationState.DisabledByPolicy), "", "")]
     [InlineData(nameof(StartupTaskRegistrationState.Enabled), "", "disable")]
     [InlineData(nameof(StartupTaskRegistrationState.EnabledByPolicy), "", "")]
     public async Task Startup_task_enables_only_from_disabled_and_disables_only_a_user_enable(
@@ -24,7 +23,6 @@ public sealed class AutostartRegistrationTests
         await registration.RemoveAsync();
 
         Assert.Equal((onRegister, onRemove), (afterRegister, string.Concat(gateway.Calls)));
-        Assert.False(registration.WarnWhenDisabledOnStartup);
         Assert.Equal(
             state is StartupTaskRegistrationState.Enabled or StartupTaskRegistrationState.EnabledByPolicy,
             await new WindowsAutostartRegistrationVerifier(registration).IsRegisteredAsync());

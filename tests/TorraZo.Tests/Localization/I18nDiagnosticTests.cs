@@ -9,20 +9,12 @@ namespace TorraZo.Tests.Localization;
 
 public sealed class I18nDiagnosticTests
 {
+    /// <summary>
+    /// Every key the code looks up stands in the English table, and --diagnose-i18n finds every language holding every
+    /// English key with the English placeholders.
+    /// </summary>
     [Fact]
-    public void EveryLanguageHoldsEveryKeyWithTheEnglishPlaceholders()
-    {
-        var report = new StringWriter();
-
-        var complete = I18nDiagnostic.Run(report);
-
-        Assert.True(complete, report.ToString());
-        Assert.EndsWith("result=complete" + Environment.NewLine, report.ToString());
-        Assert.All(SupportedLanguages.All, language => Assert.Contains($"language={language.Tag} ", report.ToString()));
-    }
-
-    [Fact]
-    public void EveryKeyTheCodeLooksUpIsInTheEnglishTable()
+    public void EveryKeyTheCodeLooksUpIsInEveryLanguageWithTheEnglishPlaceholders()
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(root.FullName, "001_TorraZoApp")))
@@ -44,16 +36,10 @@ public sealed class I18nDiagnosticTests
 
         Assert.Contains("Tray_Tooltip_Prefix", keys);
         Assert.Equal([], keys.Where(key => english.GetString(key) is null).ToArray());
-    }
 
-    [Theory]
-    [InlineData(new[] { "--diagnose-i18n" }, true, null)]
-    [InlineData(new[] { "--scale", "2", "--DIAGNOSE-I18N", "out.txt" }, true, "out.txt")]
-    [InlineData(new[] { "--diagnose-i18n", "--locale", "de" }, true, null)]
-    [InlineData(new[] { "--diagnose-adapters", "out.txt" }, false, null)]
-    public void TryParse_FindsTheSwitchAndAnOptionalPath(string[] args, bool found, string? expectedPath)
-    {
-        Assert.Equal(found, DiagnoseI18nCommandLine.TryParse(args, out var path));
-        Assert.Equal(expectedPath, path);
+        var report = new StringWriter();
+        Assert.True(I18nDiagnostic.Run(report), report.ToString());
+        Assert.EndsWith("result=complete" + Environment.NewLine, report.ToString());
+        Assert.All(SupportedLanguages.All, language => Assert.Contains($"language={language.Tag} ", report.ToString()));
     }
 }

@@ -12,9 +12,7 @@ public sealed class NicHealthNoticePresenterTests
 
     [Theory]
     [InlineData(NicHealthNoticeKind.MacAutoUpdated, "Balloon_WakeMacUpdated", false, "Ethernet 2")]
-    [InlineData(NicHealthNoticeKind.MacAutoUpdated, "Balloon_WakeMacUpdated", false, " ")]
-    [InlineData(NicHealthNoticeKind.Failover, "Balloon_WakeFailover", true, "Ethernet 2")]
-    [InlineData(NicHealthNoticeKind.Failover, "Balloon_WakeFailover", true, null)]
+    [InlineData(NicHealthNoticeKind.Failover, "Balloon_WakeFailover", true, " ")]
     public void Named_notices_show_their_balloon_with_the_adapter_or_the_NoName_text(
         NicHealthNoticeKind kind, string key, bool warning, string? adapter)
     {

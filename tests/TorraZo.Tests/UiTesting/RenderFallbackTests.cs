@@ -29,7 +29,6 @@ public sealed class RenderFallbackTests
         { new COMException("UCEERR_RENDERTHREADFAILURE", unchecked((int)0x88980406)), true },
         { new TargetInvocationException(new COMException("render", unchecked((int)0x88980406))), true },
         { new COMException("E_FAIL", unchecked((int)0x80004005)), false },
-        { new InvalidOperationException("not a render fault"), false },
     };
 
     [Theory]

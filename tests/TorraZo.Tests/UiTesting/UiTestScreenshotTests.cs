@@ -4,24 +4,17 @@ namespace TorraZo.Tests.UiTesting;
 
 public sealed class UiTestScreenshotTests
 {
+    /// <summary>The scenario and the out path are read by one value parser.</summary>
     [Theory]
-    [InlineData("settings-paused", "--minimized", "--UI-TEST-SCENARIO", "settings-paused", "--ui-test-scenario", "render-error")]
-    [InlineData(null, "--screenshot-out", "a.png", "--ui-test-scenario")]
-    [InlineData(null)]
-    public void Scenario_is_the_value_after_its_first_flag(string? expected, params string[] args)
+    [InlineData("settings-paused", null, "--minimized", "--UI-TEST-SCENARIO", "settings-paused", "--ui-test-scenario", "render-error")]
+    [InlineData("settings", "shots/16-settings.png", "--ui-test-scenario", "settings", "--SCREENSHOT-OUT", "shots/16-settings.png")]
+    [InlineData(null, "a.png", "--screenshot-out", "a.png", "--ui-test-scenario")]
+    [InlineData("settings", null, "--ui-test-scenario", "settings", "--screenshot-out")]
+    public void Scenario_and_out_path_are_the_value_after_the_first_flag(string? scenario, string? outPath, params string[] args)
     {
-        Assert.Equal(expected is not null, UiTestWindowFactory.TryParseScenario(args, out var scenario));
-        Assert.Equal(expected, scenario);
-    }
-
-    [Theory]
-    [InlineData("shots/16-settings.png", "--ui-test-scenario", "settings", "--SCREENSHOT-OUT", "shots/16-settings.png")]
-    [InlineData(null, "--ui-test-scenario", "settings", "--screenshot-out")]
-    [InlineData(null, "--ui-test-scenario", "settings")]
-    public void Out_path_is_the_value_after_the_flag(string? expected, params string[] args)
-    {
-        Assert.Equal(expected is not null, UiTestScreenshot.TryParseOutPath(args, out var path));
-        Assert.Equal(expected, path);
+        Assert.Equal(scenario is not null, UiTestWindowFactory.TryParseScenario(args, out var parsedScenario));
+        Assert.Equal(outPath is not null, UiTestScreenshot.TryParseOutPath(args, out var parsedPath));
+        Assert.Equal((scenario, outPath), (parsedScenario, parsedPath));
     }
 
     [Theory]
