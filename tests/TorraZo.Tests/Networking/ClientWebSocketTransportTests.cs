@@ -64,11 +64,10 @@ public sealed class ClientWebSocketTransportTests
         Assert.Equal("""{"type":"ack"}""", seenMessage);
     }
 
-    [Theory]
-    [InlineData("http://127.0.0.1:8080/", "ws://127.0.0.1:8080/agent/ws")]
-    [InlineData("https://api.example/base", "wss://api.example/base/agent/ws")]
-    public void The_socket_url_follows_the_backend_url(string backendUrl, string expected) =>
-        Assert.Equal(expected, WebSocketUrlBuilder.Build(backendUrl).ToString());
+    /// <summary>The runtime's connect test covers an http backend; the service's own is https.</summary>
+    [Fact]
+    public void An_https_backend_gives_a_wss_socket_url() =>
+        Assert.Equal("wss://api.example/base/agent/ws", WebSocketUrlBuilder.Build("https://api.example/base/").ToString());
 
     private static TcpListener Listen(out Uri uri)
     {

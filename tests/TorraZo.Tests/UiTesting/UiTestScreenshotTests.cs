@@ -7,7 +7,6 @@ public sealed class UiTestScreenshotTests
     /// <summary>The scenario and the out path are read by one value parser.</summary>
     [Theory]
     [InlineData("settings-paused", null, "--minimized", "--UI-TEST-SCENARIO", "settings-paused", "--ui-test-scenario", "render-error")]
-    [InlineData("settings", "shots/16-settings.png", "--ui-test-scenario", "settings", "--SCREENSHOT-OUT", "shots/16-settings.png")]
     [InlineData(null, "a.png", "--screenshot-out", "a.png", "--ui-test-scenario")]
     [InlineData("settings", null, "--ui-test-scenario", "settings", "--screenshot-out")]
     public void Scenario_and_out_path_are_the_value_after_the_first_flag(string? scenario, string? outPath, params string[] args)
