@@ -75,12 +75,14 @@ internal sealed record UiTestSetupScenario(
                 Name: "Ethernet 1",
                 MacAddress: "AA:BB:CC:DD:EE:01",
                 IsUp: true,
+                IsPhysicalUp: true,
                 IsWakeCapable: true,
                 Kind: AdapterKind.Ethernet),
             new NetworkAdapter(
                 Name: "Ethernet 2",
                 MacAddress: "AA:BB:CC:DD:EE:02",
                 IsUp: true,
+                IsPhysicalUp: true,
                 IsWakeCapable: true,
                 Kind: AdapterKind.Ethernet)
         ],
@@ -121,6 +123,7 @@ internal sealed record UiTestSetupScenario(
                 Name: "Ethernet 2",
                 MacAddress: "AA:BB:CC:DD:EE:02",
                 IsUp: true,
+                IsPhysicalUp: true,
                 IsWakeCapable: true,
                 Kind: AdapterKind.Ethernet)
         ],
@@ -179,6 +182,7 @@ internal sealed record UiTestSetupScenario(
                 Name: "Ethernet 2",
                 MacAddress: "AA:BB:CC:DD:EE:02",
                 IsUp: true,
+                IsPhysicalUp: true,
                 IsWakeCapable: true,
                 Kind: AdapterKind.Ethernet)
         ],

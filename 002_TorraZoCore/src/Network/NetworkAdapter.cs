@@ -16,7 +16,7 @@ public sealed record NetworkAdapter(
 {
     public string? Alias => NetworkName;
 
-    public bool IsConnected => IsUp;
+    public bool IsConnected => IsPhysicalUp;
 
     public string? StableId => InterfaceId;
 }

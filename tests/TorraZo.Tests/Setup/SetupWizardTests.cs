@@ -14,7 +14,7 @@ namespace TorraZo.Tests.Setup;
 public sealed class SetupWizardTests : IDisposable
 {
     private const string Backend = "https://api.service-host.example";
-    private static readonly NetworkAdapter Ethernet = new("Intel Ethernet", "AA:BB:CC:DD:EE:01", true, true, AdapterKind.Ethernet, "Ethernet");
+    private static readonly NetworkAdapter Ethernet = new("Intel Ethernet", "AA:BB:CC:DD:EE:01", true, true, AdapterKind.Ethernet, "Ethernet", IsPhysicalUp: true);
 
     private readonly string _dir = Directory.CreateTempSubdirectory("setup-wizard-").FullName;
     private readonly TestClock _clock = new();
