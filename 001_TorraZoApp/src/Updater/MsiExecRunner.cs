@@ -48,7 +48,7 @@ internal sealed class MsiExecRunner : IMsiExecRunner
         return TimedOutExitCode;
     }
 
-    private static void TryKill(Process process)
+    internal static void TryKill(Process process)
     {
         try
         {

@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Diagnostics;
 
 namespace TorraZo.App.Platform.Windows;
@@ -33,25 +32,11 @@ internal sealed class ProcessRunner : IProcessRunner
         }
         catch (OperationCanceledException)
         {
-            Kill(process);
+            TorraZo.App.Updater.MsiExecRunner.TryKill(process);
             cancellationToken.ThrowIfCancellationRequested();
             return new ProcessResult(-1, string.Empty, TimedOut: true);
         }
 
         return new ProcessResult(process.ExitCode, stdoutTask.GetAwaiter().GetResult());
-    }
-
-    /// <summary>
-    /// A process that exits between the wait and the kill is already gone, which is what the kill wanted.
-    /// </summary>
-    private static void Kill(Process process)
-    {
-        try
-        {
-            process.Kill(entireProcessTree: true);
-        }
-        catch (Exception exception) when (exception is InvalidOperationException or Win32Exception)
-        {
-        }
     }
 }
