@@ -178,6 +178,19 @@ public sealed class AgentRuntimeTests : IDisposable
         Assert.Empty(_server.Transports);
     }
 
+    [Fact]
+    public async Task A_MAC_changed_while_off_is_found_by_the_adapter_id_and_moved_to_by_the_NIC_health_monitor()
+    {
+        _config.Save(_config.Load() with { SelectedAdapterId = "{nic-a}" });
+        _adapters.Current = [_adapters.Current[0] with { MacAddress = "02:00:00:00:00:D1", InterfaceId = "{nic-a}" }];
+        var runtime = Start();
+        await Until(() => _config.Load().SelectedAdapterMac == "02:00:00:00:00:D1");
+
+        Assert.NotEqual(AgentState.AdapterMissing, runtime.CurrentState);
+        Assert.Empty(Events<AdapterMissingEvent>());
+        await runtime.DisposeAsync();
+    }
+
     [Theory]
     [InlineData(HttpStatusCode.Unauthorized, AgentState.Revoked)]
     [InlineData(HttpStatusCode.Forbidden, AgentState.Revoked)]
