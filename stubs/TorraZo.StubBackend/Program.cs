@@ -1,5 +1,6 @@
 // Stand-in for the online service: a small local server on 127.0.0.1 that answers the requests ApiClient and the
-// agent's WebSocket make (wire format: WIRE.md), so the project's code can run without the real service.
+// agent's WebSocket make (wire format: 002_TorraZoCore/src/Runtime/AgentWireProtocol.cs), so the project's code can
+// run without the real service.
 // Start: dotnet run --project stubs/TorraZo.StubBackend -- --urls http://127.0.0.1:5080 --email a@b.c --code CODE
 // (the email and activation code may also come from the EMAIL and CODE environment variables).
 // Its own control requests, under /control: approve a device-activation user code, set billing paid, push a message

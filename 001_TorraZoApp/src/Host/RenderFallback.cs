@@ -9,14 +9,11 @@ namespace TorraZo.App.Host;
 
 /// <summary>
 /// Keeps the windows drawable where the graphics stack cannot run the hardware pipeline: probes the render environment
-/// before the first window, forces software rendering when <see cref="RenderModeDecider"/> or the override says so,
+/// before the first window, forces software rendering when <see cref="RenderModeDecider"/> says so,
 /// logs the first frame of the first window, and turns a render fault on the dispatcher into the render-error window.
 /// </summary>
 internal static class RenderFallback
 {
-    /// <summary>Set to <c>1</c> or <c>true</c> to force software rendering whatever the probe saw.</summary>
-    private const string ForceSoftwareVariable = "WOV_FORCE_SOFTWARE_RENDER";
-
     /// <summary>
     /// Facility of the WPF composition engine's HRESULTs (0x8898xxxx), e.g. UCEERR_RENDERTHREADFAILURE 0x88980406.
     /// </summary>
@@ -29,7 +26,7 @@ internal static class RenderFallback
     {
         // The high word of RenderCapability.Tier is the tier number (0, 1 or 2).
         var environment = new RenderEnvironment(RenderCapability.Tier >> 16, ReadDisplayAdapters(logger));
-        var decision = Decide(environment, Environment.GetEnvironmentVariable(ForceSoftwareVariable));
+        var decision = RenderModeDecider.Decide(environment);
         if (decision.ForceSoftware)
         {
             RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
@@ -37,18 +34,6 @@ internal static class RenderFallback
 
         EmitDecisionTelemetry(logger, decision, environment);
         return new RenderProbeResult(decision, environment);
-    }
-
-    /// <summary>
-    /// The decider's verdict, forced to software when <paramref name="forceSoftwareOverride"/> is <c>1</c> or
-    /// <c>true</c>; a forced decision keeps the signals the decider found, so None means the override alone.
-    /// </summary>
-    internal static RenderModeDecision Decide(RenderEnvironment environment, string? forceSoftwareOverride)
-    {
-        var decision = RenderModeDecider.Decide(environment);
-        var forced = string.Equals(forceSoftwareOverride, "1", StringComparison.Ordinal) ||
-                     string.Equals(forceSoftwareOverride, "true", StringComparison.OrdinalIgnoreCase);
-        return forced ? decision with { ForceSoftware = true } : decision;
     }
 
     public static void EmitDecisionTelemetry(ILogger logger, RenderModeDecision decision, RenderEnvironment environment)

@@ -9,16 +9,14 @@ namespace TorraZo.Tests.UiTesting;
 public sealed class RenderFallbackTests
 {
     [Theory]
-    [InlineData(2, @"PCI\VEN_10DE&DEV_2484", null, false, RenderBadSignal.None)]
-    [InlineData(2, @"ROOT\DISPLAY\0000", null, true, RenderBadSignal.NonWddmTopology)]
-    [InlineData(0, @"PCI\VEN_10DE&DEV_2484", "0", true, RenderBadSignal.Tier0)]
-    [InlineData(2, @"PCI\VEN_10DE&DEV_2484", "TRUE", true, RenderBadSignal.None)]
-    public void Software_rendering_is_forced_by_a_bad_signal_or_the_override(
-        int tier, string pnpId, string? forceOverride, bool forced, RenderBadSignal signals)
+    [InlineData(2, @"PCI\VEN_10DE&DEV_2484", false, RenderBadSignal.None)]
+    [InlineData(2, @"ROOT\DISPLAY\0000", true, RenderBadSignal.NonWddmTopology)]
+    [InlineData(0, @"PCI\VEN_10DE&DEV_2484", true, RenderBadSignal.Tier0)]
+    public void Software_rendering_is_forced_by_a_bad_signal(int tier, string pnpId, bool forced, RenderBadSignal signals)
     {
         var environment = new RenderEnvironment(tier, [new DisplayAdapter("Display", pnpId)]);
 
-        var decision = RenderFallback.Decide(environment, forceOverride);
+        var decision = RenderModeDecider.Decide(environment);
 
         Assert.Equal(forced, decision.ForceSoftware);
         Assert.Equal(signals, decision.Signals);
