@@ -14,5 +14,5 @@ internal sealed class ShellExternalActions : IExternalActions
     /// a program.
     /// </summary>
     private static void Open(string target) =>
-        Process.Start(new ProcessStartInfo { FileName = target, UseShellExecute = true });
+        Process.Start(new ProcessStartInfo { FileName = target, UseShellExecute = true })?.Dispose();
 }

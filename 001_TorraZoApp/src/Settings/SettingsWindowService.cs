@@ -39,9 +39,9 @@ internal sealed class SettingsWindowService : ISettingsWindowService
 
     public void Show(SettingsWindowRequest request)
     {
-        // Only a loaded window is reused. A closed or not-yet-loaded one is replaced by a new
-        // window with this request.
-        if (_window is { IsLoaded: true })
+        // An open window is reused, even one not loaded yet. A closed one has cleared the field and
+        // is replaced by a new window with this request.
+        if (_window is not null)
         {
             _window.Activate();
             return;
@@ -51,8 +51,7 @@ internal sealed class SettingsWindowService : ISettingsWindowService
         _window = window;
         window.Closed += (_, _) =>
         {
-            // A window left unloaded can be replaced before its Closed event fires, so only the
-            // current window may clear the field.
+            // Only the current window may clear the field.
             if (ReferenceEquals(_window, window))
             {
                 _window = null;

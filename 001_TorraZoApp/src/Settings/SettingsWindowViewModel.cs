@@ -286,8 +286,9 @@ internal sealed class SettingsWindowViewModel : INotifyPropertyChanged, IDisposa
     {
         var effective = await Actions.SetAutostartEnabledAsync(requested);
         // If the request could not be honoured, the toggle snaps back to the effective value. If
-        // it matches, no second notification is raised.
-        if (_isAutostartEnabled != effective)
+        // it matches, or a newer request has changed the toggle since, no second notification is
+        // raised.
+        if (_isAutostartEnabled == requested && _isAutostartEnabled != effective)
         {
             _isAutostartEnabled = effective;
             OnPropertyChanged(nameof(IsAutostartEnabled));
@@ -343,7 +344,7 @@ internal sealed class SettingsWindowViewModel : INotifyPropertyChanged, IDisposa
                     _relaySlotsUsed ?? 1, _relaySlotLimit),
             RelayElectionVisualState.CapDenied
                 => string.Format(CultureInfo.CurrentCulture,
-                    Strings.Get(StringsKeys.Settings_RelayElection_CapDenied), 2, 2),
+                    Strings.Get(StringsKeys.Settings_RelayElection_CapDenied), _relaySlotLimit, _relaySlotLimit),
             RelayElectionVisualState.Failed
                 => Strings.Get(StringsKeys.Settings_RelayElection_Failed),
             RelayElectionVisualState.ReconnectFailed

@@ -64,10 +64,10 @@ internal sealed partial class WindowsEmailPrefillProvider : IEmailPrefillProvide
                 if (subKey.GetValue(valueName) is not string value)
                     continue;
 
-                // IsMatch rather than Match, so the whole value is returned even when the address
-                // is only part of it.
-                if (EmailRegex().IsMatch(value))
-                    return value;
+                // Only the matched address is returned, not the whole value.
+                var match = EmailRegex().Match(value);
+                if (match.Success)
+                    return match.Value;
             }
         }
 
@@ -96,7 +96,7 @@ internal sealed partial class WindowsEmailPrefillProvider : IEmailPrefillProvide
                     if (result[propertyName] is not string value)
                         continue;
 
-                    // Unlike the registry path, only the matched address is returned, not the
+                    // As on the registry path, only the matched address is returned, not the
                     // whole field.
                     var match = EmailRegex().Match(value);
                     if (match.Success)

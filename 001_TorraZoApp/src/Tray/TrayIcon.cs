@@ -19,7 +19,7 @@ internal sealed class TrayIcon : ITrayIcon, IDisposable
     /// <summary>
     /// Starts with one frame, so the first SetVisualState has something to swap out.
     /// </summary>
-    private Icon[] _frames = new[] { SystemIcons.Application };
+    private Icon[] _frames = new[] { (Icon)SystemIcons.Application.Clone() };
     private int _frameIndex;
 
     public TrayIcon(ILogger logger)

@@ -34,7 +34,7 @@ internal static class TrayIconStates
             },
             TrayVisualState.Green => new[] { CreateCircleIcon(Green, filled: true) },
             TrayVisualState.Red => new[] { CreateCircleIcon(Red, filled: true) },
-            _ => new[] { SystemIcons.Application }
+            _ => new[] { (Icon)SystemIcons.Application.Clone() }
         };
     }
 

@@ -8,7 +8,7 @@ namespace TorraZo.App.Updater;
 /// </summary>
 internal sealed class MsiUpdateInstallerLauncher : IUpdateInstallerLauncher
 {
-    public void Launch(string installerPath) => Process.Start(BuildStartInfo(installerPath));
+    public void Launch(string installerPath) => Process.Start(BuildStartInfo(installerPath))?.Dispose();
 
     internal static ProcessStartInfo BuildStartInfo(string installerPath)
     {

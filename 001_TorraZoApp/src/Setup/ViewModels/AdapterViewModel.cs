@@ -163,7 +163,7 @@ internal sealed class AdapterViewModel : ObservableObject
         !string.IsNullOrWhiteSpace(WarningMessage);
 
     public bool CanShowAllAdapters =>
-        _allAdapters.Count > VisibleAdapters.Count;
+        _allAdapters.Count(adapter => adapter.Kind != AdapterKind.Bluetooth) > VisibleAdapters.Count;
 
     public void Initialize(bool allowAutoSkip = true)
     {

@@ -60,7 +60,7 @@ internal sealed class LanguagePillViewModel : ObservableObject
         // Persisted before the live switch, so the choice is already saved if applying it throws.
         _persistLanguage(canonical);
 
-        if (SetProperty(ref _selectedTag, canonical))
+        if (SetProperty(ref _selectedTag, canonical, nameof(SelectedTag)))
         {
             // Every option is rewritten, so the previous pill is cleared in the same pass.
             SyncSelection();
