@@ -163,7 +163,13 @@ internal sealed class AdapterViewModel : ObservableObject
         !string.IsNullOrWhiteSpace(WarningMessage);
 
     public bool CanShowAllAdapters =>
-        _allAdapters.Count(adapter => adapter.Kind != AdapterKind.Bluetooth) > VisibleAdapters.Count;
+        ShowAllCandidates.Count() > VisibleAdapters.Count;
+
+    /// <summary>
+    /// What show-all lists: every enumerated adapter except Bluetooth.
+    /// </summary>
+    private IEnumerable<NetworkAdapter> ShowAllCandidates =>
+        _allAdapters.Where(adapter => adapter.Kind != AdapterKind.Bluetooth);
 
     public void Initialize(bool allowAutoSkip = true)
     {
@@ -231,9 +237,7 @@ internal sealed class AdapterViewModel : ObservableObject
     /// </summary>
     public void ShowAllAdapters()
     {
-        VisibleAdapters = _allAdapters
-            .Where(adapter => adapter.Kind != AdapterKind.Bluetooth)
-            .ToArray();
+        VisibleAdapters = ShowAllCandidates.ToArray();
 
         // An existing selection is kept. Otherwise the first entry is picked, which through the
         // SelectedAdapter setter also clears a typed MAC. With an empty list the selection stays
