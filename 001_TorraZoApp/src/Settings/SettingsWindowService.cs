@@ -49,14 +49,8 @@ internal sealed class SettingsWindowService : ISettingsWindowService
 
         var window = new SettingsWindow(request);
         _window = window;
-        window.Closed += (_, _) =>
-        {
-            // Only the current window may clear the field.
-            if (ReferenceEquals(_window, window))
-            {
-                _window = null;
-            }
-        };
+        // A window is only replaced once it has closed, so its Closed event clears its own field.
+        window.Closed += (_, _) => _window = null;
         window.Show();
         // Show alone may leave the new window behind others.
         window.Activate();
