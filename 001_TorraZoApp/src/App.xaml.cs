@@ -95,7 +95,7 @@ public partial class App : Application
             return;
         }
 
-        // WOV-DX-24: headless adapter diagnostic for CI.
+        // Headless adapter diagnostic for CI.
         // Runs before singleton/migration so it never disturbs the resident
         // agent.
         if (Diagnostic.DiagnoseAdaptersCommandLine.TryParse(e.Args, out var diagnosePath))
@@ -119,7 +119,7 @@ public partial class App : Application
             return;
         }
 
-        // WOV-DX-26: headless i18n diagnostic for CI.
+        // Headless i18n diagnostic for CI.
         if (Diagnostic.DiagnoseI18nCommandLine.TryParse(e.Args, out var i18nPath))
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
@@ -150,10 +150,9 @@ public partial class App : Application
             return;
         }
 
-        // WOV-50 O1: headless activation for CI. Runs BEFORE the single-instance
+        // Headless activation for CI. Runs BEFORE the single-instance
         // check + migration shim so it cannot disturb a resident agent's
         // credentials or duplicate work — we take our own mutex and exit.
-        // Spec WOV-50 ac-9 / ac-10.
         var ciHeadlessResult = CiHeadlessCommandLine.TryParse(e.Args, out var ciHeadlessOptions, out var ciHeadlessParseError);
         // Any result other than Invalid or Valid means no CI flag was given, and the normal launch
         // continues.
@@ -272,7 +271,7 @@ public partial class App : Application
             language = startupCulture,
         });
 
-        // WOV-13 (v3.7.0): make the render-fallback class of failure visible
+        // Make the render-fallback class of failure visible
         // in the log.
         this._renderFaultLogger = logger;
         // The full logger now exists, so later render faults go to the main log instead of the
@@ -293,7 +292,7 @@ public partial class App : Application
             onHandlerError: ex => logger.Log(LogLevel.Warn, "ws_receive_handler_error", new { error = ex.GetType().Name }),
             extraHeadersProvider: () =>
             {
-                // WOV-43 D1: WebSocket upgrade authenticates with the DEVICE token,
+                // WebSocket upgrade authenticates with the DEVICE token,
                 // not the session token.
                 var liveConfig = configStore.Load();
                 var deviceId = liveConfig.DeviceId;
@@ -310,7 +309,7 @@ public partial class App : Application
                     ["X-Device-Token"] = deviceToken,
                     ["X-Device-Id"] = deviceId,
                 };
-                // WOV-UX-02: install channel header.
+                // Install channel header.
                 try
                 {
                     // If the channel probe fails, the header is omitted and the connect still
@@ -321,7 +320,7 @@ public partial class App : Application
                 {
                     logger.Log(LogLevel.Warn, "install_channel_probe_failed", new { error = ex.GetType().Name });
                 }
-                // WOV-UX-02 / WOV-UX-05: host facts probes for the selected adapter.
+                // Host facts probes for the selected adapter.
                 AdapterKind? selectedKind = null;
                 bool? selectedWakeCapable = null;
                 try
@@ -376,7 +375,7 @@ public partial class App : Application
             logger,
             new NetworkChangeNotifier());
 
-        // WOV-19 (v3.4.0): persistent replay cache for control:wake nonces.
+        // Persistent replay cache for control:wake nonces.
         var replayCache = new PersistentReplayCache(
             AppPaths.RelayReplayCachePath,
             new RealFileSystem(),
@@ -614,12 +613,11 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// WOV-50 O1: run activation only in `--ci-headless` mode, then exit
+    /// Run activation only in `--ci-headless` mode, then exit
     /// cleanly. Checks the per-user tray-instance mutex first and refuses
     /// to run when the resident agent is already alive — otherwise the
     /// activation POST and the credential store write would race the
     /// daemon's own config / cred-store I/O.
-    /// Spec WOV-50 ac-8/9/10.
     /// </summary>
     private async Task RunCiHeadlessAsync(CiHeadlessOptions options)
     {
@@ -700,7 +698,7 @@ public partial class App : Application
 
             // Local HttpClient + ApiClient + activator. We deliberately do NOT
             // construct the runtime / WebSocket / adapter polling here — the
-            // activator commits creds and immediately exits. Spec WOV-50 ac-9.
+            // activator commits creds and immediately exits.
             using var httpClient = new HttpClient
             {
                 BaseAddress = new Uri(backendUrl),

@@ -12,7 +12,6 @@ namespace TorraZo.App.CiHeadless;
 
 /// <summary>
 /// Detect and parse the CI headless launch flags from <c>App.xaml.cs</c>.
-/// Issue: <c>#2851 work_packages.PR-A-app.T5</c>.
 ///
 /// <para>Recognised forms:</para>
 /// <code>
@@ -113,7 +112,7 @@ internal static class CiHeadlessCommandLine
             return CiHeadlessParseResult.FlagAbsent;
         }
 
-        // #2880: resolve credentials from environment variables when not supplied
+        // Resolve credentials from environment variables when not supplied
         // as CLI args. CLI args still win (richer signal for direct invocation /
         // local repro); env vars keep the email and activation code out of the
         // launch argv so they are not echoed into test logs.

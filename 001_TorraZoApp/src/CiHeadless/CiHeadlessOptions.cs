@@ -2,7 +2,6 @@ namespace TorraZo.App.CiHeadless;
 
 /// <summary>
 /// Launch options parsed from the <c>--ci-headless</c> command line.
-/// Issue: <c>#2851 work_packages.PR-A-app.T5</c>.
 ///
 /// <para>The <see cref="Email"/> and <see cref="ActivationCode"/> are read
 /// from CLI args, falling back to the <c>WOV_CI_EMAIL</c> and

@@ -15,7 +15,7 @@ namespace TorraZo.App.Diagnostic;
 
 /// <summary>
 /// Builds the privacy-safe support bundle: sanitized diagnostics, redacted logs, a bounded
-/// rollup of recent lifecycle events, and the metadata headers for upload (FR-029).
+/// rollup of recent lifecycle events, and the metadata headers for upload.
 /// </summary>
 internal sealed partial class DiagnosticsCollector : IDiagnosticsCollector
 {
@@ -97,7 +97,7 @@ internal sealed partial class DiagnosticsCollector : IDiagnosticsCollector
     }
 
     /// <summary>
-    /// Capture the provider snapshot (FR-033). The returned status object carries no raw
+    /// Capture the provider snapshot. The returned status object carries no raw
     /// error text, only the exception type name.
     /// </summary>
     private (DiagnosticsStateSnapshot? state, object status) ResolveState()
@@ -124,7 +124,7 @@ internal sealed partial class DiagnosticsCollector : IDiagnosticsCollector
 
     /// <summary>
     /// Compare the provider's selected adapter MAC against the enumeration the collector
-    /// already holds (FR-033).
+    /// already holds.
     /// </summary>
     private static object? BuildSelectedAdapterCheck(
         IReadOnlyList<NetworkAdapter> adapters,
