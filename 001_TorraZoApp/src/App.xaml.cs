@@ -625,12 +625,12 @@ public partial class App : Application
 
         var userSid = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value ?? "unknown";
         // One name per user SID in the Global namespace. A missing SID falls back to "unknown", so
-        // all such users share one name. If another process holds the mutex, heartbeatAcquired is
+        // all such users share one name. If another process holds the mutex, instanceMutexAcquired is
         // false and the run refuses.
-        var heartbeat = new Mutex(initiallyOwned: true, name: "Global\\TorraZo.App." + userSid, out bool heartbeatAcquired);
+        var instanceMutex = new Mutex(initiallyOwned: true, name: "Global\\TorraZo.App." + userSid, out bool instanceMutexAcquired);
         try
         {
-            if (!heartbeatAcquired)
+            if (!instanceMutexAcquired)
             {
                 Console.Error.WriteLine(
                     "[ci-headless] TorraZo is already running on this machine. " +
@@ -745,7 +745,7 @@ public partial class App : Application
         }
         finally
         {
-            heartbeat?.Dispose();
+            instanceMutex?.Dispose();
         }
     }
 
