@@ -505,7 +505,7 @@ internal sealed class AgentHost : IAsyncDisposable
 
                 _tray.ShowBalloon(
                     Strings.Get("Balloon_DiagnosticsSaved_Title"),
-                    string.Format(CultureInfo.CurrentCulture, Strings.Get("Balloon_DiagnosticsSaved_Body"), "support@vendor.example"),
+                    string.Format(CultureInfo.CurrentCulture, Strings.Get("Balloon_DiagnosticsSaved_Body"), AppLinks.SupportEmail),
                     TrayBalloonKind.Warning);
             }
         });
@@ -577,7 +577,7 @@ internal sealed class AgentHost : IAsyncDisposable
 
     private void ViewConfigs() => _externalActions.OpenFile(_configStore.Exists() ? AppPaths.ConfigPath : AppPaths.AppDirectory);
 
-    private void ManageSubscription() => _externalActions.OpenUrl("https://vendor.example/dashboard/");
+    private void ManageSubscription() => _externalActions.OpenUrl(AppLinks.Dashboard);
 
     private async Task InstallUpdateAsync()
     {
