@@ -182,7 +182,7 @@ internal sealed class AdapterViewModel : ObservableObject
             .Where(adapter => adapter.Kind is not (AdapterKind.Virtual or AdapterKind.Vpn or AdapterKind.Bluetooth))
             .ToArray();
 
-        NetworkAdapter[] trustedAdapters = connectedAdapters
+        NetworkAdapter[] ethernetAdapters = connectedAdapters
             .Where(adapter => adapter.Kind == AdapterKind.Ethernet)
             .ToArray();
 
@@ -198,25 +198,25 @@ internal sealed class AdapterViewModel : ObservableObject
         // With exactly one Ethernet adapter and auto-skip allowed, it is saved with the
         // confirmation banner and the step is left at once. Passing false keeps the user on the
         // list instead.
-        if (trustedAdapters.Length == 1 && allowAutoSkip)
+        if (ethernetAdapters.Length == 1 && allowAutoSkip)
         {
-            SelectAdapter(trustedAdapters[0], showConfirmationBanner: true);
+            SelectAdapter(ethernetAdapters[0], showConfirmationBanner: true);
             _continueAction();
             return;
         }
 
         // With several Ethernet adapters, only those are listed and the first is preselected, so
         // Continue works without a click.
-        if (trustedAdapters.Length >= 1)
+        if (ethernetAdapters.Length >= 1)
         {
-            VisibleAdapters = trustedAdapters;
-            SelectedAdapter = trustedAdapters[0];
+            VisibleAdapters = ethernetAdapters;
+            SelectedAdapter = ethernetAdapters[0];
             return;
         }
 
         // No Ethernet and a single Wi-Fi adapter: it is preselected with a warning. Two or more
         // Wi-Fi adapters fall through to the full candidate list without preselection.
-        if (trustedAdapters.Length == 0 && wifiAdapters.Length == 1)
+        if (ethernetAdapters.Length == 0 && wifiAdapters.Length == 1)
         {
             VisibleAdapters = wifiAdapters;
             SelectedAdapter = wifiAdapters[0];
