@@ -26,7 +26,7 @@ internal sealed class LanguagePillViewModel : ObservableObject
             .Select(lang => new LanguagePillOption(lang.Tag, lang.Autonym, lang.ShortCode))
             .ToArray();
         // The initial tag is canonicalised, and anything Canonicalize rejects falls back to "en".
-        _selectedTag = SupportedLanguages.Canonicalize(initialTag) ?? "en";
+        _selectedTag = SupportedLanguages.Canonicalize(initialTag) ?? SupportedLanguages.DefaultTag;
         SyncSelection();
     }
 
@@ -40,7 +40,7 @@ internal sealed class LanguagePillViewModel : ObservableObject
     public string ActiveShortCode =>
         Options.FirstOrDefault(o => string.Equals(o.Tag, _selectedTag, StringComparison.OrdinalIgnoreCase))
             ?.ShortCode
-        ?? "en".ToUpperInvariant();
+        ?? SupportedLanguages.DefaultTag.ToUpperInvariant();
 
     /// <summary>
     /// Persist + apply the chosen tag. Canonicalises the input so an alias
