@@ -87,8 +87,7 @@ internal sealed partial class DiagnosticsCollector : IDiagnosticsCollector
             WriteJsonEntry(zip, "state.json", stateStatus);
             WriteJsonEntry(zip, "network-adapters.json", adapters);
             WriteJsonEntry(zip, "diagnostic-checks.json", await CollectChecksAsync(adapters, state, cancellationToken));
-            var outcomes = _outcomes.Snapshot();
-            WriteJsonEntry(zip, "backend-outcomes.json", outcomes);
+            WriteJsonEntry(zip, "backend-outcomes.json", _outcomes.Snapshot());
             WriteJsonEntry(zip, "event-summary.json", await BuildEventSummaryAsync(cancellationToken));
             await CopyLogsAsync(zip, cancellationToken);
         }

@@ -154,10 +154,9 @@ internal static class UiTestWindowFactory
                 // Electing uses 1 of a limit of 2 and withdrawing reports no use. The reconnect
                 // always succeeds, so the toggle never shows a failure.
                 var used = elected ? (int?)1 : null;
-                var outcome = new TorraZo.App.Settings.RelayElectionOutcome(
+                return Task.FromResult(new TorraZo.App.Settings.RelayElectionOutcome(
                     new RelayElectionResponse(elected, used, Limit: 2),
-                    ReconnectHealthy: true);
-                return Task.FromResult(outcome);
+                    ReconnectHealthy: true));
             },
             RerunSetupAsync: () => Task.CompletedTask,
             SendDiagnosticsAsync: _ => Task.FromResult(TorraZo.App.Diagnostic.DiagnosticsExportStatus.Uploaded),
