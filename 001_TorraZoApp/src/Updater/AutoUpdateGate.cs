@@ -51,7 +51,7 @@ internal static class AutoUpdateGate
     }
 }
 
-// Configuration for an `AutoUpdater` instance. Production defaults: poll at
+// Configuration for an `AutoUpdateService` instance. Production defaults: poll at
 // most once per week, download into `%APPDATA%\TorraZo\updates\`.
 //
 // `MaxQuiescenceDefers` bounds how many times the install path may defer
