@@ -60,20 +60,19 @@ public sealed class UdpWolEmitter : IWolEmitter
 
         // Two destinations: the daemon's directed broadcast AND the limited broadcast. Per-destination failures are
         // counted; a total failure is surfaced NONHONEST (PR #944 review §2) rather than returning silently.
-        const int PortByte = WolPort;
         // The counters are threaded through TrySendAsync by value and reassigned from its returned
         // tuple, so no instance state is shared between concurrent emits.
         int attempted = 0, succeeded = 0;
         Exception? lastFault = null;
 
-        (attempted, succeeded, lastFault) = await TrySendAsync(packet, new IPEndPoint(directed, PortByte), targetMac, attempted, succeeded, lastFault, cancellationToken).ConfigureAwait(false);
+        (attempted, succeeded, lastFault) = await TrySendAsync(packet, new IPEndPoint(directed, WolPort), targetMac, attempted, succeeded, lastFault, cancellationToken).ConfigureAwait(false);
 
         // Limited-broadcast fallback is posture-preserving when the daemon's chosen broadcast IS already the
         // limited broadcast (decision S8): never duplicate the send in that case. If the distinct fallback DID run
         // and BOTH attempts failed, surface the failure rather than returning as if a follow-up could carry it.
         if (!directed.Equals(IPAddress.Broadcast))
         {
-            (attempted, succeeded, lastFault) = await TrySendAsync(packet, new IPEndPoint(IPAddress.Broadcast, PortByte), targetMac, attempted, succeeded, lastFault, cancellationToken).ConfigureAwait(false);
+            (attempted, succeeded, lastFault) = await TrySendAsync(packet, new IPEndPoint(IPAddress.Broadcast, WolPort), targetMac, attempted, succeeded, lastFault, cancellationToken).ConfigureAwait(false);
         }
 
         if (attempted > 0 && succeeded == 0)
