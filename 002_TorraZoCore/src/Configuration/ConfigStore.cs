@@ -156,7 +156,7 @@ public sealed partial class ConfigStore
         // regardless of working directory.
         Path.GetFullPath(path);
 
-    // Win32 FileMove can transiently fail while a replacement process still releases the prior
+    // Win32 MoveFileEx can transiently fail while a replacement process still releases the prior
     // explicit file handle. Retry bounded, short sleeps rather than failing save visibility.
     private void MoveIntoPlaceWithRetry(string tmpPath)
     {

@@ -1,6 +1,6 @@
 namespace TorraZo.Core.Credentials;
 
-/// <summary>Whether a credential entry was present and decrypted, absent, or undecryptable on <see cref="ICredentialStore.TryGetWithStatus"/>.</summary>
+/// <summary>Whether a credential entry was present and decrypted, absent, or undecryptable on <see cref="ICredentialStore.Read"/>.</summary>
 public enum CredentialReadStatus
 {
     /// <summary>No stored entry for the requested key.</summary>
