@@ -4,14 +4,14 @@ public interface IAgentTelemetryProvider
 {
     AgentTelemetry GetSnapshot();
 
-    // #3024: called only after a poll round-trip SUCCEEDED. The aggregator uses it to ack queued
+    // Called only after a poll round-trip SUCCEEDED. The aggregator uses it to ack queued
     // NIC telemetry; the no-op default keeps every other provider compiling.
     void MarkPollSucceeded()
     {
     }
 }
 
-// #3024: in-session rolling counters for the NIC-wake-query typed signals. A recorder hook
+// In-session rolling counters for the NIC-wake-query typed signals. A recorder hook
 // increments a counter, and GetSnapshot merges the counts into the telemetry snapshot.
 //
 // Contract (why subtract, not zero): GetSnapshot only READS the counters and remembers what it
@@ -56,7 +56,7 @@ public sealed class AgentTelemetryAggregator : IAgentTelemetryProvider, IAgentNi
     }
 
     // IAgentTelemetryProvider — merge the in-session counter into the live snapshot, leaving all
-    // non-#3024 fields (e.g. informational AgentVersion / LastError) exactly as the inner provider
+    // other fields (e.g. informational AgentVersion / LastError) exactly as the inner provider
     // produced them.
     public AgentTelemetry GetSnapshot()
     {

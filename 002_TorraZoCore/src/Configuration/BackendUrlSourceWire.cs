@@ -1,8 +1,8 @@
 namespace TorraZo.Core.Configuration;
 
 /// <summary>
-/// Stable wire names for issue #3122 observation/diagnostic evidence. Keep these aligned with
-/// <see cref="BackendUrlSource"/> so #3118 CLI/TUI consumers and source-matrix tests do not invent
+/// Stable wire names for observation/diagnostic evidence. Keep these aligned with
+/// <see cref="BackendUrlSource"/> so CLI/TUI consumers and source-matrix tests do not invent
 /// incompatible provenance labels.
 /// </summary>
 public static class BackendUrlSourceWire

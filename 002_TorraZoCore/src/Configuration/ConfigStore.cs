@@ -42,7 +42,7 @@ public sealed partial class ConfigStore
     {
         if (!_fs.Exists(_path))
         {
-            // #3007: absence is observable rather than a silent no-op.
+            // Absence is observable rather than a silent no-op.
             _logger?.Log(LogLevel.Info, "config_not_found_using_defaults", new { path = _path });
             return AgentConfig.Default;
         }
@@ -110,7 +110,7 @@ public sealed partial class ConfigStore
 
     public void Save(AgentConfig config)
     {
-        // #3007: clearing SetupComplete on a configured device that is marked complete on disk is
+        // Clearing SetupComplete on a configured device that is marked complete on disk is
         // logged with the caller's stack so an unintended reset can be traced.
         if (!config.SetupComplete && !string.IsNullOrEmpty(config.DeviceId) && _logger is not null &&
             (ReadOnDiskSetupComplete() == true))
@@ -135,7 +135,7 @@ public sealed partial class ConfigStore
         }
         catch
         {
-            // #3007: clean up the orphaned temp before rethrowing so a failed write does not
+            // Clean up the orphaned temp before rethrowing so a failed write does not
             // leak a sibling file next to the config.
             try
             {
@@ -179,7 +179,7 @@ public sealed partial class ConfigStore
         }
     }
 
-    // #3007: move unparsable bytes aside (name carries UTC timestamp + distinguishing nonce so
+    // Move unparsable bytes aside (name carries UTC timestamp + distinguishing nonce so
     // same-millisecond corrupt events cannot collide) rather than crashing or silently defaulting.
     private void QuarantineCorruptFile(JsonException cause)
     {

@@ -15,6 +15,6 @@ public enum NicHealthVerdictKind
     /// <summary>The configured adapter is gone (or IP-less vEthernet) and no same-profile fallback is eligible.</summary>
     NoCandidate,
 
-    /// <summary>The configured stable id is the empty string and skip-path-2 was not supplied.</summary>
+    /// <summary>The configured stable id is empty.</summary>
     StableIdNotFound,
 }

@@ -5,7 +5,7 @@ using System.Globalization;
 namespace TorraZo.Core.Network;
 
 /// <summary>
-/// Signals a daemon attaches to its relay WebSocket upgrade (relay-token C² stories 001/002). Both the
+/// Signals a daemon attaches to its relay WebSocket upgrade. Both the
 /// first-connect / reconnect path and the restart lease-rebind path share this so a restart keeps the same
 /// truthful daemon-kind signal.
 ///
@@ -14,39 +14,39 @@ namespace TorraZo.Core.Network;
 /// <c>WakeRelayElection.Evaluate(...).Elected</c>). A NON-elected daemon registers NORMALLY as a device but
 /// advertises NO <c>X-Relay-Capable</c> — a clean truthful negative the relay treats as just a device (NO
 /// coverage warning, NO cross-LAN flag). An ELECTED daemon advertises <c>X-Relay-Capable: true</c> and is the
-/// relay's recovery-target candidate (US Sec. 4 / 4c Section U).
+/// relay's recovery-target candidate.
 /// </para>
 ///
 /// <para>
-/// <b>Election is internal to AgentDaemon, AFTER the gate/lease (US 4c Section U, decision R2 adopted).</b>
+/// <b>Election is internal to AgentDaemon, AFTER the gate/lease.</b>
 /// The CALLER evaluates it only AFTER a successful hello + <c>consent_required</c> gate + mandatory
 /// device-registration event + lease INTO a connected daemon — it is NOT settled by mDNS JSON (so it works
-/// for non-mDNS transports per C5) and NOT evaluated for a refused / pairing-pending connect. One
+/// for non-mDNS transports) and NOT evaluated for a refused / pairing-pending connect. One
 /// deterministic election over the COMBINED set of user-opted-in daemons (<c>VoiceWake.Enabled</c>, a
-/// daemon-local field NEVER sent in any package-7 advertised/REST-registered identity; <c>WolEnabled</c> eligibility,
+/// daemon-local field NEVER sent in any advertised/REST-registered identity; <c>WolEnabled</c> eligibility,
 /// "one; never a dimension" — the predicate is unchanged) across every transport
 /// (<c>WakeRelayElection.Evaluate(candidates)</c>). A <b>capture probe down does NOT disqualify</b> the daemon:
 /// it has a working voice path (the command still reaches the relay over this persistent client WebSocket), only
 /// the relay can wake itself — an emit failure is reported honestly via the shipped wake_attempts stream, NEVER an
 /// election gate; this rule is independent of the daemon's own connectivity, which is never observed at all — only
-/// the relay judges reachability). Daemon-presumed and lease-subordinate (R11
-/// #963): a second AgentDaemon that loses the lease must NOT advertise relay-capable — its LeaseUnavailable
+/// the relay judges reachability). Daemon-presumed and lease-subordinate:
+/// a second AgentDaemon that loses the lease must NOT advertise relay-capable — its LeaseUnavailable
 /// demotion deregisters its identity and falls back to published hints (so it IS demoted wake-wise). Only the
 /// sole process holding the lease advertises.
 /// </para>
 /// </summary>
 /// <param name="Elected">The wake-relay election boolean for this daemon.</param>
 /// <param name="AgentVersion">
-/// The running daemon's product version (<c>VERSIONINFO</c> <c>ProductVersion</c>, story 003), or
+/// The running daemon's product version (<c>VERSIONINFO</c> <c>ProductVersion</c>), or
 /// <c>null</c> when the host could not read it. The agent reports this ON CONNECT — it does not gate the
 /// relay connect or the agent's register/upgrade ladder — so the relay's per-callsite DLL install versions
-/// the pushed code (US Sec. 4g).
+/// the pushed code.
 /// </param>
 /// <param name="LanBroadcastIp">
 /// The daemon's chosen LOCAL WAKE-TRIGGER broadcast address — the lowest-MAC UP + default-gateway +
 /// MATCHING private /24 — packaged as the <c>X-Lan-Broadcast-Ip</c> connect-identity
-/// header so the relay targets the daemon's already-chosen trigger point, never its own advertised preference
-/// (#1137 Cand B4). <c>null</c> when no eligible trigger point resolved (header omitted).
+/// header so the relay targets the daemon's already-chosen trigger point, never its own advertised preference.
+/// <c>null</c> when no eligible trigger point resolved (header omitted).
 /// </param>
 /// <param name="LanPrefixLength">
 /// The IPv4 prefix length paired with <paramref name="LanBroadcastIp"/>, packaged as the
@@ -55,7 +55,7 @@ namespace TorraZo.Core.Network;
 public sealed record RelayConnectSignals(bool Elected, string? AgentVersion, string? LanBroadcastIp, int? LanPrefixLength);
 
 /// <summary>
-/// The wire <i>contract</i> for the relay-connect long-poll signal headers (relay-token C² story 001 Section O) —
+/// The wire <i>contract</i> for the relay-connect long-poll signal headers —
 /// the AgentDaemon-internal convention by which a daemon's NEW WebSocket
 /// upgrade advertises its kind and applies the wake-relay election. This is a SECOND producer boundary beside
 /// the mDNS <c>balance_token</c> TXT key in <see cref="IbrDiscoveryAdvertisement"/>: the daemon builds these
@@ -65,26 +65,25 @@ public sealed record RelayConnectSignals(bool Elected, string? AgentVersion, str
 /// <b><c>X-Daemon-Kind</c> / <c>X-Agent-Version</c> / <c>X-Lan-Broadcast-Ip</c> / <c>X-Lan-Prefix-Length</c> ride
 /// on EVERY relay connect</b> (first / reconnect / restart — the caller supplies them to
 /// <see cref="Control.RelayConnection.RegisterConnectHeaders"/> once at start): these are plain connect IDENTITY.
-/// <b><c>X-Agent-Version</c></b> (story 003) is the SAME ProductVersion the mDNS
+/// <b><c>X-Agent-Version</c></b> is the SAME ProductVersion the mDNS
 /// advertisement carries, attached to provisional/revoked/refused TERMINAL connects so the relay's
 /// agent_version_available notice fires for those callsites too.
 /// <b><c>X-Lan-Broadcast-Ip</c> / <c>X-Lan-Prefix-Length</c></b> are the daemon's preferred AND actual WAKE-TRIGGER
-/// (lowest-MAC UP default-gateway private /24 — the primary control-carrying LAN segment, #1137 Cand B4), ALWAYS populated when a trigger point resolves
-/// (independent of the relay <c>wol_enabled</c> silent-mute, decision X), attached to every relay connect
-/// including the provisional/revoked/refused terminals (the relay renders the fact, C19, and always honors it
-/// for wake targeting, C21). The relay computes “same LAN?” ONLY from an SSID+NIC-type corroborated classification
-/// (C21 default), consistent across daemons; Section R2 reads it for the cross-LAN warning.</para>
+/// (lowest-MAC UP default-gateway private /24 — the primary control-carrying LAN segment), ALWAYS populated when a trigger point resolves
+/// (independent of the relay <c>wol_enabled</c> silent-mute), attached to every relay connect
+/// including the provisional/revoked/refused terminals (the relay renders the fact, and always honors it
+/// for wake targeting). The relay computes “same LAN?” ONLY from an SSID+NIC-type corroborated classification,
+/// consistent across daemons, and reads it for the cross-LAN warning.</para>
 ///
 /// <para>
-/// <b><c>X-Relay-Capable: true</c> is sent ONLY on the ELECTED connect</b> (the wake-relay election result,
-/// US Sec. 4 / 4c Section U) — attached to the ELECTED daemon's FIRST connect / RECONNECT / restart,
+/// <b><c>X-Relay-Capable: true</c> is sent ONLY on the ELECTED connect</b> (the wake-relay election result) — attached to the ELECTED daemon's FIRST connect / RECONNECT / restart,
 /// AND to a live tray connect. A daemon with <c>VoiceWake.Enabled = true</c> is elected whenever it is
 /// <c>WolEnabled</c> + Ready and is the deterministic
 /// winner across the combined enabled set; a <c>WolEnabled</c>-opted-in NON-elected daemon REGISTERS NORMALLY as a device but
 /// sends NO <c>X-Relay-Capable</c> — a clean negative confirmation the relay renders as “hears but doesn't wake”
 /// with NO coverage warning (a genuine uncovered/misconfigured LAN shows nothing). The election is
-/// DAEMON-PRESUMED and LEASE-SUBORDINATE (R11 blocking #963): a second AgentDaemon losing the lease must NOT
-/// advertise relay-capable — its LeaseUnavailable rule-5 demotion deregisters its identity (so it IS demoted
+/// DAEMON-PRESUMED and LEASE-SUBORDINATE: a second AgentDaemon losing the lease must NOT
+/// advertise relay-capable — its LeaseUnavailable demotion deregisters its identity (so it IS demoted
 /// wake-wise) and it cannot keep a long-poll breaking it. Only the SOLE process holding the single-process
 /// lease advertises relay-capable.
 /// </para>
@@ -93,14 +92,14 @@ public sealed record RelayConnectSignals(bool Elected, string? AgentVersion, str
 /// <b>Headers are advisory, not authoritative.</b> The relay VALIDATES them against device state and raises a
 /// pair/drift question on conflict (desktop-only pattern, refusal converts like daemon revocation) — a malicious
 /// desktop advertising relay-capable gets a question, not relay credentials. An elected daemon that completes no
-/// relay connect is NEVER forced-primary (R4). The hub side (long-poll receive loop, wake dispatch FROM a
-/// desktop, DISCONNECTED state, watchdog + stale-reuse rule) is relay-specific and #938-gated, NOT
-/// built here (story six-wake-network-fix Section 0 / US Sec. 2); only this producer contract is implemented.
+/// relay connect is NEVER forced-primary. The hub side (long-poll receive loop, wake dispatch FROM a
+/// desktop, DISCONNECTED state, watchdog + stale-reuse rule) is relay-specific and NOT
+/// built here; only this producer contract is implemented.
 /// </para>
 /// </summary>
 public static class RelayConnectHeaders
 {
-    /// <summary>Product version header (note: <c>X-Agent-Version</c>, not the older <c>AgentVersion</c>) — story 003.</summary>
+    /// <summary>Product version header (note: <c>X-Agent-Version</c>, not the older <c>AgentVersion</c>).</summary>
     public const string AgentVersionHeader = "X-Agent-Version";
 
     /// <summary>Relay-capability header (<c>"true"</c> ONLY on the ELECTED connect / reconnect / restart).</summary>
@@ -109,7 +108,7 @@ public static class RelayConnectHeaders
     /// <summary>Daemon-kind header — always sent; the relay uses it to distinguish a full tray daemon.</summary>
     public const string DaemonKindHeader = "X-Daemon-Kind";
 
-    /// <summary>Preferred-LAN broadcast address header (all relay connects — decision X; C16 truthful sender identity).</summary>
+    /// <summary>Preferred-LAN broadcast address header (all relay connects).</summary>
     public const string LanBroadcastHeader = "X-Lan-Broadcast-Ip";
 
     /// <summary>Preferred-LAN prefix length header (paired with <see cref="LanBroadcastHeader"/>).</summary>

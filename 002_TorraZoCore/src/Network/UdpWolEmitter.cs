@@ -8,7 +8,7 @@ namespace TorraZo.Core.Network;
 /// <see cref="IWolEmitter"/> over UDP broadcast (port 9). Composes the platform-neutral <see cref="MagicPacket"/>
 /// builder with an injected <see cref="IUdpBroadcastSink"/>. Per attempt it sends to the daemon's
 /// directed-broadcast destination AND falls back to <c>255.255.255.255</c> if the directed address differs —
-/// folds the limited-broadcast silent-drop byproduct filed in Background Sec. 1 (C) that hex-string byte tests
+/// folds the limited-broadcast silent-drop byproduct that hex-string byte tests
 /// cannot reveal, since behavior masking is only visible at the live emit call.
 /// </summary>
 public sealed class UdpWolEmitter : IWolEmitter
@@ -59,7 +59,7 @@ public sealed class UdpWolEmitter : IWolEmitter
         }
 
         // Two destinations: the daemon's directed broadcast AND the limited broadcast. Per-destination failures are
-        // counted; a total failure is surfaced NONHONEST (PR #944 review §2) rather than returning silently.
+        // counted; a total failure is thrown rather than returning silently.
         // The counters are threaded through TrySendAsync by value and reassigned from its returned
         // tuple, so no instance state is shared between concurrent emits.
         int attempted = 0, succeeded = 0;
@@ -68,7 +68,7 @@ public sealed class UdpWolEmitter : IWolEmitter
         (attempted, succeeded, lastFault) = await TrySendAsync(packet, new IPEndPoint(directed, WolPort), targetMac, attempted, succeeded, lastFault, cancellationToken).ConfigureAwait(false);
 
         // Limited-broadcast fallback is posture-preserving when the daemon's chosen broadcast IS already the
-        // limited broadcast (decision S8): never duplicate the send in that case. If the distinct fallback DID run
+        // limited broadcast: never duplicate the send in that case. If the distinct fallback DID run
         // and BOTH attempts failed, surface the failure rather than returning as if a follow-up could carry it.
         if (!directed.Equals(IPAddress.Broadcast))
         {

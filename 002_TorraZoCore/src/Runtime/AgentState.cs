@@ -1,7 +1,7 @@
 namespace TorraZo.Core.Runtime;
 
 /// <summary>
-/// Agent state per backend_api_contract.md §5.2 and implementation_plan.md §4.1.
+/// Connection state of the agent runtime.
 /// </summary>
 public enum AgentState
 {

@@ -1,6 +1,6 @@
 namespace TorraZo.Core.Runtime.Events;
 
-/// <summary>Wire-decided discriminator for the two <c>type:"billing"</c> payload shapes (contract v1.5).</summary>
+/// <summary>Wire-decided discriminator for the two <c>type:"billing"</c> payload shapes.</summary>
 public enum BillingPushKind
 {
     /// <summary>
