@@ -6,6 +6,6 @@ public enum WakeTargetReason
     /// <summary>The stable-id match found the adapter and its MAC drifted.</summary>
     MacRotation,
 
-    /// <summary>The stable-id match was absent and a same-profile scan chose a new same-profile eligible adapter.</summary>
+    /// <summary>The stable-id match was absent and a same-profile scan chose a new eligible adapter.</summary>
     Failover,
 }
